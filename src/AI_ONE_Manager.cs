@@ -1,0 +1,485 @@
+namespace Yukarinette.Distribution.Plugin
+{
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+    using System.Net.Http;
+    using System.Text;
+    using Newtonsoft.Json;
+    using Newtonsoft.Json.Linq;
+    using Speech;
+    using Yukarinette.Distribution.Plugin.Core;
+    using System.Diagnostics;
+    using System.Runtime.CompilerServices;
+    using System.Reflection;
+    using System.Windows.Baml2006;
+    using System.Windows.Markup;
+    using System.Windows;
+    using System.Security.Policy;
+
+    #region サンプルCSVDataList
+
+    /// <summary>
+    /// Reads recognised text aloud through a separate player helper. Keyword rules, word
+    /// substitutions and style presets are reloaded from their files whenever a file's write time
+    /// changes. The rule list, dictionary, presets, engine list and library name are static, so
+    /// every instance shares them.
+    /// </summary>
+    public class AI_ONE_Manager : VoiceroidManager, IDisposable
+    {
+        static private List<CSVDataList> judgeDataList = new List<CSVDataList>();
+        static private Dictionary<string, string> DicDataList = new Dictionary<string, string>();
+        static private List<dynamic> ParamDataList = new List<dynamic>();
+        private DateTime dtUpdate = new DateTime(0);
+        private DateTime dtDicUpdate = new DateTime(0);
+        private DateTime dtJsonUpdate = new DateTime(0);
+        static private SpeechEngineInfo[] LibraryNames = null;
+        static private string _LibraryName = "";
+        private HttpClient netclient;
+        private bool CSVloaded = false;
+        private bool Dicloaded = false;
+        private bool Jsonloaded = false;
+        private string State_VoiceStyle;
+
+        // コンストラクタでは、この音声ライブラリに対応する音声ソフト名と、
+        // 「CeVIO-AI」形式の音声ライブラリ名で親クラスを初期化する。
+        public AI_ONE_Manager(string voiceroidName)
+            : base(voiceroidName)
+        {
+            // Expected to be in "Engine/Library" form, because SpeechControl splits it on '/' and
+            // reads both parts.
+            _LibraryName = voiceroidName;
+            YukarinetteLogger.Instance.Debug("start.");
+            try
+            {
+                // If this call fails, LibraryNames stays null, and the engine lookup in
+                // SpeechControl then throws on every utterance. Those errors are caught and logged
+                // there.
+                LibraryNames = SpeechController.GetAllSpeechEngine(true);
+            }
+            catch
+            {
+
+            }
+
+            try
+            {
+                // These settings are process-wide, so they also change every other HTTP user in
+                // the host application.
+                System.Net.ServicePointManager.Expect100Continue = false;
+                System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.DefaultConnectionLimit = 50;
+                System.Net.ServicePointManager.MaxServicePoints = 50;
+                AppContext.SetSwitch("System.Net.Http.UseSocketsHttpHandler", true);
+                AppContext.SetSwitch("System.Net.Http.SocketsHttpHandler.Http2Support", true);
+            }
+            catch
+            {
+            }
+            try
+            {
+                netclient = new HttpClient();
+                netclient.DefaultRequestHeaders.ExpectContinue = false;
+                // Each request closes its connection, so the loopback player is asked with a fresh
+                // connection every time.
+                netclient.DefaultRequestHeaders.ConnectionClose = true;
+
+                // A player that hangs can block speech for at most ten seconds, because the call
+                // below waits synchronously.
+                netclient.Timeout = new TimeSpan(0, 0, 10);
+            }
+            catch
+            {
+            }
+
+            YukarinetteLogger.Instance.Debug("end.");
+        }
+
+
+        // 発話します。
+        protected override void SpeechControl(string text, ConfigData Data)
+        {
+            YukarinetteLogger.Instance.Debug("start. text=" + text);
+            var oldTime = dtUpdate;
+            var oldDicTime = dtDicUpdate;
+            var oldJsonTime = dtJsonUpdate;
+            string article;
+
+            try
+            {
+                var fileInfo = new FileInfo(Data.CSVFile);
+                try
+                {
+                    dtUpdate = fileInfo.LastWriteTime;
+                }
+                catch (Exception)
+                {
+                    dtUpdate = fileInfo.CreationTime;
+                }
+                // Reloads on first use or whenever the file's write time differs from the one
+                // recorded on the previous call.
+                if (!CSVloaded || oldTime.ToFileTime() != dtUpdate.ToFileTime())
+                {
+                    judgeDataList.Clear();
+                    StreamReader sr = null;
+                    try
+                    {
+                        // The old time is restored before reading, so a failed read leaves a
+                        // mismatch and the file is read again next call. A successful read also
+                        // keeps the old time, which means the rules are reloaded on every call.
+                        dtUpdate = oldTime;
+                        sr = new StreamReader(Data.CSVFile, Encoding.GetEncoding("Shift_JIS"));
+
+                        while (!sr.EndOfStream)
+                        {
+                            var split = sr.ReadLine().Replace("\"", "").Split(',').ToList();
+                            // Pads to nine columns so short lines can be indexed up to split[7]
+                            // without range checks.
+                            while (split.Count < 9)
+                            {
+                                split.Add("");
+                            }
+                            var data = new CSVDataList();
+
+                            // A line needs both a mode and a keyword. Modes other than 完全 (exact,
+                            // 1) and 一部 (partial, 2) become 0, and mode 0 never matches.
+                            if ((!string.IsNullOrEmpty(split[0]) && !string.IsNullOrEmpty(split[1])))
+                            {
+                                data.RunMode = 0;
+                                if (split[0].Trim() == "完全")
+                                {
+                                    data.RunMode = 1;
+                                }
+                                if (split[0].Trim() == "一部")
+                                {
+                                    data.RunMode = 2;
+                                }
+
+                                split[1] = split[1].Replace(" ", "");
+                                data.Keyword = split[1];
+                                data.StyleMode = split[2];
+                                data.Pitch = 0;
+                                data.Speed = 1.0f;
+                                data.Accent = 1.0f;
+                                data.Volume = 1.0f;
+                                data.Quality = 1.0f;
+                                // If TryParse fails it writes 0, not the default set above, so an
+                                // empty column gives 0 rather than 1.0.
+                                float.TryParse(split[3], out data.Pitch);
+                                float.TryParse(split[4], out data.Speed);
+                                float.TryParse(split[5], out data.Accent);
+                                float.TryParse(split[6], out data.Volume);
+                                float.TryParse(split[7], out data.Quality);
+
+                                judgeDataList.Add(data);
+                            }
+                        }
+
+                        YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                    }
+                    catch (Exception rex)
+                    {
+                        YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + rex.Message);
+                    }
+                    finally
+                    {
+                        if (sr != null)
+                        {
+                            sr.Close();
+                        }
+                    }
+                    // This is set even when the read fails, which leaves an empty rule list until
+                    // the file time changes.
+                    CSVloaded = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                YukarinetteLogger.Instance.Debug("[ERROR] CSV更新確認or読込失敗:" + ex.Message);
+            }
+
+            try
+            {
+                // The preset file sits next to the host executable, not next to this plug-in.
+                var ParamFile = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Environment.GetCommandLineArgs()[0]), "CeVIOPreset.json");
+                var fileInfo = new FileInfo(ParamFile);
+                try
+                {
+                    dtJsonUpdate = fileInfo.LastWriteTime;
+                }
+                catch (Exception)
+                {
+                    dtJsonUpdate = fileInfo.CreationTime;
+                }
+
+                if (!Jsonloaded || oldJsonTime.ToFileTime() != dtJsonUpdate.ToFileTime())
+                {
+                    try
+                    {
+                        if (System.IO.File.Exists(ParamFile))
+                        {
+                            using (StreamReader sr = new StreamReader(ParamFile, Encoding.UTF8))
+                            {
+                                // Expects a JSON array of objects. Each object has a "Name" plus
+                                // numeric parameter fields.
+                                ParamDataList = JsonConvert.DeserializeObject<List<dynamic>>(sr.ReadToEnd());
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine("-------------------------------------");
+                        Console.WriteLine("■エラー：" + ex.Message);
+                    }
+                    // A failed parse leaves the previous presets in place.
+                    Jsonloaded = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                YukarinetteLogger.Instance.Debug("[ERROR] JSON更新確認or読込失敗:" + ex.Message);
+            }
+
+
+
+            try
+            {
+                var fileInfo = new FileInfo(Data.DicFile);
+                try
+                {
+                    dtDicUpdate = fileInfo.LastWriteTime;
+                }
+                catch (Exception)
+                {
+                    dtDicUpdate = fileInfo.CreationTime;
+                }
+                if (!Dicloaded || oldDicTime.ToFileTime() != dtDicUpdate.ToFileTime())
+                {
+                    DicDataList.Clear();
+                    StreamReader sr = null;
+                    try
+                    {
+                        // Same reload rule as for the CSV file. The old time is restored, so a
+                        // read attempt always sets up another reload.
+                        dtDicUpdate = oldDicTime;
+                        sr = new StreamReader(Data.DicFile, Encoding.GetEncoding("Shift_JIS"));
+
+                        while (!sr.EndOfStream)
+                        {
+                            var split = sr.ReadLine().Replace("\"", "").Split(',').ToList();
+                            while (split.Count < 2)
+                            {
+                                split.Add("");
+                            }
+
+                            if (split[0] != "")
+                            {
+                                // Dictionary.Add throws on a duplicate key. That ends the read, so
+                                // only the entries before the duplicate are kept.
+                                DicDataList.Add(split[0], split[1]);
+                            }
+                        }
+
+                        YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                    }
+                    catch (Exception rex)
+                    {
+                        YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + rex.Message);
+                    }
+                    finally
+                    {
+                        if (sr != null)
+                        {
+                            sr.Close();
+                        }
+                    }
+                    Dicloaded = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                YukarinetteLogger.Instance.Debug("[ERROR] Dic更新確認or読込失敗:" + ex.Message);
+            }
+
+            article = text;
+            // Text starting with "@" is not spoken. It sets the sticky voice style used until a
+            // bare "@" clears it. A trailing "。" is dropped, so "@abc。" sets "abc".
+            if (article.Length > 0 && article.Substring(0, 1) == "@")
+            {
+                if (article == "@")
+                {
+                    State_VoiceStyle = null;
+                    return;
+                }
+                if (article.Substring(article.Length - 1, 1) == "。")
+                {
+                    State_VoiceStyle = article.Substring(1, article.Length - 2);
+                    return;
+                }
+                State_VoiceStyle = article.Substring(1, article.Length - 1);
+                return;
+            }
+
+            // Setting values come first, overridden by the sticky style and then by the first
+            // matching keyword rule.
+            var l_VoiceStyle = string.IsNullOrEmpty(State_VoiceStyle) ? Data.VoiceStyle : State_VoiceStyle;
+            var l_Speed = Data.Speed;
+            var l_Pitch = Data.Pitch;
+            var l_Accent = Data.Accent;
+            var l_Volume = Data.Volume;
+            var l_Quality = Data.Quality;
+            l_VoiceStyle = l_VoiceStyle?.Replace(" ", "");
+
+            var cnt = 0;
+            try
+            {
+                lock (judgeDataList)
+                {
+                    foreach (var data in judgeDataList)
+                    {
+                        cnt++;
+                        if (data.RunMode != 0)
+                        {
+                            // Rules are checked in file order and the first match wins. Partial
+                            // mode matches the keyword anywhere in the text.
+                            if ((data.RunMode == 1 && article == data.Keyword.TrimStart().TrimEnd()) || (data.RunMode == 2 && article.IndexOf(data.Keyword) >= 0))
+                            {
+                                l_VoiceStyle = data.StyleMode;
+                                l_Speed = data.Speed;
+                                l_Pitch = data.Pitch;
+                                l_Accent = data.Accent;
+                                l_Volume = data.Volume;
+                                l_Quality = data.Quality;
+                                YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + cnt.ToString() + "行): 認識文字＝" + text);
+                                break;
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + cnt.ToString() + "行):" + ex.Message);
+                article = text;
+            }
+
+            // Substitutions apply in dictionary order, so an earlier replacement can feed a later
+            // key.
+            foreach (KeyValuePair<string, string> kv in DicDataList)
+            {
+                text = text.Replace(kv.Key, kv.Value);
+            }
+            if (Data.FixEnglish) text = RomaConvert.RomaToHira(text);
+            text += Data.FixLastword;
+
+            var eng = _LibraryName.Split('/');
+            try
+            {
+                var tmpFile = System.IO.Path.GetTempFileName();
+
+                var dic = new Dictionary<string, object>();
+                dic["Speed"] = l_Speed;
+                // Example: a configured pitch of 1.0 gives 0.0 and 2.0 gives 0.5.
+                dic["Pitch"] = (l_Pitch / 2) - 0.5f;
+                dic["Accent"] = l_Accent;
+                dic["Volume"] = l_Volume;
+                // Example: a quality of 1.0 gives 0.5.
+                dic["Quality"] = l_Quality / 2;
+                dic["NoSettings"] = false;
+                dic["Text"] = text;
+                dic["Engine1"] = eng[1];
+                dic["Engine2"] = eng[0];
+                YukarinetteLogger.Instance.Debug("[INFO] Style=" + l_VoiceStyle);
+                var param = new Dictionary<string, object>();
+                foreach (JObject jj in ParamDataList)
+                {
+                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)jj["Name"]).Replace(" ", "").Trim() + " <> " + l_VoiceStyle);
+                    // If l_VoiceStyle is null, Trim throws here and the utterance is dropped with
+                    // a logged error.
+                    if (((string)jj["Name"]).Replace(" ", "").Trim() == l_VoiceStyle.Trim())
+                    {
+                        foreach (var kv in jj)
+                        {
+                            YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
+                            UInt32 iValue = 0;
+                            // Values that do not parse as a non-negative integer are sent as 0.
+                            UInt32.TryParse(kv.Value.ToString(), out iValue);
+                            if (kv.Key != "Name") param[kv.Key] = iValue;
+                        }
+                        break;
+                    }
+                }
+                dic["VoiceParam"] = JsonConvert.SerializeObject(param);
+                using (StreamWriter sw = new StreamWriter(tmpFile, false, Encoding.UTF8))
+                {
+                    sw.Write(JsonConvert.SerializeObject(dic));
+                    sw.Close();
+                }
+                
+                var sSel = "PE";
+                var sFile = "PlayEngine.exe";
+                // The 64-bit helper is used if the engine is reported as 64-bit or if this process
+                // itself is 64-bit.
+                var l_Is64BitProcess = LibraryNames.Where(item => (item.EngineName == (dic["Engine2"].ToString()) && item.LibraryName == (dic["Engine1"].ToString()))).Select(item => item.Is64BitProcess);
+
+                if ((l_Is64BitProcess.Count() > 0 && l_Is64BitProcess.First()) || Environment.Is64BitProcess)
+                {
+                    sSel = "PE64";
+                    sFile = "PlayEngine64.exe";
+                }
+                // The running check and the port depend on this process's bitness only, not on the
+                // helper chosen above.
+                if (Process.GetProcessesByName(Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine").Length > 0)
+                {
+                    using (var requestMessage = new HttpRequestMessage())
+                    {
+                        var port = Environment.Is64BitProcess ? "35741" : "35740";
+                        // The temp file path is passed unescaped as a query value. The helper
+                        // reads its settings and text from that file.
+                        string requestUri = $"http://127.0.0.1:{port}/api/play?file={tmpFile}";
+                        requestMessage.Method = HttpMethod.Get;
+                        requestMessage.RequestUri = new Uri(requestUri);
+
+                        var resMessage = netclient.SendAsync(requestMessage, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
+                        var res = resMessage.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                    }
+                }
+                else
+                {
+                    // With no helper running, one is started with the temp file as its only
+                    // argument.
+                    Process.Start(new ProcessStartInfo()
+                    {
+                        FileName = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), sSel, sFile), // 起動したいアプリケーション
+                        Arguments = tmpFile, // 引数 ＝ 一時ファイル名
+                        CreateNoWindow = true, // コンソールウィンドウを開かない
+                        UseShellExecute = true, //シェル機能を使用する
+                        WorkingDirectory = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location),
+                        WindowStyle = Data.DebugMode ? ProcessWindowStyle.Normal : ProcessWindowStyle.Hidden,
+                    });
+                }
+            }
+            catch (Exception ex)
+            {
+                YukarinetteLogger.Instance.Debug("[ERROR] 実行失敗2：" + ex.Message);
+            }
+
+            YukarinetteLogger.Instance.Debug("end.");
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                netclient?.Dispose();
+            }
+            catch
+            {
+
+            }
+        }
+    }
+
+    #endregion
+}

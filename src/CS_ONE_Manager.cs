@@ -1,0 +1,588 @@
+using Speech;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Dynamic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Reflection;
+using System.Text;
+using Yukarinette.Distribution.Plugin.Core;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Yukarinette.Distribution.Plugin
+{
+    /// <summary>
+    /// Reads recognised text aloud: reloads the keyword CSV, preset JSON and word list when their
+    /// timestamps change, picks style and tone values, writes a JSON request file and hands it to
+    /// the playback program.
+    /// </summary>
+    public class CS_ONE_Manager : VoiceroidManager ,IDisposable
+    {
+        // CsvList
+        static List<CSVDataList> judgeDataList = new List<CSVDataList>();
+
+        /// <summary>
+        /// Keyed by the text to replace. A duplicate key in the word list makes Add throw, which
+        /// stops that load at that row.
+        /// </summary>
+        static Dictionary<string, string> DicDataList = new Dictionary<string, string>();
+
+        /// <summary>
+        /// Each entry is a JObject with a "Name" field compared against the chosen voice style.
+        /// </summary>
+        static List<object> ParamDataList = new List<object>();
+
+        private DateTime dtUpdate = new DateTime(0);
+        private DateTime dtDicUpdate = new DateTime(0);
+        private DateTime dtJsonUpdate = new DateTime(0);
+
+        private bool CSVloaded;
+        private bool Dicloaded;
+        private bool Jsonloaded;
+
+
+        //change speacher
+        private String State_VoiceStyle;
+
+        /// <summary>
+        /// Stays null if the engine query throws, and the 32/64-bit lookup before playback then
+        /// throws.
+        /// </summary>
+        static Speech.SpeechEngineInfo[] LibraryNames = null;
+
+        /// <summary>
+        /// Static, so a second manager instance overwrites the name used to split "engine/library".
+        /// </summary>
+        static string _LibraryName = "";
+
+        System.Net.Http.HttpClient netclient;
+
+
+
+        public CS_ONE_Manager(string voiceroidName) :
+         base(voiceroidName)
+        {
+            // Expected in "engine/library" form. Without a '/', indexing element 1 later throws.
+            _LibraryName = voiceroidName;
+
+            YukarinetteLogger.Instance.Debug("start.");
+
+            try
+            {
+
+                LibraryNames = Speech.SpeechController.GetAllSpeechEngine(true);
+            }
+            catch { }
+            try
+            {
+
+                // ダウンロード時のセキュリティ接続を強制します
+                System.Net.ServicePointManager.Expect100Continue = false;
+                // OR-ing keeps the protocols already enabled and adds TLS 1.2.
+                System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
+                System.Net.ServicePointManager.DefaultConnectionLimit = 50; // 通信数上限を大きく
+                System.Net.ServicePointManager.MaxServicePoints = 50; // 通信数上限を大きく
+                AppContext.SetSwitch("System.Net.Http.UseSocketsHttpHandler", true);
+                AppContext.SetSwitch("System.Net.Http.SocketsHttpHandler.Http2Support", true);
+            }
+            catch { }
+            try
+            {
+                netclient = new HttpClient();
+                netclient.DefaultRequestHeaders.ExpectContinue = false;
+                netclient.DefaultRequestHeaders.ConnectionClose = true;
+                // Ten-second limit on each request to the local playback program.
+                netclient.Timeout = new TimeSpan(0, 0, 10);
+            }
+            catch { }
+
+            YukarinetteLogger.Instance.Debug("end.");
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                netclient?.Dispose(); // Release Http Client
+            }
+            catch { }
+
+        }
+
+
+        /// <summary>
+        /// 読み上げ処理を行います。
+        /// </summary>
+        /// <param name="text">読み上げ文章。</param>
+        /// <param name="Data">設定情報。</param>
+        protected override void SpeechControl(string text, ConfigData Data)
+        {
+            YukarinetteLogger.Instance.Debug("start. text=" + text);
+
+            // Timestamps from the previous call, kept to tell whether each file changed since the
+            // last load.
+            DateTime tmpCSVupdate = dtUpdate;
+            DateTime tmpDicUpdate = dtDicUpdate;
+            DateTime tmpJsonUpdate = dtJsonUpdate;
+
+            // csv chk
+            try
+            {
+                FileInfo csvfi = new FileInfo(Data.CSVFile);
+                try
+                {
+                    dtUpdate = csvfi.LastWriteTime;
+                }
+                catch (Exception)
+                {
+
+                    dtUpdate = csvfi.CreationTime;
+                }
+
+
+                // Reloads on the first call or when the write time differs. An equal timestamp
+                // skips the read even if the content changed.
+                if ( (!CSVloaded) || (tmpCSVupdate.ToFileTime() != dtUpdate.ToFileTime()) )
+                {
+                    judgeDataList.Clear();
+                    StreamReader sr = null;
+                    try
+                    {
+                        // Puts back the old timestamp so that a read that throws part way is
+                        // retried on the next call. On success the new time is not stored, so the
+                        // file is read again on every call.
+                        dtUpdate = tmpCSVupdate;
+                        sr = new StreamReader(Data.CSVFile, Encoding.GetEncoding("Shift_JIS"));
+                        while (!sr.EndOfStream)
+                        {
+                            var line = sr.ReadLine().Replace("\"", "").Split(',').ToList();
+                            while (line.Count < 9) line.Add("");
+                            CSVDataList tmp = new CSVDataList();
+                            // Rows with an empty mode or keyword are skipped. An unknown mode
+                            // still loads, with RunMode 0, and never matches.
+                            if (!string.IsNullOrEmpty(line[0]) && !string.IsNullOrEmpty(line[1]))
+                            {
+                                tmp.RunMode = 0;
+                                if (line[0].Trim() == "完全") tmp.RunMode = 1;
+                                if (line[0].Trim() == "一部") tmp.RunMode = 2;
+                                // Drops only ASCII spaces. Full-width spaces stay in the keyword.
+                                line[1] = line[1].Replace(" ", ""); //半角全角OK
+                                tmp.Keyword = line[1];
+                                tmp.StyleMode = line[2];
+                                tmp.Pitch = 0;
+                                tmp.Speed = 1;
+                                tmp.Accent = 1;
+                                tmp.Volume = 1;
+                                tmp.Quality = 1;
+                                // TryParse writes 0 on failure, so an empty or bad cell gives 0,
+                                // not the default set above. For example, an empty speed cell
+                                // yields speed 0.
+                                float.TryParse(line[3], out tmp.Pitch);
+                                float.TryParse(line[4], out tmp.Speed);
+                                float.TryParse(line[5], out tmp.Accent);
+                                float.TryParse(line[6], out tmp.Volume);
+                                float.TryParse(line[7], out tmp.Quality);
+
+
+                                judgeDataList.Add(tmp);
+                            }
+                        }
+                        YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                    }
+                    catch (Exception ex)
+                    {
+                        YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + ex.Message);
+                    }
+                    finally
+                    {
+                        if (sr != null) sr.Close();
+                    }
+                    // Set even after a failed read, so an empty list is then used until the
+                    // timestamp changes.
+                    CSVloaded = true;
+
+                }
+
+
+
+            }
+            catch (Exception ex)
+            {
+
+                YukarinetteLogger.Instance.Debug("[ERROR] CSV更新確認or読込失敗:" + ex.Message);
+
+            }
+
+            //json chk
+            try
+            {
+                // Fixed file name beside the host executable, not beside the plugin.
+                string pFilename = Path.Combine(Path.GetDirectoryName(Environment.GetCommandLineArgs()[0]),"CeVIOPreset.json"); //parameter file
+
+                FileInfo jsonfi = new FileInfo(pFilename);
+                try
+                {
+                    dtJsonUpdate = jsonfi.LastWriteTime;
+                }
+                catch (Exception)
+                {
+
+                    dtJsonUpdate = jsonfi.CreationTime;
+                }
+
+
+                // A missing file leaves the previous presets in place, yet still counts as loaded.
+                if ((!Jsonloaded) || (tmpJsonUpdate.ToFileTime() != dtJsonUpdate.ToFileTime()))
+                {
+                    try
+                    {
+                        if (File.Exists(pFilename))
+                        {
+                            using (StreamReader sr = new StreamReader(pFilename, System.Text.Encoding.UTF8))
+                            {
+
+                                // JSON ObjectをC#用変数へ反映する
+                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(sr.ReadToEnd());
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+
+                        Console.WriteLine("-------------------------------------");
+                        Console.WriteLine("■エラー：" + ex.Message);
+                    }
+
+     
+                    Jsonloaded = true;
+
+                }
+
+
+
+            }
+            catch (Exception ex)
+            {
+
+                YukarinetteLogger.Instance.Debug("[ERROR] JSON更新確認or読込失敗:" + ex.Message);
+
+            }
+
+
+            //dic chk
+            try
+            {
+                FileInfo dicfi = new FileInfo(Data.DicFile);
+                try
+                {
+                    dtDicUpdate = dicfi.LastWriteTime;
+                }
+                catch (Exception)
+                {
+
+                    dtDicUpdate = dicfi.CreationTime;
+                }
+
+
+                if ((!Dicloaded) || (tmpDicUpdate.ToFileTime() != dtDicUpdate.ToFileTime()))
+                {
+                    DicDataList.Clear();
+                    StreamReader sr = null;
+                    try
+                    {
+                        // Same restore as for the CSV: a failed read is retried, and a good read
+                        // is also repeated on each call.
+                        dtDicUpdate = tmpDicUpdate;
+                        sr = new StreamReader(Data.DicFile, Encoding.GetEncoding("Shift_JIS"));
+                        while (!sr.EndOfStream)
+                        {
+                            var line = sr.ReadLine().Replace("\"", "").Split(',').ToList();
+                            while (line.Count < 2) line.Add("");
+
+                            if (line[0] != "")
+                            {
+
+                                DicDataList.Add(line[0], line[1]);
+
+                            }
+                        }
+                        YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
+                    }
+                    catch (Exception ex)
+                    {
+                        YukarinetteLogger.Instance.Debug("[ERROR] ファイル読み込み失敗 " + ex.Message);
+                    }
+                    finally
+                    {
+                        if (sr != null) sr.Close();
+                    }
+                    Dicloaded = true;
+
+                }
+
+
+
+            }
+            catch (Exception ex)
+            {
+
+                YukarinetteLogger.Instance.Debug("[ERROR] Dic更新確認or読込失敗:" + ex.Message);
+
+            }
+
+
+            var mSourceText = text;  //判定用元データ
+
+            // 話者切り替え指示語
+            if (mSourceText.Length > 0 && mSourceText.Substring(0, 1) == "@" )
+            {
+                // A lone "@" clears the style so the configured default is used again.
+                if (mSourceText == "@")
+                {
+                    State_VoiceStyle = null;
+                    return;
+                }
+
+                // Strips a trailing Japanese full stop. Example: "@abc。" sets the style to "abc".
+                if (mSourceText.Substring(mSourceText.Length - 1, 1) == "。" )
+                {
+                    State_VoiceStyle = mSourceText.Substring(1, mSourceText.Length - 2);
+                }
+                else
+                {
+                    State_VoiceStyle = mSourceText.Substring(1, mSourceText.Length - 1);
+                }
+                return;
+            }
+
+
+
+
+
+
+            //判定
+            string mVoiceStyle = string.IsNullOrEmpty(State_VoiceStyle) ? Data.VoiceStyle: State_VoiceStyle;
+            float mSpeed = Data.Speed;
+            float mPitch = Data.Pitch;
+            float mAccent = Data.Accent;
+            float mVolume = Data.Volume;
+            float mQuality = Data.Quality;
+
+
+            // 話者指定生パラメータ
+            mVoiceStyle = mVoiceStyle?.Replace(" ", "");
+
+            // Counts rows checked so far, so logs can name the matching or failing CSV row.
+            int CheckLine = 0;
+            try
+
+            {
+                lock (judgeDataList)
+                {
+
+                    // The first matching row wins, so row order in the CSV sets priority.
+                    foreach (var x in judgeDataList)
+                    {
+                        CheckLine++;
+                        if (x.RunMode != 0)
+                        {
+
+
+                            if (x.RunMode == 1 && mSourceText == x.Keyword.TrimStart().TrimEnd())
+                            { // 完全一致
+                                mVoiceStyle = x.StyleMode;
+                                mSpeed = x.Speed;
+                                mPitch = x.Pitch;
+                                mAccent = x.Accent;
+                                mVolume = x.Volume;
+                                mQuality = x.Quality;
+
+                                YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + CheckLine.ToString() + "行): 認識文字＝" + text);
+
+                                break;
+
+                            }
+
+                            // A contains-test on the raw text. An empty keyword cannot reach here,
+                            // since empty keywords are not loaded.
+                            if (x.RunMode == 2 && mSourceText.IndexOf(x.Keyword) >= 0)
+                            {// 一部一致
+                                mVoiceStyle = x.StyleMode;
+                                mSpeed = x.Speed;
+                                mPitch = x.Pitch;
+                                mAccent = x.Accent;
+                                mVolume = x.Volume;
+                                mQuality = x.Quality;
+
+                                YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + CheckLine.ToString() + "行): 認識文字＝" + text);
+
+                                break;
+
+                            }
+
+
+                        }
+
+                    }
+
+                }
+
+
+            }
+            catch (Exception ex)
+            {
+
+                YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + CheckLine.ToString() + "行):" + ex.Message);
+                // Style and values already copied from a row are kept. Only the source text is
+                // reset.
+                mSourceText = text; //元データに置き換え
+            }
+
+
+            var voiceroidLabel =this.mVoiceroidName.Split('/');
+
+            //# *** Dicとマッチする場合は置換する
+            foreach (var x in DicDataList)
+            {
+
+                // Applied in dictionary order, so an earlier replacement can feed a later one.
+                text = text.Replace(x.Key, x.Value);
+
+            }
+
+
+
+            // *** 変換処理
+            // --- cp[0] : ローマ字 -> ひらがな
+            if (Data.FixEnglish)
+            {
+                text = RomaConvert.RomaToHira(text);
+            }
+
+            // --- cp[1] : 最終文字（文尾に指定文章を付与）
+            text = text + Data.FixLastword;
+            var bicisStyle = _LibraryName.Split('/');
+
+
+            // 音声生成
+            try
+            {
+                string path = Path.GetTempFileName();
+
+                Dictionary<string, object> data = new Dictionary<string, object>();
+                data.Add("Speed", mSpeed);
+                // Example: a pitch of 1 is sent as 0, and 3 as 1.
+                data.Add("Pitch", mPitch / 2 - 0.5f);
+                data.Add("Accent", mAccent);
+                data.Add("Volume", mVolume);
+                // Example: a quality of 1 is sent as 0.5.
+                data.Add("Quality", mQuality / 2);
+                data.Add("NoSettings", false);
+                data.Add("Text", text);
+                // Engine1 is the part after '/' in the name and Engine2 the part before.
+                data.Add("Engine1", bicisStyle[1]);
+                data.Add("Engine2", bicisStyle[0]);
+
+
+                YukarinetteLogger.Instance.Debug("[INFO] Style=" + mVoiceStyle);
+
+                var vp = new Dictionary<string, object>();
+                // An empty style throws on Trim here, and the catch below skips playback for this
+                // text.
+                foreach (JObject x in ParamDataList)
+                {
+                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)x["Name"]).Replace(" ", "").Trim() + " <> " + mVoiceStyle);
+
+                    if (((string)x["Name"]).Replace(" ", "").Trim() == mVoiceStyle.Trim())
+                    {
+                        foreach (var y in x)
+                        {
+                            YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
+                            uint j = 0;
+                            // Values that do not parse as uint become 0.
+                            uint.TryParse(y.Value.ToString(), out j);
+                            if (y.Key != "Name") vp[y.Key] = j;
+                        }
+
+                        break;
+
+                    }
+                }
+
+                data.Add("VoiceParam", JsonConvert.SerializeObject(vp));
+
+
+                using (var writer = new StreamWriter(path, false, Encoding.UTF8))
+                {
+                    writer.Write(JsonConvert.SerializeObject(data));
+                    writer.Close();
+                }
+
+
+                string exePath = "PE";
+                string exeName = "PlayEngine.exe";
+
+                var hit = LibraryNames.Where(item => item.EngineName == (string)data["Engine2"] && item.LibraryName == (string)data["Engine1"]).Select(item => item.Is64BitProcess);
+
+                // Uses the 64-bit player if the engine needs it or the host itself is 64-bit.
+                if (hit.Count() > 0 && hit.First() || Environment.Is64BitProcess)
+                {
+                    exePath = "PE64";
+                    exeName = "PlayEngine64.exe";
+                }
+                // Starts the player with the file path as its argument only when it is not
+                // running. Otherwise the running player is asked over HTTP to play the file.
+                if (Process.GetProcessesByName(Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine").Length == 0)
+                {
+                    //ProcessStartInfo
+                    var proc = new ProcessStartInfo()
+                    {
+                        FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), exePath, exeName),
+                        Arguments = "\"" + path + "\"",
+                        CreateNoWindow = true,
+                        UseShellExecute = true,
+
+                        WorkingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
+                        WindowStyle = Data.DebugMode ? ProcessWindowStyle.Normal : ProcessWindowStyle.Hidden
+                    };
+                    //Process.Startにひとつの引数としてProcessStartInfoのインスタンスを指定する
+                    Process.Start(proc);
+                }
+                else
+                {
+                    //http
+                    using (var req = new HttpRequestMessage())
+                    {
+                        // Each bitness of player listens on its own local port.
+                        int listenPort = Environment.Is64BitProcess ? 35741 : 35740;
+                        string url = $"http://127.0.0.1:{listenPort}/api/play?file={path}";
+                        req.Method = HttpMethod.Get;
+                        req.RequestUri = new Uri(url);
+                        var res = netclient.SendAsync(req, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
+                        string str = res.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+
+                    }
+                }
+
+
+            }
+            catch (Exception ex)
+            {
+
+                YukarinetteLogger.Instance.Debug("[ERROR] 実行失敗2：" + ex.Message);
+
+            }
+
+
+
+            YukarinetteLogger.Instance.Debug("end.");
+
+        }
+
+    }
+}
