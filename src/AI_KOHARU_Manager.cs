@@ -57,7 +57,7 @@ namespace Yukarinette.Distribution.Plugin
             YukarinetteLogger.Instance.Debug("start.");
             try
             {
-                LibraryNames = Speech.SpeechController.GetAllSpeechEngine(true);
+                LibraryNames = global::Speech.SpeechController.GetAllSpeechEngine(true);
             }
             catch
             {

@@ -6,7 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
-using YukarinetteInterface;
+using Yukarinette;
 
 namespace Yukarinette.Distribution.Plugin
 {

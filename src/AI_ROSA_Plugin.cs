@@ -1,5 +1,5 @@
 using System;
-using YukarinetteInterface;
+using Yukarinette;
 
 namespace Yukarinette.Distribution.Plugin
 {
@@ -7,7 +7,7 @@ namespace Yukarinette.Distribution.Plugin
     /// Connects the relay host to the manager. Loaded must run before any other callback, because
     /// it creates both managers.
     /// </summary>
-    public class AI_ROSA_Plugin : YukarinetteInterface.IYukarinetteInterface
+    public class AI_ROSA_Plugin : Yukarinette.IYukarinetteInterface
     {
         private Core.ConfigManager mConfigManager = null;
         private Core.VoiceroidManager mVoiceroidManager = null;

@@ -75,7 +75,7 @@ namespace Yukarinette.Distribution.Plugin
             try
             {
 
-                LibraryNames = Speech.SpeechController.GetAllSpeechEngine(true);
+                LibraryNames = global::Speech.SpeechController.GetAllSpeechEngine(true);
             }
             catch { }
             try

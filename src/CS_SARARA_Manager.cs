@@ -67,7 +67,7 @@ namespace Yukarinette.Distribution.Plugin
             {
                 // If the engine list cannot be fetched, LibraryNames stays null and every later
                 // playback attempt ends in the catch of SpeechControl.
-                LibraryNames = Speech.SpeechController.GetAllSpeechEngine(true);
+                LibraryNames = global::Speech.SpeechController.GetAllSpeechEngine(true);
             }
             catch
             {

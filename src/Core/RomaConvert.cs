@@ -121,7 +121,7 @@ namespace Yukarinette.Distribution.Plugin.Core
             // Runs after the r-plus-vowel rules, so only ry without a vowel pair is lengthened:
             // "very" becomes "veりー", then "べりー".
             Original = Original.Replace("ry", "りー");
-            Original = Original.Replace("xa", "ら");
+            Original = Original.Replace("xa", "ざ");
             Original = Original.Replace("xi", "しぃ");
             Original = Original.Replace("xu", "すぅ");
             Original = Original.Replace("xe", "ぜ");
