@@ -32,7 +32,7 @@ namespace Yukarinette.Distribution.Plugin.Tests
         {
             this.name = name;
             this.configFile = configFile;
-            foreach (string file in Directory.GetFiles(BuildDir, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith(".config") || f.EndsWith(".exe.config")))
+            foreach (string file in Directory.GetFiles(BuildDir, "*", SearchOption.AllDirectories).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe")))
             {
                 string copy = Path.Combine(Dir, file.Substring(BuildDir.Length));
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
