@@ -41,9 +41,9 @@ namespace Yukarinette.Distribution.Plugin.Tests
         }
 
         /// <summary>Writes a rule or dictionary file in Shift_JIS, as users' files are.</summary>
-        public string Csv(string name, params string[] rows)
+        public string Csv(string fileName, params string[] rows)
         {
-            string path = Path.Combine(Dir, name);
+            string path = Path.Combine(Dir, fileName);
             File.WriteAllLines(path, rows, Encoding.GetEncoding("Shift_JIS"));
             return path;
         }
