@@ -21,8 +21,8 @@ namespace Yukarinette.Distribution.Plugin
         /// </summary>
         private static List<CSVDataList> judgeDataList = new List<CSVDataList>();
         /// <summary>
-        /// Replacement pairs applied to the spoken text in enumeration order. Add throws on a
-        /// duplicate key, which stops the rest of that file from loading.
+        /// Replacement pairs applied to the spoken text in enumeration order. A repeated key takes
+        /// the replacement of its later row.
         /// </summary>
         private static Dictionary<string, string> DicDataList = new Dictionary<string, string>();
         /// <summary>
@@ -31,15 +31,15 @@ namespace Yukarinette.Distribution.Plugin
         /// </summary>
         private static List<object> ParamDataList = new List<object>();
         /// <summary>
-        /// Stays null if the engine query throws, and the 64-bit check later then throws inside its
-        /// try block, so nothing plays.
+        /// Stays empty if the engine query throws, and the 64-bit check then follows the host's
+        /// bitness alone.
         /// </summary>
-        private static Speech.SpeechEngineInfo[] LibraryNames = null;
+        private static Speech.SpeechEngineInfo[] LibraryNames = new Speech.SpeechEngineInfo[0];
         /// <summary>
         /// Expected in "Engine/Library" form; the part before '/' goes out as Engine2 and the part
         /// after as Engine1.
         /// </summary>
-        private static String _LibraryName = "";
+        private String _LibraryName = "";
 
         private HttpClient netclient = null;
 
@@ -184,9 +184,8 @@ namespace Yukarinette.Distribution.Plugin
                                 d.Keyword = line[1];
                                 d.StyleMode = line[2];
 
-                                // Defaults for blank columns, but TryParse writes 0 on failure. So
-                                // an empty speed, accent, volume or quality cell ends up as 0, not
-                                // 1.
+                                // Defaults for blank or non-numeric columns; TryParse writes 0 on
+                                // failure, so each failed parse puts its default back.
                                 d.Pitch = 0;
                                 d.Speed = 1f;
                                 d.Accent = 1f;
@@ -194,10 +193,10 @@ namespace Yukarinette.Distribution.Plugin
                                 d.Quality = 1f;
 
                                 float.TryParse(line[3], out d.Pitch); //音程
-                                float.TryParse(line[4], out d.Speed); //速度
-                                float.TryParse(line[5], out d.Accent); //抑揚
-                                float.TryParse(line[6], out d.Volume);
-                                float.TryParse(line[7], out d.Quality); //明瞭度
+                                if (!float.TryParse(line[4], out d.Speed)) d.Speed = 1f; //速度
+                                if (!float.TryParse(line[5], out d.Accent)) d.Accent = 1f; //抑揚
+                                if (!float.TryParse(line[6], out d.Volume)) d.Volume = 1f;
+                                if (!float.TryParse(line[7], out d.Quality)) d.Quality = 1f; //明瞭度
 
                                 judgeDataList.Add(d);
                             }
@@ -250,7 +249,7 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 // fileに変更されていたらreload
 
-                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(sr.ReadToEnd());
+                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(sr.ReadToEnd()) ?? new List<object>();
                             }
                         }
                     }
@@ -299,7 +298,7 @@ namespace Yukarinette.Distribution.Plugin
                             // string.
                             if (line[0] != "")
                             {
-                                DicDataList.Add(line[0], line[1]);
+                                DicDataList[line[0]] = line[1];
                             }
                         }
 
@@ -447,7 +446,7 @@ namespace Yukarinette.Distribution.Plugin
                 foreach (JObject Param in ParamDataList)
                 {
                     YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)Param["Name"]).Replace(" ", "").Trim() + " <> " + tst_VoiceStyle);
-                    if (((string)Param["Name"]).Replace(" ", "").Trim() == tst_VoiceStyle.Trim())
+                    if (((string)Param["Name"]).Replace(" ", "").Trim() == tst_VoiceStyle?.Trim())
                     {
                         foreach (KeyValuePair<string, JToken> set in Param)
                         {
@@ -491,16 +490,16 @@ namespace Yukarinette.Distribution.Plugin
                     exe = "PlayEngine64.exe";
                 }
 
-                // The running-process check and the port depend only on the host's bitness. A
+                // The running-process check and the port follow the player chosen above. A
                 // player already running is reached over HTTP on 35741 (64-bit) or 35740;
                 // otherwise a new one is started with the file path.
-                if (Process.GetProcessesByName(System.Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine").Length > 0)
+                if (Process.GetProcessesByName(is64 == "PE64" ? "PlayEngine64" : "PlayEngine").Length > 0)
                 {
                     using (var request = new HttpRequestMessage())
                     {
-                        int num = System.Environment.Is64BitProcess ? 35741 : 35740;
+                        int num = is64 == "PE64" ? 35741 : 35740;
 
-                        var url = string.Format("http://127.0.0.1:{0}/api/play?file={1}", num, filepath);
+                        var url = string.Format("http://127.0.0.1:{0}/api/play?file={1}", num, Uri.EscapeDataString(filepath));
                         request.Method = HttpMethod.Get;
                         request.RequestUri = new Uri(url);
                         // Blocks until the response body is read, so the request cannot be

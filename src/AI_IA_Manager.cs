@@ -22,8 +22,8 @@ namespace Yukarinette.Distribution.Plugin
         private static List<CSVDataList> judgeDataList = new List<CSVDataList>();
         private static Dictionary<string, string> DicDataList = new Dictionary<string, string>();
         private static List<object> ParamDataList = new List<object>();
-        private static SpeechEngineInfo[] LibraryNames = null;
-        static string _LibraryName = "";
+        private static SpeechEngineInfo[] LibraryNames = new SpeechEngineInfo[0];
+        string _LibraryName = "";
 
         private HttpClient netclient;
         private Boolean CSVloaded = false;
@@ -153,13 +153,13 @@ namespace Yukarinette.Distribution.Plugin
                             newData.Volume = 1.0f;
                             newData.Quality = 1.0f;
 
-                            // TryParse writes 0 on failure, so an empty or bad cell yields 0, not
-                            // the defaults set above.
+                            // TryParse writes 0 on failure, so an empty or bad cell gets its
+                            // default set above back.
                             float.TryParse(datas[3], out newData.Pitch);
-                            float.TryParse(datas[4], out newData.Speed);
-                            float.TryParse(datas[5], out newData.Accent);
-                            float.TryParse(datas[6], out newData.Volume);
-                            float.TryParse(datas[7], out newData.Quality);
+                            if (!float.TryParse(datas[4], out newData.Speed)) { newData.Speed = 1.0f; }
+                            if (!float.TryParse(datas[5], out newData.Accent)) { newData.Accent = 1.0f; }
+                            if (!float.TryParse(datas[6], out newData.Volume)) { newData.Volume = 1.0f; }
+                            if (!float.TryParse(datas[7], out newData.Quality)) { newData.Quality = 1.0f; }
 
                             judgeDataList.Add(newData);
                         }
@@ -213,7 +213,7 @@ namespace Yukarinette.Distribution.Plugin
                                 string json = file.ReadToEnd();
                                 // Replaced only when the file exists; if it is missing, the
                                 // previously loaded presets remain.
-                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(json);
+                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(json) ?? new List<object>();
                             }
                         }
                     }
@@ -260,9 +260,8 @@ namespace Yukarinette.Distribution.Plugin
                             while (datas.Count < 2) { datas.Add(""); }
                             if (datas[0] != "")
                             {
-                                // Add throws on a duplicate key, which ends the load early;
-                                // entries read before it are kept.
-                                DicDataList.Add(datas[0], datas[1]);
+                                // A repeated key takes the replacement of its later row.
+                                DicDataList[datas[0]] = datas[1];
                             }
                         }
                         YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
@@ -399,9 +398,8 @@ YukarinetteLogger.Instance.Debug("[INFO] Style=" + VoiceStyle);
     foreach (JObject item in ParamDataList)
     {
 YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)item["Name"]).Replace(" ", "").Trim() + " <> " + VoiceStyle);
-        // Throws if no style was resolved and VoiceStyle is null; the outer catch then logs it and
-        // nothing is played.
-        if (((String)item["Name"]).Replace(" ", "").Trim() == VoiceStyle.Trim())
+        // When no style was resolved, VoiceStyle is null and no preset matches.
+        if (((String)item["Name"]).Replace(" ", "").Trim() == VoiceStyle?.Trim())
         {
             foreach (var param in item)
             {
@@ -436,13 +434,13 @@ YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
     }
 
     //起動中か？
-    if (System.Diagnostics.Process.GetProcessesByName(Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine").Length > 0)
+    if (System.Diagnostics.Process.GetProcessesByName(lib == "PE64" ? "PlayEngine64" : "PlayEngine").Length > 0)
     {
         using (var request = new HttpRequestMessage())
         {
             //tcpで渡してみる、といいたいところだけどデバック用のソケット通信を使う
-            int port = Environment.Is64BitProcess ? 35741 : 35740;
-            String uri = String.Format("http://127.0.0.1:{0}/api/play?file={1}", port, file);
+            int port = lib == "PE64" ? 35741 : 35740;
+            String uri = String.Format("http://127.0.0.1:{0}/api/play?file={1}", port, Uri.EscapeDataString(file));
             request.Method = HttpMethod.Get;
             request.RequestUri = new Uri(uri);
 
@@ -459,7 +457,7 @@ YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo()
         {
             FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), lib, exe)
-            , Arguments = file
+            , Arguments = "\"" + file + "\""
             , CreateNoWindow = true
             , UseShellExecute = true
             , WorkingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)

@@ -76,8 +76,8 @@ namespace Yukarinette.Distribution.Plugin
 		private static List<CSVDataList> judgeDataList = new List<CSVDataList>();
 		private static Dictionary<string, string> DicDataList = new Dictionary<string, string>();
 		private static List<object> ParamDataList = new List<object>();
-		private static SpeechEngineInfo[] LibraryNames = null;
-		private static String _LibraryName = "";
+		private static SpeechEngineInfo[] LibraryNames = new SpeechEngineInfo[0];
+		private String _LibraryName = "";
 
 		DateTime dtUpdate = new DateTime(0);
 		DateTime dtDicUpdate = new DateTime(0);
@@ -198,17 +198,17 @@ namespace Yukarinette.Distribution.Plugin
 								values[1] = values[1].Replace(" ", "");
 								adddata.Keyword = values[1];
 								adddata.StyleMode = values[2];
-								// Defaults apply when a column is empty; float.TryParse sets its
-								// output to 0 on failure, so a non-numeric value gives 0, not the
-								// default.
+								// Defaults apply when a column is empty or non-numeric;
+								// float.TryParse sets its output to 0 on failure, so each failed
+								// parse puts its default back.
 								adddata.Pitch = 0; adddata.Speed = 1;
 								adddata.Accent = 1; adddata.Volume = 1;
 								adddata.Quality = 1;
 								float.TryParse(values[3], out adddata.Pitch);
-								float.TryParse(values[4], out adddata.Speed);
-								float.TryParse(values[5], out adddata.Accent);
-								float.TryParse(values[6], out adddata.Volume);
-								float.TryParse(values[7], out adddata.Quality);
+								if (!float.TryParse(values[4], out adddata.Speed)) adddata.Speed = 1;
+								if (!float.TryParse(values[5], out adddata.Accent)) adddata.Accent = 1;
+								if (!float.TryParse(values[6], out adddata.Volume)) adddata.Volume = 1;
+								if (!float.TryParse(values[7], out adddata.Quality)) adddata.Quality = 1;
 
 								judgeDataList.Add(adddata);
 
@@ -270,7 +270,7 @@ namespace Yukarinette.Distribution.Plugin
 								// Each element is expected to be a JSON object with a "Name"
 								// property; the loop that applies presets casts every element to
 								// JObject.
-								ParamDataList = JsonConvert.DeserializeObject<List<object>>(samp.ReadToEnd());
+								ParamDataList = JsonConvert.DeserializeObject<List<object>>(samp.ReadToEnd()) ?? new List<object>();
 							}
 						};
 					}
@@ -321,7 +321,7 @@ namespace Yukarinette.Distribution.Plugin
 							List<string> values = reader.ReadLine().Replace("\"", "").Split(',').ToList();
 							while (values.Count < 2) values.Add(""); // 配列数が足りない場合、埋める
 							//DataList[0]：元のワード、DataList[1]：置き換えたワード
-							if (values[0] != "") DicDataList.Add(values[0] , values[1]);
+							if (values[0] != "") DicDataList[values[0]] = values[1];
 						}
 						YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
 					}
@@ -469,7 +469,7 @@ namespace Yukarinette.Distribution.Plugin
 				foreach (JObject param in ParamDataList)
                 {
 					YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((String)param["Name"]).Replace(" ","").Trim()+ " <> " + CalledVoiceStyle);
-					if (((String)param["Name"]).Replace(" ", "").Trim() == CalledVoiceStyle.Trim())
+					if (((String)param["Name"]).Replace(" ", "").Trim() == CalledVoiceStyle?.Trim())
                     {
                         foreach (KeyValuePair<string, JToken> kvp in param)
                         {
@@ -494,25 +494,23 @@ namespace Yukarinette.Distribution.Plugin
 				String sPE = "PlayEngine.exe";
 				// The helper is 64-bit when the matching engine reports a 64-bit process or when
 				// the host itself is 64-bit; the lookup matches EngineName to the part before '/'
-				// and LibraryName to the part after. LibraryNames stays null if engine enumeration
-				// failed in the constructor, and the resulting exception is caught below, so
-				// nothing is spoken.
+				// and LibraryName to the part after. LibraryNames stays empty if engine
+				// enumeration failed in the constructor, and then the host alone decides.
 				if ((LibraryNames.Where(item => item.EngineName == (String)jsonVP["Engine2"] && item.LibraryName == (String)jsonVP["Engine1"]).Select(item => item.Is64BitProcess).Count() > 0 && LibraryNames.Where(item => item.EngineName == (String)jsonVP["Engine2"] && item.LibraryName == (String)jsonVP["Engine1"]).Select(item => item.Is64BitProcess).First()) || Environment.Is64BitProcess)
 				{
 					sPEx = "PE64";
 					sPE = "PlayEngine64.exe";
 				}
-				// The process checked and the port chosen follow the host's bitness only, not sPE,
-				// so a 32-bit host that chose PlayEngine64.exe above still looks for "PlayEngine"
-				// and sends to 35740.
-				if (Process.GetProcessesByName(Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine").Length > 0)
+				// The process checked and the port chosen follow sPE, so a 32-bit host that chose
+				// PlayEngine64.exe above looks for "PlayEngine64" and sends to 35741.
+				if (Process.GetProcessesByName(sPEx == "PE64" ? "PlayEngine64" : "PlayEngine").Length > 0)
 				{
-					int iPort = (Environment.Is64BitProcess ? 35741 : 35740);
+					int iPort = (sPEx == "PE64" ? 35741 : 35740);
 					using (var request = new HttpRequestMessage())
 					{
 						// The running helper receives the temp file path as a query value; a new
 						// helper gets the same path as its quoted command-line argument.
-						var uri = $"http://127.0.0.1:{iPort}/api/play?file={sAddFile}";
+						var uri = $"http://127.0.0.1:{iPort}/api/play?file={Uri.EscapeDataString(sAddFile)}";
 						request.Method = HttpMethod.Get;
 						request.RequestUri = new Uri(uri);
 						var response = netclient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);

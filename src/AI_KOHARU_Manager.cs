@@ -32,16 +32,16 @@ namespace Yukarinette.Distribution.Plugin
         static List<object> ParamDataList = new List<object>();
 
         /// <summary>
-        /// Stays null if the engine list could not be fetched. In that case the 64-bit lookup in
-        /// SpeechControl throws, and no request is sent.
+        /// Stays empty if the engine list could not be fetched. In that case the 64-bit lookup in
+        /// SpeechControl follows the host's bitness alone.
         /// </summary>
-        static SpeechEngineInfo[] LibraryNames = null;
+        static SpeechEngineInfo[] LibraryNames = new SpeechEngineInfo[0];
         HttpClient netclient = null;
         /// <summary>
         /// Expected in the form "engine/library". SpeechControl splits it on '/' and reads both
         /// halves, so a name without '/' makes the request step fail.
         /// </summary>
-        static string _LibraryName = "";
+        string _LibraryName = "";
         bool CSVloaded = false;
         bool Dicloaded = false;
         bool Jsonloaded = false;
@@ -169,14 +169,13 @@ namespace Yukarinette.Distribution.Plugin
                                     list.Accent = 1;
                                     list.Volume = 1;
                                     list.Quality = 1;
-                                    // These defaults survive only when a column is empty. A failed
-                                    // TryParse writes 0, so a non-numeric Speed cell gives speed
-                                    // 0, not 1.
+                                    // A failed TryParse writes 0, so each failed parse puts its
+                                    // default back: an empty or non-numeric Speed cell gives 1.
                                     float.TryParse(dataList[3], out list.Pitch);
-                                    float.TryParse(dataList[4], out list.Speed);
-                                    float.TryParse(dataList[5], out list.Accent);
-                                    float.TryParse(dataList[6], out list.Volume);
-                                    float.TryParse(dataList[7], out list.Quality);
+                                    if (!float.TryParse(dataList[4], out list.Speed)) { list.Speed = 1; }
+                                    if (!float.TryParse(dataList[5], out list.Accent)) { list.Accent = 1; }
+                                    if (!float.TryParse(dataList[6], out list.Volume)) { list.Volume = 1; }
+                                    if (!float.TryParse(dataList[7], out list.Quality)) { list.Quality = 1; }
                                     judgeDataList.Add(list);
                                 }
 
@@ -218,7 +217,7 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 // If the file is missing, the previously loaded presets are kept.
                                 // The loaded flag is set anyway.
-                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(sr.ReadToEnd());
+                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(sr.ReadToEnd()) ?? new List<object>();
                             }
                         }
                     }
@@ -273,9 +272,8 @@ namespace Yukarinette.Distribution.Plugin
                                 // リストに加える
                                 if (dataList[0] != "")
                                 {
-                                    // Add throws on a duplicate key. The rest of the file is then
-                                    // skipped, and only the entries read so far are used.
-                                    DicDataList.Add(dataList[0], dataList[1]);
+                                    // A repeated key takes the replacement of its later row.
+                                    DicDataList[dataList[0]] = dataList[1];
                                 }
                             }
                         }
@@ -405,10 +403,9 @@ namespace Yukarinette.Distribution.Plugin
                 foreach (JObject _column in ParamDataList)
                 {
                     YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)_column["Name"]).Replace(" ", "").Trim() + " <> " + VoiceStyle);
-                    // Matches preset names with spaces removed. VoiceStyle must not be null here.
-                    // A blank rule style or config style makes this line throw, and nothing is
-                    // played.
-                    if (((string)_column["Name"]).Replace(" ", "").Trim() == VoiceStyle.Trim())
+                    // Matches preset names with spaces removed. A null VoiceStyle matches no
+                    // preset.
+                    if (((string)_column["Name"]).Replace(" ", "").Trim() == VoiceStyle?.Trim())
                     {
                         foreach (KeyValuePair<string, JToken> item in _column)
                         {
@@ -444,14 +441,14 @@ namespace Yukarinette.Distribution.Plugin
                     EXE = "PlayEngine64.exe";
                 }
 
-                // The running-process check and the port both follow the host's bitness, not the
-                // PE/EXE choice made above.
-                var processList = Process.GetProcessesByName(Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine");
+                // The running-process check and the port both follow the PE/EXE choice made
+                // above.
+                var processList = Process.GetProcessesByName(PE == "PE64" ? "PlayEngine64" : "PlayEngine");
                 if (processList.Length!=0)
                 {
                     using (var httpReqMsg = new System.Net.Http.HttpRequestMessage())
                     {
-                        var port = (Environment.Is64BitProcess ? 35741 : 35740);
+                        var port = (PE == "PE64" ? 35741 : 35740);
                         // If the engine is already running, it is handed the request file by path
                         // over loopback HTTP. Otherwise a new engine process is started with that
                         // path as its argument.

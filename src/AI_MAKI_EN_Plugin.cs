@@ -25,11 +25,11 @@ namespace Yukarinette.Distribution.Plugin
         DateTime dtJsonUpdate = new DateTime();
         bool CSVloaded = false, Dicloaded = false, Jsonloaded = false;
         /// <summary>
-        /// Filled once per constructor call. It stays null if the speech engine query throws, and
-        /// the Where query before launching then throws, which the outer catch only logs.
+        /// Filled once per constructor call. It stays empty if the speech engine query throws, and
+        /// the Where query before launching then leaves the choice to the host's bitness.
         /// </summary>
-        private static SpeechEngineInfo[] LibraryNames = null;
-        private static string _LibraryName = "";
+        private static SpeechEngineInfo[] LibraryNames = new SpeechEngineInfo[0];
+        private string _LibraryName = "";
         private string State_VoiceStyle;
 
         /// <summary>
@@ -154,19 +154,19 @@ namespace Yukarinette.Distribution.Plugin
                                 list[1] = list[1].Replace(" ", "");
                                 dlistx.Keyword = list[1];
                                 dlistx.StyleMode = list[2];
-                                // These defaults remain when a cell fails to parse, because
-                                // TryParse only writes on success. For example, an empty Speed
-                                // cell keeps 1.0.
+                                // These defaults remain when a cell fails to parse, because a
+                                // failed TryParse, which writes 0, puts them back. For example, an
+                                // empty Speed cell keeps 1.0.
                                 dlistx.Pitch = 0.0f;
                                 dlistx.Speed = 1.0f;
                                 dlistx.Accent = 1.0f;
                                 dlistx.Volume = 1.0f;
                                 dlistx.Quality = 1.0f;
                                 float.TryParse(list[3], out dlistx.Pitch);
-                                float.TryParse(list[4], out dlistx.Speed);
-                                float.TryParse(list[5], out dlistx.Accent);
-                                float.TryParse(list[6], out dlistx.Volume);
-                                float.TryParse(list[7], out dlistx.Quality);
+                                if (!float.TryParse(list[4], out dlistx.Speed)) dlistx.Speed = 1.0f;
+                                if (!float.TryParse(list[5], out dlistx.Accent)) dlistx.Accent = 1.0f;
+                                if (!float.TryParse(list[6], out dlistx.Volume)) dlistx.Volume = 1.0f;
+                                if (!float.TryParse(list[7], out dlistx.Quality)) dlistx.Quality = 1.0f;
                                 judgeDataList.Add(dlistx);
                             }
                         }
@@ -215,7 +215,7 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 // The list is replaced only after a successful read. A missing or
                                 // invalid file leaves the previous presets in place.
-                                ParamDataList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<object>>(file.ReadToEnd());
+                                ParamDataList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<object>>(file.ReadToEnd()) ?? new List<object>();
                             }
                         }
                     }
@@ -262,9 +262,8 @@ namespace Yukarinette.Distribution.Plugin
                             }
                             if (list[0] != "")
                             {
-                                // Add throws on a repeated key. That ends the read at that line,
-                                // keeps the entries already added and is caught below.
-                                DicDataList.Add(list[0], list[1]);
+                                // A repeated key takes the replacement of its later row.
+                                DicDataList[list[0]] = list[1];
                             }
                         }
                         YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
@@ -398,7 +397,7 @@ namespace Yukarinette.Distribution.Plugin
                 foreach (Newtonsoft.Json.Linq.JObject Item in ParamDataList)
                 {
                     YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)Item["Name"]).Replace(" ", "").Trim() + " <> " + VoiceStyle);
-                    if (((string)Item["Name"]).Replace(" ", "").Trim() == VoiceStyle.Trim())
+                    if (((string)Item["Name"]).Replace(" ", "").Trim() == VoiceStyle?.Trim())
                     {
                         foreach (KeyValuePair<string, Newtonsoft.Json.Linq.JToken> keyValue in Item)
                         {
@@ -433,14 +432,14 @@ namespace Yukarinette.Distribution.Plugin
                     path1 = "PlayEngine64.exe";
                 }
                 // A running player is reused through its local HTTP endpoint. The process name and
-                // port follow the host's bitness: 35741 for 64-bit and 35740 otherwise.
-                if (Process.GetProcessesByName(Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine").Length != 0)
+                // port follow the player chosen above: 35741 for 64-bit and 35740 otherwise.
+                if (Process.GetProcessesByName(path == "PE64" ? "PlayEngine64" : "PlayEngine").Length != 0)
                 {
                     using (var request = new HttpRequestMessage())
                     {
-                        int port = Environment.Is64BitProcess ? 35741 : 35740;
+                        int port = path == "PE64" ? 35741 : 35740;
                         String baseurl = "http://127.0.0.1:" + port + "/api/play?file=";
-                        var url = string.Format(baseurl + "{0}", temppath);
+                        var url = string.Format(baseurl + "{0}", Uri.EscapeDataString(temppath));
                         request.Method = HttpMethod.Get;
                         request.RequestUri = new Uri(url);
                         // This blocks until the player answers or the ten-second timeout expires.

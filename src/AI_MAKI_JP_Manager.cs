@@ -35,8 +35,8 @@ namespace Yukarinette.Distribution.Plugin
         private DateTime dtJsonUpdate = new DateTime();
         private string State_VoiceStyle = null;
 
-        private static SpeechEngineInfo[] LibraryNames = null;
-        private static String _LibraryName = "";
+        private static SpeechEngineInfo[] LibraryNames = new SpeechEngineInfo[0];
+        private String _LibraryName = "";
 
         public AI_MAKI_JP_Manager(String voiceroidName)
             : base(voiceroidName)
@@ -147,9 +147,9 @@ namespace Yukarinette.Distribution.Plugin
                                 list[1] = list[1].Replace(" ", "");
                                 list2.Keyword = list[1];
                                 list2.StyleMode = list[2];
-                                // Defaults stay when a number fails to parse, because TryParse
-                                // writes 0 on failure. For example, an empty pitch field gives 0,
-                                // and an empty speed field gives 0 rather than 1.
+                                // Defaults stay when a number fails to parse: TryParse writes 0 on
+                                // failure, and the default is then put back. For example, an empty
+                                // pitch field gives 0, and an empty speed field gives 1.
                                 list2.Pitch = 0;
                                 list2.Speed = 1;
                                 list2.Accent = 1;
@@ -157,10 +157,10 @@ namespace Yukarinette.Distribution.Plugin
                                 list2.Quality = 1;
 
                                 float.TryParse(list[3], out list2.Pitch);
-                                float.TryParse(list[4], out list2.Speed);
-                                float.TryParse(list[5], out list2.Accent);
-                                float.TryParse(list[6], out list2.Volume);
-                                float.TryParse(list[7], out list2.Quality);
+                                if (!float.TryParse(list[4], out list2.Speed)) list2.Speed = 1;
+                                if (!float.TryParse(list[5], out list2.Accent)) list2.Accent = 1;
+                                if (!float.TryParse(list[6], out list2.Volume)) list2.Volume = 1;
+                                if (!float.TryParse(list[7], out list2.Quality)) list2.Quality = 1;
 
                                 judgeDataList.Add(list2);
 
@@ -208,7 +208,7 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 // A missing file keeps the presets from the previous load. A parse
                                 // failure also leaves the old list in place.
-                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(reader.ReadToEnd());
+                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(reader.ReadToEnd()) ?? new List<object>();
                             }
                         }
                   }
@@ -257,9 +257,8 @@ namespace Yukarinette.Distribution.Plugin
                             }
                             if (list[0] != "")
                             {
-                                // A repeated key throws, which ends the read. Entries before it
-                                // stay loaded, and the file is still marked as loaded.
-                                DicDataList.Add(list[0], list[1]);
+                                // A repeated key takes the replacement of its later row.
+                                DicDataList[list[0]] = list[1];
                             }
                         }
                         YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
@@ -396,7 +395,7 @@ namespace Yukarinette.Distribution.Plugin
                     YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)styles["Name"]).Replace(" ", "").Trim()+" <> "+VoiceStyle);
                     // Style names are compared with spaces removed, and the first matching preset
                     // wins. Preset values that are not unsigned integers are sent as 0.
-                    if(((string)styles["Name"]).Replace(" ","").Trim() == VoiceStyle.Trim()){
+                    if(((string)styles["Name"]).Replace(" ","").Trim() == VoiceStyle?.Trim()){
                          foreach(var st in styles){
                             YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
                             UInt32 vv = 0;
@@ -419,8 +418,8 @@ namespace Yukarinette.Distribution.Plugin
                 var enginever = "PE";
                 var engineexe = "PlayEngine.exe";
                 // The 64-bit engine is chosen if the matched library reports 64-bit or if this
-                // host process is 64-bit. LibraryNames is null when engine discovery failed, which
-                // makes this throw.
+                // host process is 64-bit. LibraryNames is empty when engine discovery failed, which
+                // leaves the choice to the host.
                 if (LibraryNames.Where(item => item.EngineName == (string)data["Engine2"] && item.LibraryName == (string)data["Engine1"])
                 .Select(item => item.Is64BitProcess).Count() > 0
                 && LibraryNames.Where(item => item.EngineName == (string)data["Engine2"] && item.LibraryName == (string)data["Engine1"])
@@ -431,14 +430,14 @@ namespace Yukarinette.Distribution.Plugin
                     engineexe = "PlayEngine64.exe";
                 }
                 // If the engine is already running, it is told to play over HTTP on a fixed port
-                // chosen by this process's bitness. Otherwise a new engine is started with the
+                // chosen by the engine picked above. Otherwise a new engine is started with the
                 // temp file path as its argument.
-                if (Process.GetProcessesByName((Environment.Is64BitProcess)? "PlayEngine64":"PlayEngine" ).Length != 0 )
+                if (Process.GetProcessesByName((enginever == "PE64")? "PlayEngine64":"PlayEngine" ).Length != 0 )
                 {
                     using (HttpRequestMessage request = new HttpRequestMessage())
                     {
-                        var port = Environment.Is64BitProcess ? 35741 : 35740;
-                        var url = string.Format("http://127.0.0.1:{0}/api/play?file={1}", port, datafile);
+                        var port = enginever == "PE64" ? 35741 : 35740;
+                        var url = string.Format("http://127.0.0.1:{0}/api/play?file={1}", port, Uri.EscapeDataString(datafile));
                         request.Method = HttpMethod.Get;
                         request.RequestUri = new Uri(url);
                         var retaa = netclient.SendAsync(request,HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
@@ -449,7 +448,7 @@ namespace Yukarinette.Distribution.Plugin
                 else{
                     Process.Start(new ProcessStartInfo() {
                         FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),enginever ?? "",engineexe ?? ""),
-                        Arguments = datafile??"",
+                        Arguments = "\"" + (datafile??"") + "\"",
                         CreateNoWindow = true,
                         UseShellExecute =true,
                         WorkingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),

@@ -34,8 +34,8 @@ namespace Yukarinette.Distribution.Plugin
         private DateTime dtUpdate = new DateTime(0);
         private DateTime dtDicUpdate = new DateTime(0);
         private DateTime dtJsonUpdate = new DateTime(0);
-        static private SpeechEngineInfo[] LibraryNames = null;
-        static private string _LibraryName = "";
+        static private SpeechEngineInfo[] LibraryNames = new SpeechEngineInfo[0];
+        private string _LibraryName = "";
         private HttpClient netclient;
         private bool CSVloaded = false;
         private bool Dicloaded = false;
@@ -53,9 +53,8 @@ namespace Yukarinette.Distribution.Plugin
             YukarinetteLogger.Instance.Debug("start.");
             try
             {
-                // If this call fails, LibraryNames stays null, and the engine lookup in
-                // SpeechControl then throws on every utterance. Those errors are caught and logged
-                // there.
+                // If this call fails, LibraryNames stays empty, and the engine lookup in
+                // SpeechControl then follows this process's bitness alone.
                 LibraryNames = SpeechController.GetAllSpeechEngine(true);
             }
             catch
@@ -164,13 +163,13 @@ namespace Yukarinette.Distribution.Plugin
                                 data.Accent = 1.0f;
                                 data.Volume = 1.0f;
                                 data.Quality = 1.0f;
-                                // If TryParse fails it writes 0, not the default set above, so an
-                                // empty column gives 0 rather than 1.0.
+                                // If TryParse fails it writes 0, and the default set above is put
+                                // back, so an empty column gives 1.0.
                                 float.TryParse(split[3], out data.Pitch);
-                                float.TryParse(split[4], out data.Speed);
-                                float.TryParse(split[5], out data.Accent);
-                                float.TryParse(split[6], out data.Volume);
-                                float.TryParse(split[7], out data.Quality);
+                                if (!float.TryParse(split[4], out data.Speed)) data.Speed = 1.0f;
+                                if (!float.TryParse(split[5], out data.Accent)) data.Accent = 1.0f;
+                                if (!float.TryParse(split[6], out data.Volume)) data.Volume = 1.0f;
+                                if (!float.TryParse(split[7], out data.Quality)) data.Quality = 1.0f;
 
                                 judgeDataList.Add(data);
                             }
@@ -223,7 +222,7 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 // Expects a JSON array of objects. Each object has a "Name" plus
                                 // numeric parameter fields.
-                                ParamDataList = JsonConvert.DeserializeObject<List<dynamic>>(sr.ReadToEnd());
+                                ParamDataList = JsonConvert.DeserializeObject<List<dynamic>>(sr.ReadToEnd()) ?? new List<dynamic>();
                             }
                         }
                     }
@@ -275,9 +274,8 @@ namespace Yukarinette.Distribution.Plugin
 
                             if (split[0] != "")
                             {
-                                // Dictionary.Add throws on a duplicate key. That ends the read, so
-                                // only the entries before the duplicate are kept.
-                                DicDataList.Add(split[0], split[1]);
+                                // A repeated key takes the replacement of its later row.
+                                DicDataList[split[0]] = split[1];
                             }
                         }
 
@@ -395,9 +393,8 @@ namespace Yukarinette.Distribution.Plugin
                 foreach (JObject jj in ParamDataList)
                 {
                     YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)jj["Name"]).Replace(" ", "").Trim() + " <> " + l_VoiceStyle);
-                    // If l_VoiceStyle is null, Trim throws here and the utterance is dropped with
-                    // a logged error.
-                    if (((string)jj["Name"]).Replace(" ", "").Trim() == l_VoiceStyle.Trim())
+                    // If l_VoiceStyle is null, no preset matches.
+                    if (((string)jj["Name"]).Replace(" ", "").Trim() == l_VoiceStyle?.Trim())
                     {
                         foreach (var kv in jj)
                         {
@@ -428,16 +425,15 @@ namespace Yukarinette.Distribution.Plugin
                     sSel = "PE64";
                     sFile = "PlayEngine64.exe";
                 }
-                // The running check and the port depend on this process's bitness only, not on the
-                // helper chosen above.
-                if (Process.GetProcessesByName(Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine").Length > 0)
+                // The running check and the port follow the helper chosen above.
+                if (Process.GetProcessesByName(sSel == "PE64" ? "PlayEngine64" : "PlayEngine").Length > 0)
                 {
                     using (var requestMessage = new HttpRequestMessage())
                     {
-                        var port = Environment.Is64BitProcess ? "35741" : "35740";
-                        // The temp file path is passed unescaped as a query value. The helper
+                        var port = sSel == "PE64" ? "35741" : "35740";
+                        // The temp file path is passed escaped as a query value. The helper
                         // reads its settings and text from that file.
-                        string requestUri = $"http://127.0.0.1:{port}/api/play?file={tmpFile}";
+                        string requestUri = $"http://127.0.0.1:{port}/api/play?file={Uri.EscapeDataString(tmpFile)}";
                         requestMessage.Method = HttpMethod.Get;
                         requestMessage.RequestUri = new Uri(requestUri);
 
@@ -452,7 +448,7 @@ namespace Yukarinette.Distribution.Plugin
                     Process.Start(new ProcessStartInfo()
                     {
                         FileName = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), sSel, sFile), // 起動したいアプリケーション
-                        Arguments = tmpFile, // 引数 ＝ 一時ファイル名
+                        Arguments = "\"" + tmpFile + "\"", // 引数 ＝ 一時ファイル名
                         CreateNoWindow = true, // コンソールウィンドウを開かない
                         UseShellExecute = true, //シェル機能を使用する
                         WorkingDirectory = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location),

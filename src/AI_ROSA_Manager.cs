@@ -23,8 +23,8 @@ namespace Yukarinette.Distribution.Plugin
         /// </summary>
         static List<Core.CSVDataList> judgeDataList = new List<Core.CSVDataList>();
         /// <summary>
-        /// Maps a source word to its replacement. Keys must be unique: a repeated key makes Add
-        /// throw, and reading stops with only the entries loaded so far.
+        /// Maps a source word to its replacement. A repeated key takes the replacement of its later
+        /// row.
         /// </summary>
         static Dictionary<String, String> DicDataList = new Dictionary<String, String>();
         /// <summary>
@@ -33,11 +33,11 @@ namespace Yukarinette.Distribution.Plugin
         /// </summary>
         static List<object> ParamDataList = new List<object>();
         /// <summary>
-        /// Stays null if the engine query throws. The 64-bit lookup later then fails and is caught
-        /// by the surrounding handler.
+        /// Stays empty if the engine query throws. The 64-bit lookup later then follows the host's
+        /// bitness alone.
         /// </summary>
-        private static global::Speech.SpeechEngineInfo[] LibraryNames = null;
-        private static String _LibraryName = "";
+        private static global::Speech.SpeechEngineInfo[] LibraryNames = new global::Speech.SpeechEngineInfo[0];
+        private String _LibraryName = "";
         private System.Net.Http.HttpClient netclient = null;
 
         public AI_ROSA_Manager(String voiceroidName)
@@ -149,12 +149,12 @@ namespace Yukarinette.Distribution.Plugin
                                     tempcsv.Volume = 1.0F;
                                     tempcsv.Quality = 1.0F;
                                     // When a field does not parse, TryParse sets the value to 0,
-                                    // not to the default written just above.
+                                    // and the default written just above is put back.
                                     float.TryParse(tempSTR[3], out tempcsv.Pitch);
-                                    float.TryParse(tempSTR[4], out tempcsv.Speed);
-                                    float.TryParse(tempSTR[5], out tempcsv.Accent);
-                                    float.TryParse(tempSTR[6], out tempcsv.Volume);
-                                    float.TryParse(tempSTR[7], out tempcsv.Quality);
+                                    if (!float.TryParse(tempSTR[4], out tempcsv.Speed)) { tempcsv.Speed = 1.0F; }
+                                    if (!float.TryParse(tempSTR[5], out tempcsv.Accent)) { tempcsv.Accent = 1.0F; }
+                                    if (!float.TryParse(tempSTR[6], out tempcsv.Volume)) { tempcsv.Volume = 1.0F; }
+                                    if (!float.TryParse(tempSTR[7], out tempcsv.Quality)) { tempcsv.Quality = 1.0F; }
                                     judgeDataList.Add(tempcsv);
                                 }
                             }
@@ -193,7 +193,7 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 using (StreamReader sr = new StreamReader(jsonPath, Encoding.UTF8))
                                 {
-                                    var ParamDataList1 = Newtonsoft.Json.JsonConvert.DeserializeObject<List<object>>(sr.ReadToEnd());
+                                    var ParamDataList1 = Newtonsoft.Json.JsonConvert.DeserializeObject<List<object>>(sr.ReadToEnd()) ?? new List<object>();
                                     // A missing file leaves the previous presets in place.
                                     ParamDataList = ParamDataList1;
                                 }
@@ -233,7 +233,7 @@ namespace Yukarinette.Distribution.Plugin
                                 }
                                 // Rows with an empty key are skipped, because replacing an empty
                                 // string would have no meaning.
-                                if (tempSTR[0] != "") { DicDataList.Add(tempSTR[0], tempSTR[1]); }
+                                if (tempSTR[0] != "") { DicDataList[tempSTR[0]] = tempSTR[1]; }
                             }
                             YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
                         }
@@ -351,8 +351,8 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((String)json["Name"]).Replace(" ", "").Trim() + " <> " + VoiceStyle);
                                 // VoiceStyle is null when neither the configuration nor a rule
-                                // gives a style. Trim() then throws, and the job is not played.
-                                if (((String)json["Name"]).Replace(" ", "").Trim() == VoiceStyle.Trim())
+                                // gives a style. No preset then matches.
+                                if (((String)json["Name"]).Replace(" ", "").Trim() == VoiceStyle?.Trim())
                                 {
                                     foreach (var pair in json)
                                     {
@@ -391,14 +391,14 @@ namespace Yukarinette.Distribution.Plugin
                                 foldername = "PE64";
                                 filename = "PlayEngine64.exe";
                             }
-                            // A running engine is reached over HTTP on a local port: 35741 from a
-                            // 64-bit host and 35740 from a 32-bit host. Otherwise a new engine
+                            // A running engine is reached over HTTP on a local port: 35741 for the
+                            // 64-bit engine and 35740 for the 32-bit one. Otherwise a new engine
                             // process is started with the job path as its argument.
-                            if (System.Diagnostics.Process.GetProcessesByName(System.Environment.Is64BitProcess ? "PlayEngine64":"PlayEngine").Count() > 0) {
-                                int PortNum = System.Environment.Is64BitProcess ? 35741:35740;
+                            if (System.Diagnostics.Process.GetProcessesByName(foldername == "PE64" ? "PlayEngine64":"PlayEngine").Count() > 0) {
+                                int PortNum = foldername == "PE64" ? 35741:35740;
                                 using (var request = new System.Net.Http.HttpRequestMessage())
                                 {
-                                    string URL = $"http://127.0.0.1:{PortNum}/api/play?file={filepath}";
+                                    string URL = $"http://127.0.0.1:{PortNum}/api/play?file={Uri.EscapeDataString(filepath)}";
                                     request.Method = System.Net.Http.HttpMethod.Get;
                                     request.RequestUri = new Uri(URL);
                                     // Waits for the response body, so the next text is not sent
@@ -414,7 +414,7 @@ namespace Yukarinette.Distribution.Plugin
                                 var playinfo = new System.Diagnostics.ProcessStartInfo()
                                 {
                                     FileName = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), foldername, filename),
-                                    Arguments = filepath,
+                                    Arguments = "\"" + filepath + "\"",
                                     CreateNoWindow = true,
                                     UseShellExecute = true,
                                     WorkingDirectory = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location),

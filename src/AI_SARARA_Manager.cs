@@ -29,8 +29,8 @@ namespace Yukarinette.Distribution.Plugin
         private static List<CSVDataList> judgeDataList = new List<CSVDataList>();
         private static Dictionary<string, string> DicDataList = new Dictionary<string, string>();
         private static List<object> ParamDataList = new List<object>();
-        private static SpeechEngineInfo[] LibraryNames = null;
-        private static string _LibraryName = "";
+        private static SpeechEngineInfo[] LibraryNames = new SpeechEngineInfo[0];
+        private string _LibraryName = "";
         private DateTime dtUpdate = new DateTime(0);
         private DateTime dtDicUpdate = new DateTime(0);
         private DateTime dtJsonUpdate = new DateTime(0);
@@ -52,9 +52,8 @@ namespace Yukarinette.Distribution.Plugin
 
             try
             {
-                // If this fails, LibraryNames stays null and the LINQ query over it in
-                // SpeechControl throws, so every utterance is then logged as a failure and not
-                // played.
+                // If this fails, LibraryNames stays empty and the LINQ query over it in
+                // SpeechControl finds nothing, so the host's bitness alone picks the engine.
                 LibraryNames = SpeechController.GetAllSpeechEngine(true);
             }catch(Exception)
             {
@@ -177,14 +176,14 @@ namespace Yukarinette.Distribution.Plugin
                                 CSVDataListDay.Accent = 1.0f;
                                 CSVDataListDay.Volume = 1.0f;
                                 CSVDataListDay.Quality = 1.0f;
-                                // TryParse writes 0 when it fails, so a blank or bad field gives 0
-                                // and not the default set above; for example, an empty speed field
-                                // makes the speed 0.
+                                // TryParse writes 0 when it fails, so a blank or bad field gets the
+                                // default set above back; for example, an empty speed field makes
+                                // the speed 1.
                                 float.TryParse(data[3], out CSVDataListDay.Pitch);
-                                float.TryParse(data[4], out CSVDataListDay.Speed);
-                                float.TryParse(data[5], out CSVDataListDay.Accent);
-                                float.TryParse(data[6], out CSVDataListDay.Volume);
-                                float.TryParse(data[7], out CSVDataListDay.Quality);
+                                if (!float.TryParse(data[4], out CSVDataListDay.Speed)) CSVDataListDay.Speed = 1.0f;
+                                if (!float.TryParse(data[5], out CSVDataListDay.Accent)) CSVDataListDay.Accent = 1.0f;
+                                if (!float.TryParse(data[6], out CSVDataListDay.Volume)) CSVDataListDay.Volume = 1.0f;
+                                if (!float.TryParse(data[7], out CSVDataListDay.Quality)) CSVDataListDay.Quality = 1.0f;
                                 judgeDataList.Add(CSVDataListDay);
                             }
                         }
@@ -234,7 +233,7 @@ namespace Yukarinette.Distribution.Plugin
                         {
                             using (var reader = new System.IO.StreamReader(JsonPath, System.Text.Encoding.UTF8))
                             {
-                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(reader.ReadToEnd());
+                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(reader.ReadToEnd()) ?? new List<object>();
                             }
                         }
                     }
@@ -283,9 +282,8 @@ namespace Yukarinette.Distribution.Plugin
                             }
                             if (data[0] != "")
                             {
-                                // Add throws on a duplicate key, which ends the read, so only the
-                                // entries before the repeated one stay loaded.
-                                DicDataList.Add(data[0], data[1]);
+                                // A repeated key takes the replacement of its later row.
+                                DicDataList[data[0]] = data[1];
                             }
                         }
                         YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
@@ -424,9 +422,9 @@ namespace Yukarinette.Distribution.Plugin
                 foreach (JObject dic in ParamDataList)
                 {
                     YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)dic["Name"]).Replace(" ", "").Trim() + " <> " + style);
-                    // When no style is configured or matched, style is null here and the whole
-                    // playback attempt fails into the catch below.
-                    if (((string)dic["Name"]).Replace(" ", "").Trim() == style.Trim())
+                    // When no style is configured or matched, style is null here and no preset
+                    // matches.
+                    if (((string)dic["Name"]).Replace(" ", "").Trim() == style?.Trim())
                     {
                         foreach (KeyValuePair<string, JToken> entry in dic)
                         {
@@ -463,16 +461,15 @@ namespace Yukarinette.Distribution.Plugin
                     executable = "PlayEngine64.exe";
                 }
 
-                // The running-process check and the port depend only on the host's bitness, while
-                // the choice of executable above can also depend on the library.
-                if (Process.GetProcessesByName(Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine").Length != 0)
+                // The running-process check and the port follow the executable chosen above.
+                if (Process.GetProcessesByName(platform == "PE64" ? "PlayEngine64" : "PlayEngine").Length != 0)
                 {
                     using (var httpRequest = new HttpRequestMessage())
                     {
-                        int port = Environment.Is64BitProcess ? 35741 : 35740;
-                        // The temp file path goes into the query string unencoded; the file is
+                        int port = platform == "PE64" ? 35741 : 35740;
+                        // The temp file path goes into the query string encoded; the file is
                         // never deleted here.
-                        string apiURL = string.Format("http://127.0.0.1:{0}/api/play?file={1}", port, filePath);
+                        string apiURL = string.Format("http://127.0.0.1:{0}/api/play?file={1}", port, Uri.EscapeDataString(filePath));
                         httpRequest.Method = HttpMethod.Get;
                         httpRequest.RequestUri = new Uri(apiURL);
                         var response = this.netclient.SendAsync(httpRequest, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();

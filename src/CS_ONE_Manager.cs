@@ -27,8 +27,8 @@ namespace Yukarinette.Distribution.Plugin
         static List<CSVDataList> judgeDataList = new List<CSVDataList>();
 
         /// <summary>
-        /// Keyed by the text to replace. A duplicate key in the word list makes Add throw, which
-        /// stops that load at that row.
+        /// Keyed by the text to replace. A duplicate key in the word list takes the replacement of
+        /// its later row.
         /// </summary>
         static Dictionary<string, string> DicDataList = new Dictionary<string, string>();
 
@@ -50,15 +50,15 @@ namespace Yukarinette.Distribution.Plugin
         private String State_VoiceStyle;
 
         /// <summary>
-        /// Stays null if the engine query throws, and the 32/64-bit lookup before playback then
-        /// throws.
+        /// Stays empty if the engine query throws, and the 32/64-bit lookup before playback then
+        /// follows the host alone.
         /// </summary>
-        static Speech.SpeechEngineInfo[] LibraryNames = null;
+        static Speech.SpeechEngineInfo[] LibraryNames = new Speech.SpeechEngineInfo[0];
 
         /// <summary>
-        /// Static, so a second manager instance overwrites the name used to split "engine/library".
+        /// Per instance, so each manager keeps the name used to split "engine/library".
         /// </summary>
-        static string _LibraryName = "";
+        string _LibraryName = "";
 
         System.Net.Http.HttpClient netclient;
 
@@ -179,14 +179,14 @@ namespace Yukarinette.Distribution.Plugin
                                 tmp.Accent = 1;
                                 tmp.Volume = 1;
                                 tmp.Quality = 1;
-                                // TryParse writes 0 on failure, so an empty or bad cell gives 0,
-                                // not the default set above. For example, an empty speed cell
-                                // yields speed 0.
+                                // TryParse writes 0 on failure, so an empty or bad cell gets the
+                                // default set above back. For example, an empty speed cell
+                                // yields speed 1.
                                 float.TryParse(line[3], out tmp.Pitch);
-                                float.TryParse(line[4], out tmp.Speed);
-                                float.TryParse(line[5], out tmp.Accent);
-                                float.TryParse(line[6], out tmp.Volume);
-                                float.TryParse(line[7], out tmp.Quality);
+                                if (!float.TryParse(line[4], out tmp.Speed)) tmp.Speed = 1;
+                                if (!float.TryParse(line[5], out tmp.Accent)) tmp.Accent = 1;
+                                if (!float.TryParse(line[6], out tmp.Volume)) tmp.Volume = 1;
+                                if (!float.TryParse(line[7], out tmp.Quality)) tmp.Quality = 1;
 
 
                                 judgeDataList.Add(tmp);
@@ -247,7 +247,7 @@ namespace Yukarinette.Distribution.Plugin
                             {
 
                                 // JSON ObjectをC#用変数へ反映する
-                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(sr.ReadToEnd());
+                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(sr.ReadToEnd()) ?? new List<object>();
                             }
                         }
                     }
@@ -307,7 +307,7 @@ namespace Yukarinette.Distribution.Plugin
                             if (line[0] != "")
                             {
 
-                                DicDataList.Add(line[0], line[1]);
+                                DicDataList[line[0]] = line[1];
 
                             }
                         }
@@ -492,13 +492,12 @@ namespace Yukarinette.Distribution.Plugin
                 YukarinetteLogger.Instance.Debug("[INFO] Style=" + mVoiceStyle);
 
                 var vp = new Dictionary<string, object>();
-                // An empty style throws on Trim here, and the catch below skips playback for this
-                // text.
+                // A null style matches no preset.
                 foreach (JObject x in ParamDataList)
                 {
                     YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)x["Name"]).Replace(" ", "").Trim() + " <> " + mVoiceStyle);
 
-                    if (((string)x["Name"]).Replace(" ", "").Trim() == mVoiceStyle.Trim())
+                    if (((string)x["Name"]).Replace(" ", "").Trim() == mVoiceStyle?.Trim())
                     {
                         foreach (var y in x)
                         {
@@ -537,7 +536,7 @@ namespace Yukarinette.Distribution.Plugin
                 }
                 // Starts the player with the file path as its argument only when it is not
                 // running. Otherwise the running player is asked over HTTP to play the file.
-                if (Process.GetProcessesByName(Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine").Length == 0)
+                if (Process.GetProcessesByName(exePath == "PE64" ? "PlayEngine64" : "PlayEngine").Length == 0)
                 {
                     //ProcessStartInfo
                     var proc = new ProcessStartInfo()
@@ -559,8 +558,8 @@ namespace Yukarinette.Distribution.Plugin
                     using (var req = new HttpRequestMessage())
                     {
                         // Each bitness of player listens on its own local port.
-                        int listenPort = Environment.Is64BitProcess ? 35741 : 35740;
-                        string url = $"http://127.0.0.1:{listenPort}/api/play?file={path}";
+                        int listenPort = exePath == "PE64" ? 35741 : 35740;
+                        string url = $"http://127.0.0.1:{listenPort}/api/play?file={Uri.EscapeDataString(path)}";
                         req.Method = HttpMethod.Get;
                         req.RequestUri = new Uri(url);
                         var res = netclient.SendAsync(req, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();

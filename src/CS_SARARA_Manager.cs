@@ -33,12 +33,12 @@ namespace Yukarinette.Distribution.Plugin
         private static List<CSVDataList> judgeDataList = new List<CSVDataList>();
         private static Dictionary<string, string> DicDataList = new Dictionary<string, string>();
         private static List<Object> ParamDataList = new List<Object>();
-        private static Speech.SpeechEngineInfo[] LibraryNames = null;
+        private static Speech.SpeechEngineInfo[] LibraryNames = new Speech.SpeechEngineInfo[0];
         /// <summary>
         /// Holds the host-given name, such as "CeVIO/さとうささら". SpeechControl splits it at '/' and
-        /// needs both halves. Each new instance overwrites it.
+        /// needs both halves. Each instance keeps its own.
         /// </summary>
-        private static string _LibraryName = "";
+        private string _LibraryName = "";
 
         HttpClient netclient;
 
@@ -65,8 +65,8 @@ namespace Yukarinette.Distribution.Plugin
 
             try
             {
-                // If the engine list cannot be fetched, LibraryNames stays null and every later
-                // playback attempt ends in the catch of SpeechControl.
+                // If the engine list cannot be fetched, LibraryNames stays empty and every later
+                // playback attempt follows the host's bitness.
                 LibraryNames = global::Speech.SpeechController.GetAllSpeechEngine(true);
             }
             catch
@@ -202,13 +202,13 @@ namespace Yukarinette.Distribution.Plugin
                                 cd.Volume = 1F;
                                 cd.Quality = 1F;
                                 // TryParse writes 0 when it fails, so a blank or non-numeric
-                                // column yields 0, not the value set above. For example, an empty
-                                // Speed column sends speed 0. Parsing follows the current culture.
+                                // column gets the value set above back. For example, an empty
+                                // Speed column sends speed 1. Parsing follows the current culture.
                                 float.TryParse(CsvList[3], out cd.Pitch);
-                                float.TryParse(CsvList[4], out cd.Speed);
-                                float.TryParse(CsvList[5], out cd.Accent);
-                                float.TryParse(CsvList[6], out cd.Volume);
-                                float.TryParse(CsvList[7], out cd.Quality);
+                                if (!float.TryParse(CsvList[4], out cd.Speed)) cd.Speed = 1F;
+                                if (!float.TryParse(CsvList[5], out cd.Accent)) cd.Accent = 1F;
+                                if (!float.TryParse(CsvList[6], out cd.Volume)) cd.Volume = 1F;
+                                if (!float.TryParse(CsvList[7], out cd.Quality)) cd.Quality = 1F;
                                 judgeDataList.Add(cd);
                             }
                         }
@@ -265,7 +265,7 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 // Each object element comes back as a JObject. The playback step
                                 // casts the elements to JObject and reads their "Name".
-                                ParamDataList = JsonConvert.DeserializeObject<List<Object>>(jsonfile.ReadToEnd());
+                                ParamDataList = JsonConvert.DeserializeObject<List<Object>>(jsonfile.ReadToEnd()) ?? new List<Object>();
                             }
                         }
                     }
@@ -315,9 +315,8 @@ namespace Yukarinette.Distribution.Plugin
                             }
                             if (CsvList[0] != "")
                             {
-                                // Add throws on a duplicate word. The catch below then stops
-                                // reading, keeping only the entries before it.
-                                DicDataList.Add(CsvList[0], CsvList[1]);
+                                // A repeated word takes the replacement of its later row.
+                                DicDataList[CsvList[0]] = CsvList[1];
                             }
                         }
 
@@ -471,7 +470,7 @@ namespace Yukarinette.Distribution.Plugin
                 foreach (JObject iParamData in ParamDataList)
                 {
                     YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)iParamData["Name"]).Replace(" ", "").Trim() + " <> " + pVoiceStyle);
-                    if (((string)iParamData["Name"]).Replace(" ", "").Trim() == pVoiceStyle.Trim())
+                    if (((string)iParamData["Name"]).Replace(" ", "").Trim() == pVoiceStyle?.Trim())
                     {
                         foreach (var item in iParamData)
                         {
@@ -511,16 +510,16 @@ namespace Yukarinette.Distribution.Plugin
 
                 // A helper that is already running is told about the file over HTTP. Otherwise a
                 // new helper starts with the file path as its argument. Both the process name
-                // checked here and the port follow the host's bitness.
-                if (Process.GetProcessesByName(Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine").Length > 0)
+                // checked here and the port follow the helper chosen above.
+                if (Process.GetProcessesByName(PlayEngineType == "PE64" ? "PlayEngine64" : "PlayEngine").Length > 0)
                 {
                     //POST送信
                     using (HttpRequestMessage request = new HttpRequestMessage())
                     {
                         // 35741 goes with PlayEngine64 and 35740 with PlayEngine, matching the
                         // process name checked above.
-                        int portno = Environment.Is64BitProcess ? 35741 : 35740;
-                        string mycmd = String.Format("http://127.0.0.1:{0}/api/play?file={1}", portno, tmpFilePath);
+                        int portno = PlayEngineType == "PE64" ? 35741 : 35740;
+                        string mycmd = String.Format("http://127.0.0.1:{0}/api/play?file={1}", portno, Uri.EscapeDataString(tmpFilePath));
                         request.Method = HttpMethod.Get;
                         request.RequestUri = new System.Uri(mycmd);
                         // Blocks this thread. ConfigureAwait(false) keeps the continuation off the

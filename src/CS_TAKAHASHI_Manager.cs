@@ -33,8 +33,7 @@ namespace Yukarinette.Distribution.Plugin
         private static List<CSVDataList> judgeDataList = new List<CSVDataList>();
 
         /// <summary>
-        /// Word replacements. A duplicate key makes Add throw, which ends the load with only the
-        /// rows read so far.
+        /// Word replacements. A duplicate key takes the replacement of its later row.
         /// </summary>
         private static Dictionary<string, string> DicDataList = new Dictionary<string, string>();
 
@@ -46,9 +45,9 @@ namespace Yukarinette.Distribution.Plugin
 
         private HttpClient netclient;
 
-        private static SpeechEngineInfo[] LibraryNames = null;
+        private static SpeechEngineInfo[] LibraryNames = new SpeechEngineInfo[0];
 
-        private static string _LibraryName = "";
+        private string _LibraryName = "";
 
         // 辞書・発声CSV (編集検知用)
         private bool CSVloaded;
@@ -70,8 +69,8 @@ namespace Yukarinette.Distribution.Plugin
             YukarinetteLogger.Instance.Debug("start.");
             try
             {
-                // If this fails, LibraryNames stays null and the 64-bit lookup in Speech throws.
-                // That exception is caught and logged there.
+                // If this fails, LibraryNames stays empty and the 64-bit lookup in Speech follows
+                // the host's bitness alone.
                 LibraryNames = SpeechController.GetAllSpeechEngine(true);
             }
             catch { }
@@ -161,13 +160,13 @@ namespace Yukarinette.Distribution.Plugin
                                 cDatas.Accent = 1f;
                                 cDatas.Volume = 1f;
                                 cDatas.Quality = 1f;
-                                // A failed TryParse writes 0, not the default set above. A blank
-                                // speed or volume column therefore gives 0.
+                                // A failed TryParse writes 0, so the default set above is put
+                                // back. A blank speed or volume column therefore gives 1.
                                 float.TryParse(csvLine[3], out cDatas.Pitch);
-                                float.TryParse(csvLine[4], out cDatas.Speed);
-                                float.TryParse(csvLine[5], out cDatas.Accent);
-                                float.TryParse(csvLine[6], out cDatas.Volume);
-                                float.TryParse(csvLine[7], out cDatas.Quality);
+                                if (!float.TryParse(csvLine[4], out cDatas.Speed)) { cDatas.Speed = 1f; }
+                                if (!float.TryParse(csvLine[5], out cDatas.Accent)) { cDatas.Accent = 1f; }
+                                if (!float.TryParse(csvLine[6], out cDatas.Volume)) { cDatas.Volume = 1f; }
+                                if (!float.TryParse(csvLine[7], out cDatas.Quality)) { cDatas.Quality = 1f; }
                                 judgeDataList.Add(cDatas);
                             }
                         }
@@ -198,7 +197,7 @@ namespace Yukarinette.Distribution.Plugin
                             using (StreamReader file = new StreamReader(filename, Encoding.UTF8))
                             {
                                 // A missing file leaves the previous presets in place.
-                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(file.ReadToEnd());
+                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(file.ReadToEnd()) ?? new List<object>();
                             }
                         }
                     }
@@ -235,7 +234,7 @@ namespace Yukarinette.Distribution.Plugin
                             // key would throw.
                             if (csvLine[0] != "")
                             {
-                                DicDataList.Add(csvLine[0], csvLine[1]);
+                                DicDataList[csvLine[0]] = csvLine[1];
                             }
                         }
                         YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
@@ -363,7 +362,7 @@ namespace Yukarinette.Distribution.Plugin
                     YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)obj["Name"]).Replace(" ", "").Trim() + " <> " + VoiceStyle);
                     // Preset names are compared with spaces removed on both sides. The first
                     // preset that matches is used.
-                    if (  ((string)obj["Name"]).Replace(" ", "").Trim() == VoiceStyle.Trim())
+                    if (  ((string)obj["Name"]).Replace(" ", "").Trim() == VoiceStyle?.Trim())
                     {
                         foreach (var x in obj)
                         {
@@ -401,15 +400,15 @@ namespace Yukarinette.Distribution.Plugin
 
 
                 // If a helper is already running, it is reached over HTTP instead of starting a
-                // new process. The process name and port follow the host's bitness: 35741 for
-                // 64-bit, 35740 for 32-bit.
-                Process[] processs = Process.GetProcessesByName(Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine");
+                // new process. The process name and port follow the helper chosen above: 35741
+                // for 64-bit, 35740 for 32-bit.
+                Process[] processs = Process.GetProcessesByName(prefix == "PE64" ? "PlayEngine64" : "PlayEngine");
                 if (processs.Length > 0)
                 {
                     using (var message = new HttpRequestMessage())
                     {
-                        var port = (Environment.Is64BitProcess ? 35741 : 35740);
-                        var req = string.Format("http://127.0.0.1:{0}/api/play?file={1}", port, configFilePath);
+                        var port = (prefix == "PE64" ? 35741 : 35740);
+                        var req = string.Format("http://127.0.0.1:{0}/api/play?file={1}", port, Uri.EscapeDataString(configFilePath));
                         message.Method = HttpMethod.Get;
                         message.RequestUri = new Uri(req);
                         // The call waits synchronously for the helper's reply. A timeout or
@@ -423,7 +422,7 @@ namespace Yukarinette.Distribution.Plugin
 
                     // The helper is started from the PE or PE64 folder next to this DLL, with the
                     // config path as its only argument.
-                    ProcessStartInfo procInfo = new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), prefix ?? "", fname ?? ""), configFilePath ?? "");
+                    ProcessStartInfo procInfo = new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), prefix ?? "", fname ?? ""), "\"" + (configFilePath ?? "") + "\"");
                     procInfo.CreateNoWindow = true;
                     procInfo.UseShellExecute = true; // 必須
                     procInfo.WorkingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);

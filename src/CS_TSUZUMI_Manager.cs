@@ -30,12 +30,12 @@ namespace Yukarinette.Distribution.Plugin
         private static List<CSVDataList> judgeDataList = new List<CSVDataList>();
         private static Dictionary<string, string> DicDataList = new Dictionary<string, string>();
         private static List<object> ParamDataList = new List<object>();  //プリセットリスト
-        private static SpeechEngineInfo[] LibraryNames = null;
+        private static SpeechEngineInfo[] LibraryNames = new SpeechEngineInfo[0];
         /// <summary>
-        /// "new" hides the base member of the same name; this static copy holds the name passed to
-        /// the last constructor and is split on '/' later.
+        /// "new" hides the base member of the same name; this copy holds the name passed to this
+        /// instance's constructor and is split on '/' later.
         /// </summary>
-        private static new string _LibraryName = "";
+        private new string _LibraryName = "";
         private HttpClient netclient;
 
         private bool CSVloaded = false, Dicloaded = false, Jsonloaded = false;
@@ -50,8 +50,8 @@ namespace Yukarinette.Distribution.Plugin
             YukarinetteLogger.Instance.Debug("start.");
             try
             {
-                // Engine list query failures are swallowed, leaving LibraryNames null; the 64-bit
-                // check later then throws and is caught as a run failure.
+                // Engine list query failures are swallowed, leaving LibraryNames empty; the 64-bit
+                // check later then follows the host's bitness alone.
                 LibraryNames = SpeechController.GetAllSpeechEngine(true);
             }
             catch
@@ -163,13 +163,13 @@ namespace Yukarinette.Distribution.Plugin
                                 CSVData.Accent = 1;
                                 CSVData.Volume = 1;
                                 CSVData.Quality = 1;
-                                // If TryParse fails it writes 0, not the default set above, so a
-                                // blank or bad speed cell becomes 0 rather than 1.
+                                // If TryParse fails it writes 0, and the default set above is put
+                                // back, so a blank or bad speed cell stays 1.
                                 float.TryParse(values[3], out CSVData.Pitch);
-                                float.TryParse(values[4], out CSVData.Speed);
-                                float.TryParse(values[5], out CSVData.Accent);
-                                float.TryParse(values[6], out CSVData.Volume);
-                                float.TryParse(values[7], out CSVData.Quality);
+                                if (!float.TryParse(values[4], out CSVData.Speed)) CSVData.Speed = 1;
+                                if (!float.TryParse(values[5], out CSVData.Accent)) CSVData.Accent = 1;
+                                if (!float.TryParse(values[6], out CSVData.Volume)) CSVData.Volume = 1;
+                                if (!float.TryParse(values[7], out CSVData.Quality)) CSVData.Quality = 1;
                                 judgeDataList.Add(CSVData);
                             }
                         }
@@ -219,7 +219,7 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 // A missing file keeps the previous preset list; each entry is
                                 // expected to be a JSON object with a "Name" field.
-                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(reader.ReadToEnd());
+                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(reader.ReadToEnd()) ?? new List<object>();
                             }
                         }
                     }
@@ -270,9 +270,8 @@ namespace Yukarinette.Distribution.Plugin
                             }
                             if (values[0] != "")
                             {
-                                // Add throws on a repeated key; the catch then ends the read, so
-                                // only the rows before the duplicate stay loaded.
-                                DicDataList.Add(values[0], values[1]);
+                                // A repeated key takes the replacement of its later row.
+                                DicDataList[values[0]] = values[1];
                             }
                         }
                         YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
@@ -405,9 +404,9 @@ namespace Yukarinette.Distribution.Plugin
                 foreach (JObject preset in ParamDataList)
                 {
                     YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)preset["Name"]).Replace(" ", "").Trim() + " <> " + NowVoiceStyle);
-                    // NowVoiceStyle can be null here, which throws and skips playback; only the
-                    // first preset with a matching name is used.
-                    if (((string)preset["Name"]).Replace(" ", "").Trim() == NowVoiceStyle.Trim())
+                    // NowVoiceStyle can be null here, which matches no preset; only the first
+                    // preset with a matching name is used.
+                    if (((string)preset["Name"]).Replace(" ", "").Trim() == NowVoiceStyle?.Trim())
                     {
                         foreach (var p in preset)
                         {
@@ -443,20 +442,19 @@ namespace Yukarinette.Distribution.Plugin
                     cpu = "PE64";
                     peexe = "PlayEngine64.exe";   // "64bit
                 }
-                // Whether an engine is already running is checked by the host's bitness, not by
-                // the engine chosen above.
-                string targetPlayEngine = Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine";
+                // Whether an engine is already running is checked by the engine chosen above.
+                string targetPlayEngine = cpu == "PE64" ? "PlayEngine64" : "PlayEngine";
                 Process[] processes = Process.GetProcessesByName(targetPlayEngine);
                 if (processes.Length > 0)
                 {
                     using (var request = new HttpRequestMessage() { Method = HttpMethod.Get })
                     {
-                        // A running engine is reached by HTTP; the port depends on host bitness
-                        // (35741 for 64-bit, 35740 for 32-bit) and must match the engine's
-                        // listener.
-                        int httpport = Environment.Is64BitProcess ? 35741 : 35740;
-                        // The temp path is put into the query string as is, without URL encoding.
-                        string url = string.Format("http://127.0.0.1:{0}/api/play?file={1}", httpport, TempFileName);
+                        // A running engine is reached by HTTP; the port depends on the engine
+                        // chosen above (35741 for 64-bit, 35740 for 32-bit) and must match the
+                        // engine's listener.
+                        int httpport = cpu == "PE64" ? 35741 : 35740;
+                        // The temp path is put into the query string URL-encoded.
+                        string url = string.Format("http://127.0.0.1:{0}/api/play?file={1}", httpport, Uri.EscapeDataString(TempFileName));
                         request.RequestUri = new Uri(url);
                         var response = this.netclient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
                         var resT = response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
@@ -470,7 +468,7 @@ namespace Yukarinette.Distribution.Plugin
                     ProcessStartInfo psInfo = new ProcessStartInfo();
                     psInfo.FileName = runExeFile;
                     psInfo.UseShellExecute = true;
-                    psInfo.Arguments = TempFileName;
+                    psInfo.Arguments = "\"" + TempFileName + "\"";
                     psInfo.CreateNoWindow = true;
                     psInfo.WindowStyle = Data.DebugMode ? ProcessWindowStyle.Normal : ProcessWindowStyle.Hidden;
                     psInfo.WorkingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);

@@ -103,8 +103,8 @@ namespace Yukarinette.Distribution.Plugin
         static List<CSVDataList> judgeDataList = new List<CSVDataList>();
         static Dictionary<string,string> DicDataList = new Dictionary<string, string>();
         static List<object> ParamDataList = new List<object>();
-        static Speech.SpeechEngineInfo[] LibraryNames = null;
-        static string _LibraryName = "";
+        static Speech.SpeechEngineInfo[] LibraryNames = new Speech.SpeechEngineInfo[0];
+        string _LibraryName = "";
         System.DateTime dtUpdate = new DateTime(0);
         System.DateTime dtDicUpdate = new DateTime(0);
         System.DateTime dtJsonUpdate = new DateTime(0);
@@ -120,7 +120,7 @@ namespace Yukarinette.Distribution.Plugin
             YukarinetteLogger.Instance.Debug("start.");
             try
             {
-                // When no engines can be listed, LibraryNames stays null.
+                // When no engines can be listed, LibraryNames stays empty.
                 LibraryNames = global::Speech.SpeechController.GetAllSpeechEngine(true);
             }
             catch
@@ -231,10 +231,10 @@ namespace Yukarinette.Distribution.Plugin
                                     Data1.Volume = 1;
                                     Data1.Quality = 1;
                                     float.TryParse(list[3], out Data1.Pitch);
-                                    float.TryParse(list[4], out Data1.Speed);
-                                    float.TryParse(list[5], out Data1.Accent);
-                                    float.TryParse(list[6], out Data1.Volume);
-                                    float.TryParse(list[7], out Data1.Quality);
+                                    if (!float.TryParse(list[4], out Data1.Speed)) Data1.Speed = 1;
+                                    if (!float.TryParse(list[5], out Data1.Accent)) Data1.Accent = 1;
+                                    if (!float.TryParse(list[6], out Data1.Volume)) Data1.Volume = 1;
+                                    if (!float.TryParse(list[7], out Data1.Quality)) Data1.Quality = 1;
                                     judgeDataList.Add(Data1);
                                 }
                             }
@@ -286,7 +286,7 @@ namespace Yukarinette.Distribution.Plugin
                         {
                             using (System.IO.StreamReader stream = new System.IO.StreamReader(str, System.Text.Encoding.UTF8))
                             {
-                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(stream.ReadToEnd());
+                                ParamDataList = JsonConvert.DeserializeObject<List<object>>(stream.ReadToEnd()) ?? new List<object>();
                             }
                         }
                     }
@@ -339,7 +339,7 @@ namespace Yukarinette.Distribution.Plugin
                                 // Lines with an empty first column are ignored.
                                 if (list[0]!="")
                                 {
-                                    DicDataList.Add(list[0], list[1]);
+                                    DicDataList[list[0]] = list[1];
                                 }
                             }
                             YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
@@ -484,7 +484,7 @@ namespace Yukarinette.Distribution.Plugin
                 foreach (JObject obj in ParamDataList)
                 {
                     YukarinetteLogger.Instance.Debug($"[INFO] check Style=" + ((string)obj["Name"]).Replace(" ", "").Trim() + " <> " + VoiceStyle);
-                    if (((string)obj["Name"]).Replace(" ", "").Trim() == VoiceStyle.Trim())
+                    if (((string)obj["Name"]).Replace(" ", "").Trim() == VoiceStyle?.Trim())
                     {
                         foreach (KeyValuePair<string, JToken> item in obj)
                         {
@@ -519,9 +519,9 @@ namespace Yukarinette.Distribution.Plugin
                     sPath = "PE64";
                     sExeName = "PlayEngine64.exe";
                 }
-                // The process name and port below follow only the host's bitness, so a helper
-                // already running is looked for and reached by that alone.
-                var proc = Environment.Is64BitProcess ? "PlayEngine64" : "PlayEngine";
+                // The process name and port below follow the helper chosen above, so a helper
+                // already running is looked for and reached by that.
+                var proc = sPath == "PE64" ? "PlayEngine64" : "PlayEngine";
                 // 起動中のものを取得する
                 var localByName = System.Diagnostics.Process.GetProcessesByName(proc);
                 // A running helper is handed the job file path over its local web port. Otherwise
@@ -530,8 +530,8 @@ namespace Yukarinette.Distribution.Plugin
                 if (localByName.Length > 0)
                 {
                     // The 32-bit and 64-bit helpers each listen on their own fixed port.
-                    int port = Environment.Is64BitProcess ? 35741 : 35740;
-                    var uriString = string.Format("http://127.0.0.1:{0}/api/play?file={1}", port, diceFn);
+                    int port = sPath == "PE64" ? 35741 : 35740;
+                    var uriString = string.Format("http://127.0.0.1:{0}/api/play?file={1}", port, Uri.EscapeDataString(diceFn));
                     using (var msg = new HttpRequestMessage(HttpMethod.Get, new System.Uri(uriString)))
                     {
                         // The response body is read only so the request is complete before the
@@ -546,7 +546,7 @@ namespace Yukarinette.Distribution.Plugin
                     {
                         // ファイル名を連結して表示
                         FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), sPath??"", sExeName??""),
-                        Arguments = diceFn??"",
+                        Arguments = "\"" + (diceFn??"") + "\"",
                         CreateNoWindow = true, //コンソール・ウィンドウを開かない
                         UseShellExecute = true, // シェル機能を使用する
                         WorkingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),

@@ -20,7 +20,8 @@ namespace Yukarinette.Distribution.Plugin.Tests
     {
         static readonly string BuildDir = typeof(Host).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "HostDir").Value;
 
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        /// <summary>The host folder, also the plug-ins' temp folder; its name holds a space, as many users' do.</summary>
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "host " + Path.GetRandomFileName());
         readonly BlockingCollection<string> lines = new BlockingCollection<string>();
         readonly StringBuilder log = new StringBuilder();
         readonly string name;
@@ -69,6 +70,7 @@ namespace Yukarinette.Distribution.Plugin.Tests
                 StandardOutputEncoding = Encoding.UTF8,
                 StandardErrorEncoding = Encoding.UTF8,
             };
+            info.EnvironmentVariables["TMPDIR"] = Dir;
             process = Process.Start(info);
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
             process.ErrorDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };

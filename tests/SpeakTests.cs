@@ -37,7 +37,7 @@ namespace Yukarinette.Distribution.Plugin.Tests
             if (dictionary.Length > 0) data.DicFile = host.Csv("dic.csv", dictionary);
             host.Presets(new { Name = "普 通", 声 = 10 }, new { Name = "朝", 声 = 20 }, new { Name = "夜", 声 = 30 }, new { Name = "昼", 声 = "40" });
             data.VoiceStyle = "普通";
-            data.CSVFile = host.Csv("rules.csv", "完全,おはよう,朝,2,1.5,1.25,0.75,1", "一部,ねむ,夜,0,0.5,2,1.5,0.5", "一部,おはよう,昼,1,1,1,1,1", "他,こんばんは,夜,1,2,2,2,2", "一部,,夜,1,2,2,2,2");
+            data.CSVFile = host.Csv("rules.csv", "完全,おはよう,朝,2,1.5,1.25,0.75,1", "一部,ねむ,夜,0,0.5,2,1.5,0.5", "一部,おはよう,昼,1,1,1,1,1", "他,こんばんは,夜,1,2,2,2,2", "一部,,夜,1,2,2,2,2", "完全,やあ,朝");
             host.Settings(data);
             host.Start();
             return host;
@@ -48,9 +48,15 @@ namespace Yukarinette.Distribution.Plugin.Tests
         {
             using (var host = new Host(name, config))
             {
+                host.Settings(new ConfigData { VoiceStyle = null });
+                host.Presets(new { Name = "朝", 声 = 20 });
                 host.Start();
                 Assert.Equal(name + "「こんにちは」" + Defaults + "{}", host.Say("こんにちは"));
                 Assert.Equal(name + "「konnichiha」" + Defaults + "{}", host.Say("konnichiha"));
+                string presets = Path.Combine(host.Dir, "CeVIOPreset.json");
+                File.WriteAllText(presets, "");
+                File.SetLastWriteTime(presets, DateTime.Now.AddMinutes(1));
+                Assert.Equal(name + "「こんばんは」" + Defaults + "{}", host.Say("こんばんは"));
                 Assert.Equal("0", host.Close());
             }
         }
@@ -64,6 +70,7 @@ namespace Yukarinette.Distribution.Plugin.Tests
                 Assert.Equal(name + "「おはようございます」 Speed=1.0 Pitch=0.0 Accent=1.0 Volume=1.0 Quality=0.5 NoSettings=false VoiceParam={\"声\":40}", host.Say("おはようございます"));
                 Assert.Equal(name + "「ねむいおはよう」 Speed=0.5 Pitch=-0.5 Accent=2.0 Volume=1.5 Quality=0.25 NoSettings=false VoiceParam={\"声\":30}", host.Say("ねむいおはよう"));
                 Assert.Equal(name + "「こんばんは」 Speed=1.25 Pitch=0.25 Accent=0.75 Volume=0.5 Quality=0.25 NoSettings=false VoiceParam={\"声\":10}", host.Say("こんばんは"));
+                Assert.Equal(name + "「やあ」 Speed=1.0 Pitch=-0.5 Accent=1.0 Volume=1.0 Quality=0.5 NoSettings=false VoiceParam={\"声\":20}", host.Say("やあ"));
                 Assert.Equal("0", host.Close());
             }
         }
@@ -71,7 +78,7 @@ namespace Yukarinette.Distribution.Plugin.Tests
         [Theory, MemberData(nameof(Plugins))]
         public void DictionaryThenRomajiThenSuffix(string name, string config)
         {
-            using (Host host = Started(name, config, new ConfigData { FixEnglish = true, FixLastword = "nya" }, "ねこ,inu", "ひる,yoru"))
+            using (Host host = Started(name, config, new ConfigData { FixEnglish = true, FixLastword = "nya" }, "ねこ,inu", "ねこ,inu", "ひる,yoru"))
             {
                 string spoken = name == "CeVIOAI/弦巻マキ (英)" ? "inuはyoruxaviernya" : "いぬはよるざびえーnya";
                 Assert.Equal(name + "「" + spoken + "」" + Defaults + "{\"声\":10}", host.Say("ねこはひるxavier"));

@@ -197,7 +197,6 @@ namespace Yukarinette.Distribution.Plugin.Core
             Original = Original.Replace("け", "ke");
             Original = Original.Replace("こ", "ko");
             Original = Original.Replace("さ", "sa");
-            Original = Original.Replace("し", "shi");
             Original = Original.Replace("す", "su");
             Original = Original.Replace("しゅ", "shu");
             Original = Original.Replace("せ", "se");
@@ -205,10 +204,9 @@ namespace Yukarinette.Distribution.Plugin.Core
             Original = Original.Replace("ざ", "za");
             // Must run before the plain て rule, which would otherwise take its first kana.
             Original = Original.Replace("てぃ", "ty");
-            Original = Original.Replace("た", "ta");
-            Original = Original.Replace("ち", "chi");
-            Original = Original.Replace("つ", "tsu");
             Original = Original.Replace("たー", "ter");
+            Original = Original.Replace("た", "ta");
+            Original = Original.Replace("つ", "tsu");
             Original = Original.Replace("とぁ", "tor");
             Original = Original.Replace("て", "te");
             Original = Original.Replace("と", "to");
@@ -219,7 +217,6 @@ namespace Yukarinette.Distribution.Plugin.Core
             Original = Original.Replace("の", "no");
             Original = Original.Replace("は", "ha");
             Original = Original.Replace("ひ", "hi");
-            Original = Original.Replace("ふ", "hu");
             Original = Original.Replace("へ", "he");
             Original = Original.Replace("ほ", "ho");
             Original = Original.Replace("ま", "ma");
@@ -227,15 +224,15 @@ namespace Yukarinette.Distribution.Plugin.Core
             Original = Original.Replace("む", "mu");
             Original = Original.Replace("め", "me");
             Original = Original.Replace("も", "mo");
-            Original = Original.Replace("ya", "や");
+            Original = Original.Replace("や", "ya");
             Original = Original.Replace("yi", "い");
-            Original = Original.Replace("yu", "ゆ");
+            Original = Original.Replace("ゆ", "yu");
             Original = Original.Replace("ye", "え");
-            Original = Original.Replace("yo", "よ");
+            Original = Original.Replace("よ", "yo");
             Original = Original.Replace("わ", "wa");
             Original = Original.Replace("つぃ", "twi");
             Original = Original.Replace("うぃ", "wi");
-            Original = Original.Replace("ぉ", "wo");
+            Original = Original.Replace("を", "wo");
             Original = Original.Replace("が", "ga");
             Original = Original.Replace("ぎ", "gi");
             Original = Original.Replace("ぐ", "gu");
@@ -248,7 +245,7 @@ namespace Yukarinette.Distribution.Plugin.Core
             Original = Original.Replace("ぞ", "zo");
             Original = Original.Replace("だ", "da");
             Original = Original.Replace("でぃ", "di");
-            Original = Original.Replace("どぅ", "do");
+            Original = Original.Replace("どぅ", "du");
             Original = Original.Replace("で", "de");
             Original = Original.Replace("ど", "do");
             Original = Original.Replace("ば", "ba");
@@ -256,17 +253,18 @@ namespace Yukarinette.Distribution.Plugin.Core
             Original = Original.Replace("ぶ", "bu");
             Original = Original.Replace("べ", "be");
             Original = Original.Replace("ぼ", "bo");
+            Original = Original.Replace("ぱー", "per");
             Original = Original.Replace("ぱ", "pa");
             Original = Original.Replace("ぴ", "pi");
             Original = Original.Replace("ぷ", "pu");
-            Original = Original.Replace("ぱー", "per");
             Original = Original.Replace("ぺ", "pe");
             Original = Original.Replace("ぽ", "po");
             Original = Original.Replace("ふぁ", "fa");
             Original = Original.Replace("ふぃ", "fi");
-            Original = Original.Replace("ふ", "fu");
             Original = Original.Replace("ふぇ", "fe");
             Original = Original.Replace("ふぉ", "fo");
+            Original = Original.Replace("ふ", "hu");
+            Original = Original.Replace("ふ", "fu");
             // Runs before the plain り rule, so "べりー" becomes "bely".
             Original = Original.Replace("りー", "ly");
             Original = Original.Replace("ら", "la");
@@ -282,10 +280,12 @@ namespace Yukarinette.Distribution.Plugin.Core
             Original = Original.Replace("ちゅ", "chu");
             Original = Original.Replace("ちぇ", "che");
             Original = Original.Replace("ちょ", "cho");
+            Original = Original.Replace("ち", "chi");
             Original = Original.Replace("しゃ", "sha");
             Original = Original.Replace("しゅ", "shu");
             Original = Original.Replace("しぇ", "she");
             Original = Original.Replace("しょ", "sho");
+            Original = Original.Replace("し", "shi");
             Original = Original.Replace("ば", "va");
             Original = Original.Replace("び", "vi");
             Original = Original.Replace("ぶ", "vu");
@@ -295,7 +295,7 @@ namespace Yukarinette.Distribution.Plugin.Core
             // returns as "ほん".
             Original = Original.Replace("ん", "nn");
             Original = Original.Replace("ll", "l");
-            Original = Original.Replace("ed", "ど");
+            Original = Original.Replace("ど", "ed");
             // Bare vowels come last so pairs such as うぃ and でぃ are matched first. Katakana and
             // kana without a rule, such as the long mark, pass through unchanged.
             Original = Original.Replace("あ", "a");

@@ -42,7 +42,7 @@ namespace Yukarinette.Distribution.Plugin.Core
                     {
                         // The file must hold a top-level JSON array of objects, because the loop
                         // below casts each element to JObject.
-                        presetData = JsonConvert.DeserializeObject<List<object>>(fileReader.ReadToEnd());
+                        presetData = JsonConvert.DeserializeObject<List<object>>(fileReader.ReadToEnd()) ?? new List<object>();
                     }
                 }
             }
