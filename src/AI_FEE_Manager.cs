@@ -322,28 +322,28 @@ namespace Yukarinette.Distribution.Plugin
             }
 
             // 認識した音声テキストを変数に格納
-            string tmp1 = text;
+            string judgeText = text;
 
             // A leading "@" only sets the pinned style, and nothing is spoken. A bare "@" clears
             // it, and a final "。" is dropped: "@明るい。" pins "明るい".
-            if (tmp1.Length > 0 && tmp1.Substring(0, 1) == "@")
+            if (judgeText.Length > 0 && judgeText.Substring(0, 1) == "@")
             {
                 // 現在のVoiceStyleを固定する
 
-                if (tmp1 == "@")
+                if (judgeText == "@")
                 {
                     // null設定
                     State_VoiceStyle = null;
                 }
-                else if (tmp1.Substring(tmp1.Length - 1, 1) == "。")
+                else if (judgeText.Substring(judgeText.Length - 1, 1) == "。")
                 {
                     // 文末「。」を削除した文字列
-                    State_VoiceStyle = tmp1.Substring(1, tmp1.Length - 2);
+                    State_VoiceStyle = judgeText.Substring(1, judgeText.Length - 2);
                 }
                 else
                 {
                     // 設定文言
-                    State_VoiceStyle = tmp1.Substring(1, tmp1.Length - 1);
+                    State_VoiceStyle = judgeText.Substring(1, judgeText.Length - 1);
                 }
 
                 return;
@@ -373,8 +373,8 @@ namespace Yukarinette.Distribution.Plugin
                             // Exact mode compares the whole recognized text; partial mode matches
                             // a substring. Keywords already had their half-width spaces removed at
                             // load.
-                            if ((dl.RunMode == 1 && tmp1 == dl.Keyword.TrimStart().TrimEnd()) ||  //(*0605修正*) Trimが効いていない場合は、行頭行末の半角空白を除去してチェック
-                                (dl.RunMode == 2 && tmp1.IndexOf(dl.Keyword) >= 0))
+                            if ((dl.RunMode == 1 && judgeText == dl.Keyword.TrimStart().TrimEnd()) ||  // Trimが効いていない場合は、行頭行末の半角空白を除去してチェック
+                                (dl.RunMode == 2 && judgeText.IndexOf(dl.Keyword) >= 0))
                             {
                                 tst_VoiceStyle = dl.StyleMode;
 
@@ -395,9 +395,9 @@ namespace Yukarinette.Distribution.Plugin
             catch (Exception ex)
             {
                 YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + cnt.ToString() + "行):" + ex.Message);
-                // Matching runs on tmp1, and the spoken text is the original text variable, so
+                // Matching runs on judgeText, and the spoken text is the original text variable, so
                 // triggers never see the dictionary or romaji changes.
-                tmp1 = text;
+                judgeText = text;
             }
 
             foreach (KeyValuePair<string, string> pair in DicDataList)
@@ -405,7 +405,7 @@ namespace Yukarinette.Distribution.Plugin
                 text = text.Replace(pair.Key, pair.Value);
             }
 
-            //変更2020/05/07 ローマ字→ひらがな
+            // ローマ字→ひらがな
             if (Data.FixEnglish)
             {
                 text = RomaConvert.RomaToHira(text);
@@ -415,31 +415,31 @@ namespace Yukarinette.Distribution.Plugin
             // converted.
             text += Data.FixLastword;
 
-            string[] ttsEventDriveAppVoiceStyleName = _LibraryName.Split('/');
+            string[] engineAndLibrary = _LibraryName.Split('/');
 
             try
             {
                 // A new temp file for each utterance; the helper receives only its path.
                 var filepath = Path.GetTempFileName();
 
-                Dictionary<string, object> a = new Dictionary<string, object>();
-                a["Speed"] = tst_Speed; //Speed
+                Dictionary<string, object> data = new Dictionary<string, object>();
+                data["Speed"] = tst_Speed; //Speed
                 // Pitch is rescaled for the helper, for example 0 becomes -0.5 and 1 becomes 0.
-                a["Pitch"] = tst_Pitch / 2 - 0.5f; //Pitch
-                a["Accent"] = tst_Accent; //Accent
-                a["Volume"] = tst_Volume; //Volume
+                data["Pitch"] = tst_Pitch / 2 - 0.5f; //Pitch
+                data["Accent"] = tst_Accent; //Accent
+                data["Volume"] = tst_Volume; //Volume
                 // Quality is halved, for example 1 becomes 0.5.
-                a["Quality"] = tst_Quality / 2;
-                a["NoSettings"] = false;
-                a["Text"] = text; //text
+                data["Quality"] = tst_Quality / 2;
+                data["NoSettings"] = false;
+                data["Text"] = text; //text
                 // Throws IndexOutOfRange if the name has no '/'; the catch below logs it and
                 // nothing plays.
-                a["Engine1"] = ttsEventDriveAppVoiceStyleName[1];
-                a["Engine2"] = ttsEventDriveAppVoiceStyleName[0];
+                data["Engine1"] = engineAndLibrary[1];
+                data["Engine2"] = engineAndLibrary[0];
 
                 YukarinetteLogger.Instance.Debug("[INFO] Style=" + tst_VoiceStyle);
 
-                Dictionary<string, object> b = new Dictionary<string, object>();
+                Dictionary<string, object> voiceParam = new Dictionary<string, object>();
 
                 // Only the first preset whose space-stripped Name equals the style is used. Every
                 // field except Name becomes a uint; values that do not parse become 0.
@@ -454,11 +454,11 @@ namespace Yukarinette.Distribution.Plugin
 
                             //多分UINT型
                             {
-                                uint ui = 0;
-                                uint.TryParse(set.Value.ToString(), out ui);
+                                uint value = 0;
+                                uint.TryParse(set.Value.ToString(), out value);
                                 if (set.Key != "Name")
                                 {
-                                    b[set.Key] = ui;
+                                    voiceParam[set.Key] = value;
                                 }
                             }
                         }
@@ -467,39 +467,39 @@ namespace Yukarinette.Distribution.Plugin
                 }
 
                 // The preset is nested as a JSON string, not as an object.
-                a["VoiceParam"] = JsonConvert.SerializeObject(b);
+                data["VoiceParam"] = JsonConvert.SerializeObject(voiceParam);
 
                 using (StreamWriter sw = new StreamWriter(filepath, false, Encoding.UTF8))
                 {
-                    sw.Write(JsonConvert.SerializeObject(a));
+                    sw.Write(JsonConvert.SerializeObject(data));
                     sw.Close();
                 }
 
-                string is64 = "PE";
+                string playerFolder = "PE";
                 string exe = "PlayEngine.exe";
 
                 // The 64-bit player is chosen when the matching engine reports 64-bit, or when the
                 // host itself is 64-bit.
-                if ((LibraryNames.Where(item => item.EngineName == (string)a["Engine2"]
-                    && item.LibraryName == (string)a["Engine1"]).Select(item => item.Is64BitProcess)).Count() > 0
-                    && (LibraryNames.Where(item => item.EngineName == (string)a["Engine2"]
-                    && item.LibraryName == (string)a["Engine1"]).Select(item => item.Is64BitProcess)).First()
+                if ((LibraryNames.Where(item => item.EngineName == (string)data["Engine2"]
+                    && item.LibraryName == (string)data["Engine1"]).Select(item => item.Is64BitProcess)).Count() > 0
+                    && (LibraryNames.Where(item => item.EngineName == (string)data["Engine2"]
+                    && item.LibraryName == (string)data["Engine1"]).Select(item => item.Is64BitProcess)).First()
                     || System.Environment.Is64BitProcess)
                 {
-                    is64 = "PE64";
+                    playerFolder = "PE64";
                     exe = "PlayEngine64.exe";
                 }
 
                 // The running-process check and the port follow the player chosen above. A
                 // player already running is reached over HTTP on 35741 (64-bit) or 35740;
                 // otherwise a new one is started with the file path.
-                if (Process.GetProcessesByName(is64 == "PE64" ? "PlayEngine64" : "PlayEngine").Length > 0)
+                if (Process.GetProcessesByName(playerFolder == "PE64" ? "PlayEngine64" : "PlayEngine").Length > 0)
                 {
                     using (var request = new HttpRequestMessage())
                     {
-                        int num = is64 == "PE64" ? 35741 : 35740;
+                        int port = playerFolder == "PE64" ? 35741 : 35740;
 
-                        var url = string.Format("http://127.0.0.1:{0}/api/play?file={1}", num, Uri.EscapeDataString(filepath));
+                        var url = string.Format("http://127.0.0.1:{0}/api/play?file={1}", port, Uri.EscapeDataString(filepath));
                         request.Method = HttpMethod.Get;
                         request.RequestUri = new Uri(url);
                         // Blocks until the response body is read, so the request cannot be
@@ -514,7 +514,7 @@ namespace Yukarinette.Distribution.Plugin
                     Process.Start(
                         new ProcessStartInfo()
                         {
-                            FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), is64 ?? "", exe ?? ""),
+                            FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), playerFolder ?? "", exe ?? ""),
                             Arguments = "\"" + (filepath ?? "") + "\"",
                             CreateNoWindow = true,
                             UseShellExecute = true,

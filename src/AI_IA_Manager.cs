@@ -292,23 +292,23 @@ namespace Yukarinette.Distribution.Plugin
             // 音声出力処理
             //
 
-            string CEVIO_t = text;
+            string judgeText = text;
             // "@" lines set the style state and are never spoken.
-            if ((CEVIO_t.Length > 0) && (CEVIO_t.Substring(0, 1) == "@"))
+            if ((judgeText.Length > 0) && (judgeText.Substring(0, 1) == "@"))
             {//text1行1行が@使用、対となる@stateも残っている
-                if (CEVIO_t == "@")
+                if (judgeText == "@")
                 {//@指示のみで以後無条件を選択したら、@stateを削除する
                     this.State_VoiceStyle = null;
                 }
-                else if (CEVIO_t.Substring(CEVIO_t.Length - 1, 1) == "。")
+                else if (judgeText.Substring(judgeText.Length - 1, 1) == "。")
                 {//　text　「＠あああ。」「@あああ。」かつ、それ以外の@指示無しで”あああ。”を読みたい役
                     // "@abc。" stores "abc"; the trailing full stop is dropped so both forms name
                     // the same style.
-                    this.State_VoiceStyle = CEVIO_t.Substring(1, CEVIO_t.Length - 2);
+                    this.State_VoiceStyle = judgeText.Substring(1, judgeText.Length - 2);
                 }
                 else
                 {//text「@あああ」でも「@あああ。」でも、論理的には「＠あああ。」「@あああ。」は同じ意味。
-                    this.State_VoiceStyle = CEVIO_t.Substring(1, CEVIO_t.Length - 1);
+                    this.State_VoiceStyle = judgeText.Substring(1, judgeText.Length - 1);
                 }
                 return;
             }
@@ -317,9 +317,9 @@ namespace Yukarinette.Distribution.Plugin
 
             float CEVIO_speed = Data.Speed;
             float CEVIO_pitch = Data.Pitch;
-            float CEVIO_alpha = Data.Accent;
+            float CEVIO_accent = Data.Accent;
             float CEVIO_volume = Data.Volume;
-            float CEVIO_intonation = Data.Quality;
+            float CEVIO_quality = Data.Quality;
             VoiceStyle = VoiceStyle?.Replace(" ", "");
 
             int lineno = 0;
@@ -335,15 +335,15 @@ namespace Yukarinette.Distribution.Plugin
                         if (line.RunMode == 0) { continue; }
                         // Matching uses the text before dictionary replacement and the keyword
                         // with spaces removed at load.
-                        if (((line.RunMode == 1) && (CEVIO_t == line.Keyword.TrimStart().TrimEnd()))
-                         || ((line.RunMode == 2) && (CEVIO_t.IndexOf(line.Keyword) >= 0)))
+                        if (((line.RunMode == 1) && (judgeText == line.Keyword.TrimStart().TrimEnd()))
+                         || ((line.RunMode == 2) && (judgeText.IndexOf(line.Keyword) >= 0)))
                         {
                             VoiceStyle = line.StyleMode;
                             CEVIO_speed = line.Speed;
                             CEVIO_pitch = line.Pitch;
-                            CEVIO_alpha = line.Accent;
+                            CEVIO_accent = line.Accent;
                             CEVIO_volume = line.Volume;
-                            CEVIO_intonation = line.Quality;
+                            CEVIO_quality = line.Quality;
                             YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + lineno + "行): 認識文字＝" + text);
                             break;
                         }
@@ -354,12 +354,10 @@ namespace Yukarinette.Distribution.Plugin
             catch (Exception ex)
             {
                 YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + lineno + "行):" + ex.Message);
-                CEVIO_t = text;
+                judgeText = text;
             }
 
 
-            //コンフィグから読み上げシステムを探し直す
-            var vrnames = mVoiceroidName.Split('/');
             // 辞書置換
             foreach (KeyValuePair<string, string> pair in DicDataList)
             {
@@ -373,7 +371,7 @@ namespace Yukarinette.Distribution.Plugin
 
 
 //■音声合成エンジンApiからの合成音声を取得します
-string[] vrnamse = _LibraryName.Split('/');
+string[] engineAndLibrary = _LibraryName.Split('/');
 
 try
 {
@@ -383,15 +381,15 @@ try
     data["Speed"] = CEVIO_speed;
     // Example: a pitch of 1.0 becomes 0.0, and 0.0 becomes -0.5.
     data["Pitch"] = CEVIO_pitch/2-0.5f;
-    data["Accent"] = CEVIO_alpha;
+    data["Accent"] = CEVIO_accent;
     data["Volume"] = CEVIO_volume;
     // Example: a quality of 1.0 becomes 0.5.
-    data["Quality"] = CEVIO_intonation/2;
+    data["Quality"] = CEVIO_quality/2;
     data["NoSettings"] = false;
     data["Text"] = text;
     // The plugin name is split on "/", so it must hold at least two parts or this throws.
-    data["Engine1"] = vrnamse[1];
-    data["Engine2"] = vrnamse[0];
+    data["Engine1"] = engineAndLibrary[1];
+    data["Engine2"] = engineAndLibrary[0];
 
 YukarinetteLogger.Instance.Debug("[INFO] Style=" + VoiceStyle);
     var VoiceParams = new Dictionary<String, object>();
@@ -421,7 +419,7 @@ YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
         sw.Close();
     }
 
-    string lib = "PE";
+    string playerFolder = "PE";
     string exe = "PlayEngine.exe";
     // Uses the 64-bit player if the matching engine is marked 64-bit or if this process itself is
     // 64-bit.
@@ -429,17 +427,17 @@ YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
      && LibraryNames.Where(item => item.EngineName == (String)data["Engine2"] && item.LibraryName == (String)data["Engine1"]).Select(item => item.Is64BitProcess).First())
      || Environment.Is64BitProcess)
     {
-        lib = "PE64";
+        playerFolder = "PE64";
         exe = "PlayEngine64.exe";
     }
 
     //起動中か？
-    if (System.Diagnostics.Process.GetProcessesByName(lib == "PE64" ? "PlayEngine64" : "PlayEngine").Length > 0)
+    if (System.Diagnostics.Process.GetProcessesByName(playerFolder == "PE64" ? "PlayEngine64" : "PlayEngine").Length > 0)
     {
         using (var request = new HttpRequestMessage())
         {
             //tcpで渡してみる、といいたいところだけどデバック用のソケット通信を使う
-            int port = lib == "PE64" ? 35741 : 35740;
+            int port = playerFolder == "PE64" ? 35741 : 35740;
             String uri = String.Format("http://127.0.0.1:{0}/api/play?file={1}", port, Uri.EscapeDataString(file));
             request.Method = HttpMethod.Get;
             request.RequestUri = new Uri(uri);
@@ -447,7 +445,7 @@ YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
             // Blocks until the response arrives; ConfigureAwait(false) prevents a deadlock on the
             // caller's synchronization context.
             var response = netclient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
-            var output = response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+            response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
         }
     }
     else
@@ -456,7 +454,7 @@ YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
         // argument.
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo()
         {
-            FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), lib, exe)
+            FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), playerFolder, exe)
             , Arguments = "\"" + file + "\""
             , CreateNoWindow = true
             , UseShellExecute = true

@@ -265,12 +265,12 @@ namespace Yukarinette.Distribution.Plugin
 						if (File.Exists(appPath))
 						{
 							//ファイルから文字列を読み込む
-							using (StreamReader samp = new StreamReader(appPath, Encoding.UTF8))
+							using (StreamReader jsonReader = new StreamReader(appPath, Encoding.UTF8))
 							{
 								// Each element is expected to be a JSON object with a "Name"
 								// property; the loop that applies presets casts every element to
 								// JObject.
-								ParamDataList = JsonConvert.DeserializeObject<List<object>>(samp.ReadToEnd()) ?? new List<object>();
+								ParamDataList = JsonConvert.DeserializeObject<List<object>>(jsonReader.ReadToEnd()) ?? new List<object>();
 							}
 						};
 					}
@@ -388,24 +388,24 @@ namespace Yukarinette.Distribution.Plugin
 			{
 				lock (judgeDataList)
 				{
-					foreach (CSVDataList i in judgeDataList)
+					foreach (CSVDataList rule in judgeDataList)
 					{
 						cnt++;
 						//まずはモードでバッファボイス
-						if (i.RunMode != 0)
+						if (rule.RunMode != 0)
 						{
 							// Rows are checked in file order and the first match wins; mode 1
 							// needs the whole text to equal the keyword, mode 2 needs the keyword
 							// to appear anywhere in it.
-							if (i.RunMode == 1 && nowText == i.Keyword.TrimStart().TrimEnd() || i.RunMode == 2 && nowText.IndexOf(i.Keyword) >= 0)
+							if (rule.RunMode == 1 && nowText == rule.Keyword.TrimStart().TrimEnd() || rule.RunMode == 2 && nowText.IndexOf(rule.Keyword) >= 0)
 							{
 								// （完全一致）または（部分一致）であった場合
-								CalledVoiceStyle = i.StyleMode;
-								CalledSpeed = i.Speed;
-								CalledPitch = i.Pitch;
-								CalledAccent = i.Accent;
-								CalledVolume = i.Volume;
-								CalledQuality = i.Quality;
+								CalledVoiceStyle = rule.StyleMode;
+								CalledSpeed = rule.Speed;
+								CalledPitch = rule.Pitch;
+								CalledAccent = rule.Accent;
+								CalledVolume = rule.Volume;
+								CalledQuality = rule.Quality;
 								YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + cnt + "行): 認識文字＝" + text);
 								break; // 変更したら終了
 							}
@@ -419,7 +419,7 @@ namespace Yukarinette.Distribution.Plugin
 			}
 
 			//エンジン種類
-			String[] APIname = _LibraryName.Split('/');
+			String[] engineAndLibrary = _LibraryName.Split('/');
 
 			//エンジンごとの特殊な読み替え辞典
 			//読み変換
@@ -437,7 +437,7 @@ namespace Yukarinette.Distribution.Plugin
 			}
 			// FixLastword is appended after dictionary and romaji conversion so that neither
 			// rewrites it.
-			text += Data.FixLastword;            //バグ対応：全角スペースの後に「。」を加える。
+			text += Data.FixLastword;
 
             try
             {
@@ -445,24 +445,24 @@ namespace Yukarinette.Distribution.Plugin
 				//TempFile取得
 				String sAddFile = Path.GetTempFileName();
 
-				IDictionary<string, Object> jsonVP = new Dictionary<string, Object>();
-				jsonVP["Speed"] = CalledSpeed;
+				IDictionary<string, Object> data = new Dictionary<string, Object>();
+				data["Speed"] = CalledSpeed;
 				// The configured pitch is halved and shifted before it is sent, e.g. 1 becomes 0
 				// and 2 becomes 0.5; quality is only halved, e.g. 1 becomes 0.5.
-				jsonVP["Pitch"] = CalledPitch / 2.0f - 0.5f;
-				jsonVP["Accent"] = CalledAccent;
-				jsonVP["Volume"] = CalledVolume;
-				jsonVP["Quality"] = CalledQuality / 2.0f;
-				jsonVP["NoSettings"] = false;
-				jsonVP["Text"] = text;
+				data["Pitch"] = CalledPitch / 2.0f - 0.5f;
+				data["Accent"] = CalledAccent;
+				data["Volume"] = CalledVolume;
+				data["Quality"] = CalledQuality / 2.0f;
+				data["NoSettings"] = false;
+				data["Text"] = text;
 				// Name is "engine/library", e.g. "CeVIOAI/夏色花梨" gives Engine2 "CeVIOAI" and
 				// Engine1 "夏色花梨"; a name without '/' throws here and is caught below.
-				jsonVP["Engine1"] = APIname[1];
-				jsonVP["Engine2"] = APIname[0];
+				data["Engine1"] = engineAndLibrary[1];
+				data["Engine2"] = engineAndLibrary[0];
 
 				YukarinetteLogger.Instance.Debug("[INFO] Style=" + CalledVoiceStyle);
 				//Styleパラメータを差し込む
-				IDictionary<string, Object> jsonSP = new Dictionary<string, Object>();
+				IDictionary<string, Object> voiceParam = new Dictionary<string, Object>();
 				// Only the first preset whose Name matches the style, spaces ignored, is used;
 				// each other value is sent as an unsigned integer, and anything that does not
 				// parse as one becomes 0.
@@ -474,38 +474,38 @@ namespace Yukarinette.Distribution.Plugin
                         foreach (KeyValuePair<string, JToken> kvp in param)
                         {
 							YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
-							uint ju = 0;
-							uint.TryParse(kvp.Value.ToString(), out ju);
-							if (kvp.Key != "Name") jsonSP[kvp.Key] = ju;
+							uint value = 0;
+							uint.TryParse(kvp.Value.ToString(), out value);
+							if (kvp.Key != "Name") voiceParam[kvp.Key] = value;
                         }
 						break;
                     }
                 }
-				jsonVP["VoiceParam"] = JsonConvert.SerializeObject(jsonSP);
+				data["VoiceParam"] = JsonConvert.SerializeObject(voiceParam);
 
 				//パラメータ書式化
 				using (StreamWriter sw = new StreamWriter(sAddFile, false, Encoding.UTF8))
 				{
-					sw.Write(JsonConvert.SerializeObject(jsonVP));
+					sw.Write(JsonConvert.SerializeObject(data));
 					sw.Close();
 				}
 
-				String sPEx = "PE";
-				String sPE = "PlayEngine.exe";
+				String playerFolder = "PE";
+				String playerExe = "PlayEngine.exe";
 				// The helper is 64-bit when the matching engine reports a 64-bit process or when
 				// the host itself is 64-bit; the lookup matches EngineName to the part before '/'
 				// and LibraryName to the part after. LibraryNames stays empty if engine
 				// enumeration failed in the constructor, and then the host alone decides.
-				if ((LibraryNames.Where(item => item.EngineName == (String)jsonVP["Engine2"] && item.LibraryName == (String)jsonVP["Engine1"]).Select(item => item.Is64BitProcess).Count() > 0 && LibraryNames.Where(item => item.EngineName == (String)jsonVP["Engine2"] && item.LibraryName == (String)jsonVP["Engine1"]).Select(item => item.Is64BitProcess).First()) || Environment.Is64BitProcess)
+				if ((LibraryNames.Where(item => item.EngineName == (String)data["Engine2"] && item.LibraryName == (String)data["Engine1"]).Select(item => item.Is64BitProcess).Count() > 0 && LibraryNames.Where(item => item.EngineName == (String)data["Engine2"] && item.LibraryName == (String)data["Engine1"]).Select(item => item.Is64BitProcess).First()) || Environment.Is64BitProcess)
 				{
-					sPEx = "PE64";
-					sPE = "PlayEngine64.exe";
+					playerFolder = "PE64";
+					playerExe = "PlayEngine64.exe";
 				}
-				// The process checked and the port chosen follow sPE, so a 32-bit host that chose
+				// The process checked and the port chosen follow playerFolder, so a 32-bit host that chose
 				// PlayEngine64.exe above looks for "PlayEngine64" and sends to 35741.
-				if (Process.GetProcessesByName(sPEx == "PE64" ? "PlayEngine64" : "PlayEngine").Length > 0)
+				if (Process.GetProcessesByName(playerFolder == "PE64" ? "PlayEngine64" : "PlayEngine").Length > 0)
 				{
-					int iPort = (sPEx == "PE64" ? 35741 : 35740);
+					int iPort = (playerFolder == "PE64" ? 35741 : 35740);
 					using (var request = new HttpRequestMessage())
 					{
 						// The running helper receives the temp file path as a query value; a new
@@ -522,7 +522,7 @@ namespace Yukarinette.Distribution.Plugin
 				{
 					Process.Start(new ProcessStartInfo()
 					{
-						FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), sPEx, sPE),
+						FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), playerFolder, playerExe),
 						Arguments = "\"" + sAddFile + "\"",
 						CreateNoWindow = true,
 						UseShellExecute = true,

@@ -152,31 +152,31 @@ namespace Yukarinette.Distribution.Plugin
                                 }
 
                                 // リストに加える
-                                CSVDataList list = new CSVDataList();
+                                CSVDataList row = new CSVDataList();
                                 if (!(String.IsNullOrEmpty(dataList[0]) || String.IsNullOrEmpty(dataList[1])))
                                 {
                                     // Mode 0 rows are kept but skipped when matching. Only the
                                     // exact words "完全" (whole match, mode 1) and "一部" (substring
                                     // match, mode 2) switch a rule on.
-                                    list.RunMode = 0;
-                                    if (dataList[0].Trim() == "完全") { list.RunMode = 1; }
-                                    if (dataList[0].Trim() == "一部") { list.RunMode = 2; }
+                                    row.RunMode = 0;
+                                    if (dataList[0].Trim() == "完全") { row.RunMode = 1; }
+                                    if (dataList[0].Trim() == "一部") { row.RunMode = 2; }
                                     dataList[1] = dataList[1].Replace(" ", "");
-                                    list.Keyword = dataList[1];
-                                    list.StyleMode = dataList[2];
-                                    list.Pitch = 0;
-                                    list.Speed = 1;
-                                    list.Accent = 1;
-                                    list.Volume = 1;
-                                    list.Quality = 1;
+                                    row.Keyword = dataList[1];
+                                    row.StyleMode = dataList[2];
+                                    row.Pitch = 0;
+                                    row.Speed = 1;
+                                    row.Accent = 1;
+                                    row.Volume = 1;
+                                    row.Quality = 1;
                                     // A failed TryParse writes 0, so each failed parse puts its
                                     // default back: an empty or non-numeric Speed cell gives 1.
-                                    float.TryParse(dataList[3], out list.Pitch);
-                                    if (!float.TryParse(dataList[4], out list.Speed)) { list.Speed = 1; }
-                                    if (!float.TryParse(dataList[5], out list.Accent)) { list.Accent = 1; }
-                                    if (!float.TryParse(dataList[6], out list.Volume)) { list.Volume = 1; }
-                                    if (!float.TryParse(dataList[7], out list.Quality)) { list.Quality = 1; }
-                                    judgeDataList.Add(list);
+                                    float.TryParse(dataList[3], out row.Pitch);
+                                    if (!float.TryParse(dataList[4], out row.Speed)) { row.Speed = 1; }
+                                    if (!float.TryParse(dataList[5], out row.Accent)) { row.Accent = 1; }
+                                    if (!float.TryParse(dataList[6], out row.Volume)) { row.Volume = 1; }
+                                    if (!float.TryParse(dataList[7], out row.Quality)) { row.Quality = 1; }
+                                    judgeDataList.Add(row);
                                 }
 
                             }
@@ -399,15 +399,15 @@ namespace Yukarinette.Distribution.Plugin
                 param["Engine2"] = LIB_NAME[0];
 
                 YukarinetteLogger.Instance.Debug("[INFO] Style=" + VoiceStyle);
-                var polist = new Dictionary<string, object>();
-                foreach (JObject _column in ParamDataList)
+                var voiceParam = new Dictionary<string, object>();
+                foreach (JObject preset in ParamDataList)
                 {
-                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)_column["Name"]).Replace(" ", "").Trim() + " <> " + VoiceStyle);
+                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)preset["Name"]).Replace(" ", "").Trim() + " <> " + VoiceStyle);
                     // Matches preset names with spaces removed. A null VoiceStyle matches no
                     // preset.
-                    if (((string)_column["Name"]).Replace(" ", "").Trim() == VoiceStyle?.Trim())
+                    if (((string)preset["Name"]).Replace(" ", "").Trim() == VoiceStyle?.Trim())
                     {
-                        foreach (KeyValuePair<string, JToken> item in _column)
+                        foreach (KeyValuePair<string, JToken> item in preset)
                         {
                             YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
                             uint val = 0;
@@ -416,12 +416,12 @@ namespace Yukarinette.Distribution.Plugin
                             // 0.
                             uint.TryParse(item.Value.ToString(), out val);
                             if (item.Key != "Name")
-                                polist[item.Key] = val;
+                                voiceParam[item.Key] = val;
                         }
                         break;
                     }
                 }
-                param["VoiceParam"] = JsonConvert.SerializeObject(polist);
+                param["VoiceParam"] = JsonConvert.SerializeObject(voiceParam);
                 using (StreamWriter sw = new StreamWriter(tempFile, false, Encoding.UTF8))
                 {
                     sw.Write(JsonConvert.SerializeObject(param));
@@ -456,7 +456,7 @@ namespace Yukarinette.Distribution.Plugin
                         httpReqMsg.Method = System.Net.Http.HttpMethod.Get;
                         httpReqMsg.RequestUri = new Uri(url);
                         var http = netclient.SendAsync(httpReqMsg, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
-                        var cont = http.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                        http.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                     }
                 }
                 else

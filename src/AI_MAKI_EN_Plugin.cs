@@ -81,7 +81,7 @@ namespace Yukarinette.Distribution.Plugin
             YukarinetteLogger.Instance.Debug("end.");
         }
 
-        public new void Dispose()
+        public void Dispose()
         {
             try
             {
@@ -101,9 +101,9 @@ namespace Yukarinette.Distribution.Plugin
             YukarinetteLogger.Instance.Debug("start. text=" + text);
 
             // 更新時間を確認
-            DateTime dtnow = dtUpdate;
-            DateTime dtnow2 = dtDicUpdate;
-            DateTime dtnow3 = dtJsonUpdate;
+            DateTime dtPrevUpdate = dtUpdate;
+            DateTime dtPrevDicUpdate = dtDicUpdate;
+            DateTime dtPrevJsonUpdate = dtJsonUpdate;
 
             try
             {
@@ -117,13 +117,13 @@ namespace Yukarinette.Distribution.Plugin
                 {
                     dtUpdate = finfo.CreationTime;
                 }
-                if (!CSVloaded || (dtnow.ToFileTime() != dtUpdate.ToFileTime()))
+                if (!CSVloaded || (dtPrevUpdate.ToFileTime() != dtUpdate.ToFileTime()))
                 {
                     judgeDataList.Clear();
                     StreamReader reader = null;
                     try
                     {
-                        dtUpdate = dtnow; // 一旦戻す
+                        dtUpdate = dtPrevUpdate; // 一旦戻す
                         reader = new StreamReader(Data.CSVFile, System.Text.Encoding.GetEncoding("Shift_JIS"));
                         while (!reader.EndOfStream)
                         {
@@ -136,38 +136,38 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 list.Add("");
                             }
-                            CSVDataList dlistx = new CSVDataList();
+                            CSVDataList row = new CSVDataList();
                             if (!string.IsNullOrEmpty(list[0]) && !string.IsNullOrEmpty(list[1]))
                             {
                                 // A first column other than 完全 or 一部 leaves RunMode at 0. The
                                 // matching loop skips such rows, but they still count toward the
                                 // logged row number.
-                                dlistx.RunMode = 0;
+                                row.RunMode = 0;
                                 if (list[0].Trim() == "完全")
                                 {
-                                    dlistx.RunMode = 1;
+                                    row.RunMode = 1;
                                 }
                                 if (list[0].Trim() == "一部")
                                 {
-                                    dlistx.RunMode = 2;
+                                    row.RunMode = 2;
                                 }
                                 list[1] = list[1].Replace(" ", "");
-                                dlistx.Keyword = list[1];
-                                dlistx.StyleMode = list[2];
+                                row.Keyword = list[1];
+                                row.StyleMode = list[2];
                                 // These defaults remain when a cell fails to parse, because a
                                 // failed TryParse, which writes 0, puts them back. For example, an
                                 // empty Speed cell keeps 1.0.
-                                dlistx.Pitch = 0.0f;
-                                dlistx.Speed = 1.0f;
-                                dlistx.Accent = 1.0f;
-                                dlistx.Volume = 1.0f;
-                                dlistx.Quality = 1.0f;
-                                float.TryParse(list[3], out dlistx.Pitch);
-                                if (!float.TryParse(list[4], out dlistx.Speed)) dlistx.Speed = 1.0f;
-                                if (!float.TryParse(list[5], out dlistx.Accent)) dlistx.Accent = 1.0f;
-                                if (!float.TryParse(list[6], out dlistx.Volume)) dlistx.Volume = 1.0f;
-                                if (!float.TryParse(list[7], out dlistx.Quality)) dlistx.Quality = 1.0f;
-                                judgeDataList.Add(dlistx);
+                                row.Pitch = 0.0f;
+                                row.Speed = 1.0f;
+                                row.Accent = 1.0f;
+                                row.Volume = 1.0f;
+                                row.Quality = 1.0f;
+                                float.TryParse(list[3], out row.Pitch);
+                                if (!float.TryParse(list[4], out row.Speed)) row.Speed = 1.0f;
+                                if (!float.TryParse(list[5], out row.Accent)) row.Accent = 1.0f;
+                                if (!float.TryParse(list[6], out row.Volume)) row.Volume = 1.0f;
+                                if (!float.TryParse(list[7], out row.Quality)) row.Quality = 1.0f;
+                                judgeDataList.Add(row);
                             }
                         }
                         YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
@@ -205,7 +205,7 @@ namespace Yukarinette.Distribution.Plugin
                 {
                     dtJsonUpdate = finfo.CreationTime;
                 }
-                if (!Jsonloaded || (dtnow3.ToFileTime() != dtJsonUpdate.ToFileTime()))
+                if (!Jsonloaded || (dtPrevJsonUpdate.ToFileTime() != dtJsonUpdate.ToFileTime()))
                 {
                     try
                     {
@@ -244,13 +244,13 @@ namespace Yukarinette.Distribution.Plugin
                 {
                     dtDicUpdate = finfo.CreationTime;
                 }
-                if (!Dicloaded || (dtnow2.ToFileTime() != dtDicUpdate.ToFileTime()))
+                if (!Dicloaded || (dtPrevDicUpdate.ToFileTime() != dtDicUpdate.ToFileTime()))
                 {
                     DicDataList.Clear();
                     StreamReader reader = null;
                     try
                     {
-                        dtDicUpdate = dtnow2; // 一旦戻す
+                        dtDicUpdate = dtPrevDicUpdate; // 一旦戻す
                         reader = new StreamReader(Data.DicFile, System.Text.Encoding.GetEncoding("Shift_JIS"));
                         while (!reader.EndOfStream)
                         {
@@ -288,11 +288,11 @@ namespace Yukarinette.Distribution.Plugin
                 YukarinetteLogger.Instance.Debug("[ERROR] Dic更新確認or読込失敗:" + e.Message);
             }
 
-            string tmptxt = text;
+            string judgeText = text;
             // @マークで始まる発話はスタイル切り替えとして扱う
-            if (tmptxt.Length > 0 && tmptxt.Substring(0, 1) == "@")
+            if (judgeText.Length > 0 && judgeText.Substring(0, 1) == "@")
             {
-                if (tmptxt == "@")
+                if (judgeText == "@")
                 {
                     this.State_VoiceStyle = null;
                 }
@@ -300,13 +300,13 @@ namespace Yukarinette.Distribution.Plugin
                 {
                     // The host may end recognized text with "。", which is dropped from the style
                     // name. "@。" gives an empty style, and the configured style is then used.
-                    if (tmptxt.Substring(tmptxt.Length - 1, 1) == "。")
+                    if (judgeText.Substring(judgeText.Length - 1, 1) == "。")
                     {
-                        this.State_VoiceStyle = tmptxt.Substring(1, tmptxt.Length - 2);
+                        this.State_VoiceStyle = judgeText.Substring(1, judgeText.Length - 2);
                     }
                     else
                     {
-                        this.State_VoiceStyle = tmptxt.Substring(1, tmptxt.Length - 1);
+                        this.State_VoiceStyle = judgeText.Substring(1, judgeText.Length - 1);
                     }
                 }
                 return;
@@ -340,8 +340,8 @@ namespace Yukarinette.Distribution.Plugin
                         // looks for the keyword anywhere in it. Keywords were stored with spaces
                         // removed, so a keyword containing spaces in the file only matches text
                         // without those spaces.
-                        if ((csv.RunMode == 1 && tmptxt == csv.Keyword.TrimStart().TrimEnd()) ||
-                            (csv.RunMode == 2 && tmptxt.IndexOf(csv.Keyword) >= 0))
+                        if ((csv.RunMode == 1 && judgeText == csv.Keyword.TrimStart().TrimEnd()) ||
+                            (csv.RunMode == 2 && judgeText.IndexOf(csv.Keyword) >= 0))
                         {
                             VoiceStyle = csv.StyleMode;
                             Speed = csv.Speed;
@@ -360,11 +360,11 @@ namespace Yukarinette.Distribution.Plugin
                 YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + num + "行):" + e.Message);
                 // If matching fails partway, the style and settings keep whatever values they had
                 // at that point.
-                tmptxt = text;
+                judgeText = text;
             }
 
             // 辞書での変換を実施
-            string[] libraryName = _LibraryName.Split('/');
+            string[] engineAndLibrary = _LibraryName.Split('/');
             // Rules apply in dictionary order, and each one sees the output of the rules before
             // it. Keyword matching above used the text before these rewrites.
             foreach (KeyValuePair<string, string> pair in DicDataList)
@@ -387,26 +387,26 @@ namespace Yukarinette.Distribution.Plugin
                 data["Quality"] = Quality / 2.0f; // 1.0は、0.5のことだったぽ
                 data["NoSettings"] = false;
                 data["Text"] = text;
-                data["Engine1"] = libraryName[1]; // CeVIO_AI,CeVIO_Creative_Studio,AIVOICE_Editor,
-                data["Engine2"] = libraryName[0]; // γ,さとうささら,つくよみちゃん,東北イタコ;
+                data["Engine1"] = engineAndLibrary[1]; // γ,さとうささら,つくよみちゃん,東北イタコ;
+                data["Engine2"] = engineAndLibrary[0]; // CeVIO_AI,CeVIO_Creative_Studio,AIVOICE_Editor,
                 YukarinetteLogger.Instance.Debug("[INFO] Style=" + VoiceStyle);
                 var dic_param = new Dictionary<string, object>();
                 // Only the first preset whose Name matches the style, ignoring spaces, is used.
                 // Every other key in it is sent as an unsigned integer, and values that do not
                 // parse become 0.
-                foreach (Newtonsoft.Json.Linq.JObject Item in ParamDataList)
+                foreach (Newtonsoft.Json.Linq.JObject preset in ParamDataList)
                 {
-                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)Item["Name"]).Replace(" ", "").Trim() + " <> " + VoiceStyle);
-                    if (((string)Item["Name"]).Replace(" ", "").Trim() == VoiceStyle?.Trim())
+                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)preset["Name"]).Replace(" ", "").Trim() + " <> " + VoiceStyle);
+                    if (((string)preset["Name"]).Replace(" ", "").Trim() == VoiceStyle?.Trim())
                     {
-                        foreach (KeyValuePair<string, Newtonsoft.Json.Linq.JToken> keyValue in Item)
+                        foreach (KeyValuePair<string, Newtonsoft.Json.Linq.JToken> keyValue in preset)
                         {
                             YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
-                            uint num2 = 0;
-                            uint.TryParse(keyValue.Value.ToString(), out num2);
+                            uint value = 0;
+                            uint.TryParse(keyValue.Value.ToString(), out value);
                             if (keyValue.Key != "Name")
                             {
-                                dic_param[keyValue.Key] = num2;
+                                dic_param[keyValue.Key] = value;
                             }
                         }
                         break;
@@ -419,8 +419,8 @@ namespace Yukarinette.Distribution.Plugin
                     writer.Write(Newtonsoft.Json.JsonConvert.SerializeObject(data));
                     writer.Close();
                 }
-                var path = "PE";
-                var path1 = "PlayEngine.exe";
+                var playerFolder = "PE";
+                var playerExe = "PlayEngine.exe";
                 // The 64-bit player is chosen when the selected engine reports a 64-bit process or
                 // when the host itself is 64-bit.
                 var engine64 = LibraryNames.Where(item => item.EngineName == (string)data["Engine2"] && item.LibraryName == (string)data["Engine1"])
@@ -428,23 +428,23 @@ namespace Yukarinette.Distribution.Plugin
                 if ((engine64.Count() > 0 && engine64.First()) // Raisに対応している、speechcontrollerの部品が取得できる場合
                     || Environment.Is64BitProcess)
                 {
-                    path = "PE64";
-                    path1 = "PlayEngine64.exe";
+                    playerFolder = "PE64";
+                    playerExe = "PlayEngine64.exe";
                 }
                 // A running player is reused through its local HTTP endpoint. The process name and
                 // port follow the player chosen above: 35741 for 64-bit and 35740 otherwise.
-                if (Process.GetProcessesByName(path == "PE64" ? "PlayEngine64" : "PlayEngine").Length != 0)
+                if (Process.GetProcessesByName(playerFolder == "PE64" ? "PlayEngine64" : "PlayEngine").Length != 0)
                 {
                     using (var request = new HttpRequestMessage())
                     {
-                        int port = path == "PE64" ? 35741 : 35740;
+                        int port = playerFolder == "PE64" ? 35741 : 35740;
                         String baseurl = "http://127.0.0.1:" + port + "/api/play?file=";
                         var url = string.Format(baseurl + "{0}", Uri.EscapeDataString(temppath));
                         request.Method = HttpMethod.Get;
                         request.RequestUri = new Uri(url);
                         // This blocks until the player answers or the ten-second timeout expires.
-                        HttpResponseMessage response1 = netclient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
-                        var result1 = response1.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                        HttpResponseMessage response = netclient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
+                        response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                     }
                 }
                 else
@@ -453,7 +453,7 @@ namespace Yukarinette.Distribution.Plugin
                     // folder with the temp file path as its only quoted argument.
                     Process.Start(new ProcessStartInfo
                     {
-                        FileName = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), path ?? "", path1 ?? ""),
+                        FileName = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), playerFolder ?? "", playerExe ?? ""),
                         Arguments = "\"" + (temppath ?? "") + "\"",
                         CreateNoWindow = true,
                         UseShellExecute = true,
@@ -489,8 +489,6 @@ namespace Yukarinette.Distribution.Plugin
             mConfigManager.Load(this.Name);
 
 
-            // The manager's constructor sets the shared static library name, so the last manager
-            // created determines the engine names for every instance.
             mVoiceroidManager = new AI_MAKI_EN_Manager(this.Name);
 
             YukarinetteLogger.Instance.Debug("end.");

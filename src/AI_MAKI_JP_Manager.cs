@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Text;
-using System.Windows.Controls;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Speech;
@@ -349,8 +348,6 @@ namespace Yukarinette.Distribution.Plugin
             }
 
 
-            //キャラ選択
-            var voiceroids = mVoiceroidName.Split('/');
 
 
             //日本語以外を日本語に変換
@@ -369,7 +366,7 @@ namespace Yukarinette.Distribution.Plugin
             // The name must contain a '/'. The part after it is the library and the part before it
             // is the engine. Without a '/', indexing [1] throws into the catch below and nothing
             // plays.
-            var spEngine  = _LibraryName.Split('/');
+            var engineAndLibrary  = _LibraryName.Split('/');
 
             try
             {
@@ -384,39 +381,39 @@ namespace Yukarinette.Distribution.Plugin
                 data["Quality"] = (Quality / 2.0f);
                 data["NoSettings"] = false;
                 data["Text"] = text;
-                data["Engine1"] = spEngine[1];
-                data["Engine2"] = spEngine[0];
+                data["Engine1"] = engineAndLibrary[1];
+                data["Engine2"] = engineAndLibrary[0];
 
                 YukarinetteLogger.Instance.Debug("[INFO] Style=" + VoiceStyle );
 
-                Dictionary<string, object> TZParam = new Dictionary<string, object>();
+                Dictionary<string, object> voiceParam = new Dictionary<string, object>();
 
-                foreach(JObject styles in ParamDataList){
-                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)styles["Name"]).Replace(" ", "").Trim()+" <> "+VoiceStyle);
+                foreach(JObject preset in ParamDataList){
+                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)preset["Name"]).Replace(" ", "").Trim()+" <> "+VoiceStyle);
                     // Style names are compared with spaces removed, and the first matching preset
                     // wins. Preset values that are not unsigned integers are sent as 0.
-                    if(((string)styles["Name"]).Replace(" ","").Trim() == VoiceStyle?.Trim()){
-                         foreach(var st in styles){
+                    if(((string)preset["Name"]).Replace(" ","").Trim() == VoiceStyle?.Trim()){
+                         foreach(var pair in preset){
                             YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
-                            UInt32 vv = 0;
-                            UInt32.TryParse((st.Value).ToString() ,out vv);
-                            if(st.Key != "Name"){
-                                TZParam[st.Key] = vv;
+                            UInt32 value = 0;
+                            UInt32.TryParse(pair.Value.ToString() ,out value);
+                            if(pair.Key != "Name"){
+                                voiceParam[pair.Key] = value;
                             }
                         }
                         break;
                     }
                 }
                 // The preset is nested as a JSON string, not as an object.
-                data["VoiceParam"] = JsonConvert.SerializeObject(TZParam);
+                data["VoiceParam"] = JsonConvert.SerializeObject(voiceParam);
                 using (StreamWriter writer = new StreamWriter(datafile, false, Encoding.UTF8))
                 {
                     writer.Write(JsonConvert.SerializeObject(data));
                     writer.Close();
                 }
 
-                var enginever = "PE";
-                var engineexe = "PlayEngine.exe";
+                var playerFolder = "PE";
+                var playerExe = "PlayEngine.exe";
                 // The 64-bit engine is chosen if the matched library reports 64-bit or if this
                 // host process is 64-bit. LibraryNames is empty when engine discovery failed, which
                 // leaves the choice to the host.
@@ -426,28 +423,28 @@ namespace Yukarinette.Distribution.Plugin
                 .Select(item => item.Is64BitProcess).First()
                 || Environment.Is64BitProcess)
                 {
-                    enginever = "PE64";
-                    engineexe = "PlayEngine64.exe";
+                    playerFolder = "PE64";
+                    playerExe = "PlayEngine64.exe";
                 }
                 // If the engine is already running, it is told to play over HTTP on a fixed port
                 // chosen by the engine picked above. Otherwise a new engine is started with the
                 // temp file path as its argument.
-                if (Process.GetProcessesByName((enginever == "PE64")? "PlayEngine64":"PlayEngine" ).Length != 0 )
+                if (Process.GetProcessesByName((playerFolder == "PE64")? "PlayEngine64":"PlayEngine" ).Length != 0 )
                 {
                     using (HttpRequestMessage request = new HttpRequestMessage())
                     {
-                        var port = enginever == "PE64" ? 35741 : 35740;
+                        var port = playerFolder == "PE64" ? 35741 : 35740;
                         var url = string.Format("http://127.0.0.1:{0}/api/play?file={1}", port, Uri.EscapeDataString(datafile));
                         request.Method = HttpMethod.Get;
                         request.RequestUri = new Uri(url);
-                        var retaa = netclient.SendAsync(request,HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
+                        var response = netclient.SendAsync(request,HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
                         // The body is read only to complete the request. Its content is not used.
-                        var contentString = retaa.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                        response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                     }
                 }
                 else{
                     Process.Start(new ProcessStartInfo() {
-                        FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),enginever ?? "",engineexe ?? ""),
+                        FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),playerFolder ?? "",playerExe ?? ""),
                         Arguments = "\"" + (datafile??"") + "\"",
                         CreateNoWindow = true,
                         UseShellExecute =true,

@@ -11,12 +11,7 @@ namespace Yukarinette.Distribution.Plugin
     using Speech;
     using Yukarinette.Distribution.Plugin.Core;
     using System.Diagnostics;
-    using System.Runtime.CompilerServices;
     using System.Reflection;
-    using System.Windows.Baml2006;
-    using System.Windows.Markup;
-    using System.Windows;
-    using System.Security.Policy;
 
     #region サンプルCSVDataList
 
@@ -103,7 +98,7 @@ namespace Yukarinette.Distribution.Plugin
             var oldTime = dtUpdate;
             var oldDicTime = dtDicUpdate;
             var oldJsonTime = dtJsonUpdate;
-            string article;
+            string judgeText;
 
             try
             {
@@ -139,39 +134,39 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 split.Add("");
                             }
-                            var data = new CSVDataList();
+                            var rule = new CSVDataList();
 
                             // A line needs both a mode and a keyword. Modes other than 完全 (exact,
                             // 1) and 一部 (partial, 2) become 0, and mode 0 never matches.
                             if ((!string.IsNullOrEmpty(split[0]) && !string.IsNullOrEmpty(split[1])))
                             {
-                                data.RunMode = 0;
+                                rule.RunMode = 0;
                                 if (split[0].Trim() == "完全")
                                 {
-                                    data.RunMode = 1;
+                                    rule.RunMode = 1;
                                 }
                                 if (split[0].Trim() == "一部")
                                 {
-                                    data.RunMode = 2;
+                                    rule.RunMode = 2;
                                 }
 
                                 split[1] = split[1].Replace(" ", "");
-                                data.Keyword = split[1];
-                                data.StyleMode = split[2];
-                                data.Pitch = 0;
-                                data.Speed = 1.0f;
-                                data.Accent = 1.0f;
-                                data.Volume = 1.0f;
-                                data.Quality = 1.0f;
+                                rule.Keyword = split[1];
+                                rule.StyleMode = split[2];
+                                rule.Pitch = 0;
+                                rule.Speed = 1.0f;
+                                rule.Accent = 1.0f;
+                                rule.Volume = 1.0f;
+                                rule.Quality = 1.0f;
                                 // If TryParse fails it writes 0, and the default set above is put
                                 // back, so an empty column gives 1.0.
-                                float.TryParse(split[3], out data.Pitch);
-                                if (!float.TryParse(split[4], out data.Speed)) data.Speed = 1.0f;
-                                if (!float.TryParse(split[5], out data.Accent)) data.Accent = 1.0f;
-                                if (!float.TryParse(split[6], out data.Volume)) data.Volume = 1.0f;
-                                if (!float.TryParse(split[7], out data.Quality)) data.Quality = 1.0f;
+                                float.TryParse(split[3], out rule.Pitch);
+                                if (!float.TryParse(split[4], out rule.Speed)) rule.Speed = 1.0f;
+                                if (!float.TryParse(split[5], out rule.Accent)) rule.Accent = 1.0f;
+                                if (!float.TryParse(split[6], out rule.Volume)) rule.Volume = 1.0f;
+                                if (!float.TryParse(split[7], out rule.Quality)) rule.Quality = 1.0f;
 
-                                judgeDataList.Add(data);
+                                judgeDataList.Add(rule);
                             }
                         }
 
@@ -300,22 +295,22 @@ namespace Yukarinette.Distribution.Plugin
                 YukarinetteLogger.Instance.Debug("[ERROR] Dic更新確認or読込失敗:" + ex.Message);
             }
 
-            article = text;
+            judgeText = text;
             // Text starting with "@" is not spoken. It sets the sticky voice style used until a
             // bare "@" clears it. A trailing "。" is dropped, so "@abc。" sets "abc".
-            if (article.Length > 0 && article.Substring(0, 1) == "@")
+            if (judgeText.Length > 0 && judgeText.Substring(0, 1) == "@")
             {
-                if (article == "@")
+                if (judgeText == "@")
                 {
                     State_VoiceStyle = null;
                     return;
                 }
-                if (article.Substring(article.Length - 1, 1) == "。")
+                if (judgeText.Substring(judgeText.Length - 1, 1) == "。")
                 {
-                    State_VoiceStyle = article.Substring(1, article.Length - 2);
+                    State_VoiceStyle = judgeText.Substring(1, judgeText.Length - 2);
                     return;
                 }
-                State_VoiceStyle = article.Substring(1, article.Length - 1);
+                State_VoiceStyle = judgeText.Substring(1, judgeText.Length - 1);
                 return;
             }
 
@@ -334,21 +329,21 @@ namespace Yukarinette.Distribution.Plugin
             {
                 lock (judgeDataList)
                 {
-                    foreach (var data in judgeDataList)
+                    foreach (var rule in judgeDataList)
                     {
                         cnt++;
-                        if (data.RunMode != 0)
+                        if (rule.RunMode != 0)
                         {
                             // Rules are checked in file order and the first match wins. Partial
                             // mode matches the keyword anywhere in the text.
-                            if ((data.RunMode == 1 && article == data.Keyword.TrimStart().TrimEnd()) || (data.RunMode == 2 && article.IndexOf(data.Keyword) >= 0))
+                            if ((rule.RunMode == 1 && judgeText == rule.Keyword.TrimStart().TrimEnd()) || (rule.RunMode == 2 && judgeText.IndexOf(rule.Keyword) >= 0))
                             {
-                                l_VoiceStyle = data.StyleMode;
-                                l_Speed = data.Speed;
-                                l_Pitch = data.Pitch;
-                                l_Accent = data.Accent;
-                                l_Volume = data.Volume;
-                                l_Quality = data.Quality;
+                                l_VoiceStyle = rule.StyleMode;
+                                l_Speed = rule.Speed;
+                                l_Pitch = rule.Pitch;
+                                l_Accent = rule.Accent;
+                                l_Volume = rule.Volume;
+                                l_Quality = rule.Quality;
                                 YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + cnt.ToString() + "行): 認識文字＝" + text);
                                 break;
                             }
@@ -359,7 +354,7 @@ namespace Yukarinette.Distribution.Plugin
             catch (Exception ex)
             {
                 YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + cnt.ToString() + "行):" + ex.Message);
-                article = text;
+                judgeText = text;
             }
 
             // Substitutions apply in dictionary order, so an earlier replacement can feed a later
@@ -371,32 +366,32 @@ namespace Yukarinette.Distribution.Plugin
             if (Data.FixEnglish) text = RomaConvert.RomaToHira(text);
             text += Data.FixLastword;
 
-            var eng = _LibraryName.Split('/');
+            var engineAndLibrary = _LibraryName.Split('/');
             try
             {
                 var tmpFile = System.IO.Path.GetTempFileName();
 
-                var dic = new Dictionary<string, object>();
-                dic["Speed"] = l_Speed;
+                var data = new Dictionary<string, object>();
+                data["Speed"] = l_Speed;
                 // Example: a configured pitch of 1.0 gives 0.0 and 2.0 gives 0.5.
-                dic["Pitch"] = (l_Pitch / 2) - 0.5f;
-                dic["Accent"] = l_Accent;
-                dic["Volume"] = l_Volume;
+                data["Pitch"] = (l_Pitch / 2) - 0.5f;
+                data["Accent"] = l_Accent;
+                data["Volume"] = l_Volume;
                 // Example: a quality of 1.0 gives 0.5.
-                dic["Quality"] = l_Quality / 2;
-                dic["NoSettings"] = false;
-                dic["Text"] = text;
-                dic["Engine1"] = eng[1];
-                dic["Engine2"] = eng[0];
+                data["Quality"] = l_Quality / 2;
+                data["NoSettings"] = false;
+                data["Text"] = text;
+                data["Engine1"] = engineAndLibrary[1];
+                data["Engine2"] = engineAndLibrary[0];
                 YukarinetteLogger.Instance.Debug("[INFO] Style=" + l_VoiceStyle);
                 var param = new Dictionary<string, object>();
-                foreach (JObject jj in ParamDataList)
+                foreach (JObject preset in ParamDataList)
                 {
-                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)jj["Name"]).Replace(" ", "").Trim() + " <> " + l_VoiceStyle);
+                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)preset["Name"]).Replace(" ", "").Trim() + " <> " + l_VoiceStyle);
                     // If l_VoiceStyle is null, no preset matches.
-                    if (((string)jj["Name"]).Replace(" ", "").Trim() == l_VoiceStyle?.Trim())
+                    if (((string)preset["Name"]).Replace(" ", "").Trim() == l_VoiceStyle?.Trim())
                     {
-                        foreach (var kv in jj)
+                        foreach (var kv in preset)
                         {
                             YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
                             UInt32 iValue = 0;
@@ -407,30 +402,30 @@ namespace Yukarinette.Distribution.Plugin
                         break;
                     }
                 }
-                dic["VoiceParam"] = JsonConvert.SerializeObject(param);
+                data["VoiceParam"] = JsonConvert.SerializeObject(param);
                 using (StreamWriter sw = new StreamWriter(tmpFile, false, Encoding.UTF8))
                 {
-                    sw.Write(JsonConvert.SerializeObject(dic));
+                    sw.Write(JsonConvert.SerializeObject(data));
                     sw.Close();
                 }
                 
-                var sSel = "PE";
-                var sFile = "PlayEngine.exe";
+                var playerFolder = "PE";
+                var playerExe = "PlayEngine.exe";
                 // The 64-bit helper is used if the engine is reported as 64-bit or if this process
                 // itself is 64-bit.
-                var l_Is64BitProcess = LibraryNames.Where(item => (item.EngineName == (dic["Engine2"].ToString()) && item.LibraryName == (dic["Engine1"].ToString()))).Select(item => item.Is64BitProcess);
+                var l_Is64BitProcess = LibraryNames.Where(item => (item.EngineName == (data["Engine2"].ToString()) && item.LibraryName == (data["Engine1"].ToString()))).Select(item => item.Is64BitProcess);
 
                 if ((l_Is64BitProcess.Count() > 0 && l_Is64BitProcess.First()) || Environment.Is64BitProcess)
                 {
-                    sSel = "PE64";
-                    sFile = "PlayEngine64.exe";
+                    playerFolder = "PE64";
+                    playerExe = "PlayEngine64.exe";
                 }
                 // The running check and the port follow the helper chosen above.
-                if (Process.GetProcessesByName(sSel == "PE64" ? "PlayEngine64" : "PlayEngine").Length > 0)
+                if (Process.GetProcessesByName(playerFolder == "PE64" ? "PlayEngine64" : "PlayEngine").Length > 0)
                 {
                     using (var requestMessage = new HttpRequestMessage())
                     {
-                        var port = sSel == "PE64" ? "35741" : "35740";
+                        var port = playerFolder == "PE64" ? "35741" : "35740";
                         // The temp file path is passed escaped as a query value. The helper
                         // reads its settings and text from that file.
                         string requestUri = $"http://127.0.0.1:{port}/api/play?file={Uri.EscapeDataString(tmpFile)}";
@@ -438,7 +433,7 @@ namespace Yukarinette.Distribution.Plugin
                         requestMessage.RequestUri = new Uri(requestUri);
 
                         var resMessage = netclient.SendAsync(requestMessage, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
-                        var res = resMessage.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                        resMessage.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                     }
                 }
                 else
@@ -447,7 +442,7 @@ namespace Yukarinette.Distribution.Plugin
                     // argument.
                     Process.Start(new ProcessStartInfo()
                     {
-                        FileName = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), sSel, sFile), // 起動したいアプリケーション
+                        FileName = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), playerFolder, playerExe), // 起動したいアプリケーション
                         Arguments = "\"" + tmpFile + "\"", // 引数 ＝ 一時ファイル名
                         CreateNoWindow = true, // コンソールウィンドウを開かない
                         UseShellExecute = true, //シェル機能を使用する

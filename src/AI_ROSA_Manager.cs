@@ -193,9 +193,8 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 using (StreamReader sr = new StreamReader(jsonPath, Encoding.UTF8))
                                 {
-                                    var ParamDataList1 = Newtonsoft.Json.JsonConvert.DeserializeObject<List<object>>(sr.ReadToEnd()) ?? new List<object>();
                                     // A missing file leaves the previous presets in place.
-                                    ParamDataList = ParamDataList1;
+                                    ParamDataList = Newtonsoft.Json.JsonConvert.DeserializeObject<List<object>>(sr.ReadToEnd()) ?? new List<object>();
                                 }
                             }
                         }
@@ -251,26 +250,26 @@ namespace Yukarinette.Distribution.Plugin
                 catch (Exception ex) { YukarinetteLogger.Instance.Debug("[ERROR] Dic更新確認or読込失敗:" + ex.Message); }
             }
 
-            var Addsign = text;
+            var judgeText = text;
             // "@" alone clears the fixed style. "@X" or "@X。" fixes style X for later texts, with
             // the trailing full stop removed; for example, "@happy。" gives "happy".
-            if ((Addsign.Length > 0) && (Addsign.Substring(0, 1) == "@"))
+            if ((judgeText.Length > 0) && (judgeText.Substring(0, 1) == "@"))
             {
                 //コマンドのみの場合は固定解除
-                if (Addsign == "@")
+                if (judgeText == "@")
                 {
                     State_VoiceStyle = null;
                     return;
                 }
                 //@の場合は、固定する。
-                if (Addsign.Substring(Addsign.Length - 1, 1) == "。")
+                if (judgeText.Substring(judgeText.Length - 1, 1) == "。")
                 {
-                    State_VoiceStyle = Addsign.Substring(1, Addsign.Length - 2);
+                    State_VoiceStyle = judgeText.Substring(1, judgeText.Length - 2);
                     return;
                 }
                 else
                 {
-                    State_VoiceStyle = Addsign.Substring(1, Addsign.Length - 1);
+                    State_VoiceStyle = judgeText.Substring(1, judgeText.Length - 1);
                     return;
                 }
             }
@@ -279,7 +278,7 @@ namespace Yukarinette.Distribution.Plugin
                 // matching keyword row below still overrides both.
                 var VoiceStyle = String.IsNullOrEmpty(State_VoiceStyle) ? Data.VoiceStyle : State_VoiceStyle;
                 var SPEED = Data.Speed;
-                var HIGH = Data.Pitch;
+                var PITCH = Data.Pitch;
                 var ACCENT = Data.Accent;
                 var VOLUME = Data.Volume;
                 var QUALITY = Data.Quality;
@@ -297,12 +296,12 @@ namespace Yukarinette.Distribution.Plugin
                             if (element.RunMode != 0)
                             {
                                 //完全か一部かをチェック
-                                if ((element.RunMode == 1) && (Addsign == element.Keyword.TrimStart().TrimEnd())
-                                    || (element.RunMode == 2) && (Addsign.IndexOf(element.Keyword) >= 0))
+                                if ((element.RunMode == 1) && (judgeText == element.Keyword.TrimStart().TrimEnd())
+                                    || (element.RunMode == 2) && (judgeText.IndexOf(element.Keyword) >= 0))
                                 {
                                     VoiceStyle = element.StyleMode;
                                     SPEED = element.Speed;
-                                    HIGH = element.Pitch;
+                                    PITCH = element.Pitch;
                                     ACCENT = element.Accent;
                                     VOLUME = element.Volume;
                                     QUALITY = element.Quality;
@@ -313,17 +312,17 @@ namespace Yukarinette.Distribution.Plugin
                         }
                     }
                 }
-                catch (Exception ex) { YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + rownum + "行):" + ex.Message); Addsign = text; }
+                catch (Exception ex) { YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + rownum + "行):" + ex.Message); judgeText = text; }
                 {
                     // Replacements run in the order the dictionary was filled, so an earlier
                     // replacement can change what a later one matches.
-                    foreach (KeyValuePair<String, String> now in DicDataList)
+                    foreach (KeyValuePair<String, String> entry in DicDataList)
                     {
-                        text = text.Replace(now.Key, now.Value);
+                        text = text.Replace(entry.Key, entry.Value);
                     }
                     if (Data.FixEnglish == true) { text = Core.RomaConvert.RomaToHira(text); }
                     text = text + Data.FixLastword; //末尾調整
-                    String[] tempLibrary = _LibraryName.Split('/');
+                    String[] engineAndLibrary = _LibraryName.Split('/');
 
                     try
                     {
@@ -332,36 +331,36 @@ namespace Yukarinette.Distribution.Plugin
                         data["Speed"] = SPEED;
                         // Maps the 0-based pitch into the engine's range. For example, 1.0 becomes
                         // 0.0 and 0.0 becomes -0.5.
-                        data["Pitch"] = HIGH / 2f - 0.5f;
+                        data["Pitch"] = PITCH / 2f - 0.5f;
                         data["Accent"] = ACCENT;
                         data["Volume"] = VOLUME;
                         // Halves the quality value, so the default 1.0 is sent as 0.5.
                         data["Quality"] = QUALITY / 2f;
                         data["NoSettings"] = false;
                         data["Text"] = text;
-                        data["Engine1"] = tempLibrary[1];
-                        data["Engine2"] = tempLibrary[0];
+                        data["Engine1"] = engineAndLibrary[1];
+                        data["Engine2"] = engineAndLibrary[0];
                         YukarinetteLogger.Instance.Debug("[INFO] Style=" + VoiceStyle);
                         {
-                            Dictionary<String, object> data1 = new Dictionary<String, object>();
+                            Dictionary<String, object> voiceParam = new Dictionary<String, object>();
                             // Only the first preset whose Name matches the style, with spaces
                             // removed, is used. A value that is not an unsigned integer is sent as
                             // 0.
-                            foreach (JObject json in ParamDataList)
+                            foreach (JObject preset in ParamDataList)
                             {
-                                YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((String)json["Name"]).Replace(" ", "").Trim() + " <> " + VoiceStyle);
+                                YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((String)preset["Name"]).Replace(" ", "").Trim() + " <> " + VoiceStyle);
                                 // VoiceStyle is null when neither the configuration nor a rule
                                 // gives a style. No preset then matches.
-                                if (((String)json["Name"]).Replace(" ", "").Trim() == VoiceStyle?.Trim())
+                                if (((String)preset["Name"]).Replace(" ", "").Trim() == VoiceStyle?.Trim())
                                 {
-                                    foreach (var pair in json)
+                                    foreach (var pair in preset)
                                     {
                                         YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
                                         uint valNum = 0;
                                         uint.TryParse(pair.Value.ToString(), out valNum);
                                         if (pair.Key != "Name")
                                         {
-                                            data1[pair.Key] = valNum;
+                                            voiceParam[pair.Key] = valNum;
                                         }
                                     }
                                     break;
@@ -369,7 +368,7 @@ namespace Yukarinette.Distribution.Plugin
                             }
                             // The preset is nested as a JSON string inside the job, not as an
                             // object.
-                            data["VoiceParam"] = Newtonsoft.Json.JsonConvert.SerializeObject(data1);
+                            data["VoiceParam"] = Newtonsoft.Json.JsonConvert.SerializeObject(voiceParam);
                         }
 
                         // The job file is fully written and closed before the engine is told its

@@ -112,26 +112,26 @@ namespace Yukarinette.Distribution.Plugin
 
             // The previous timestamps are kept so a file is reloaded only when its write time
             // differs from the one seen on the last call.
-            DateTime work_dt = dtUpdate;
-            DateTime work_ddt = dtDicUpdate;
-            DateTime work_djt = dtJsonUpdate;
+            DateTime dtPrevUpdate = dtUpdate;
+            DateTime dtPrevDicUpdate = dtDicUpdate;
+            DateTime dtPrevJsonUpdate = dtJsonUpdate;
 
             //CSV更新判断
             try
             {
-                FileInfo LastinFile = new FileInfo(Data.CSVFile);
+                FileInfo fileInfo = new FileInfo(Data.CSVFile);
                 try
                 {
-                    dtUpdate = LastinFile.LastWriteTime;
+                    dtUpdate = fileInfo.LastWriteTime;
                 }
                 catch (Exception)
                 {
-                    dtUpdate = LastinFile.CreationTime;
+                    dtUpdate = fileInfo.CreationTime;
                 }
                 // A missing file gives FileInfo a fixed placeholder time rather than an exception,
                 // so the StreamReader below throws, the error is logged and CSVloaded is still
                 // set, leaving the rules empty until the time changes.
-                if (!CSVloaded || work_dt.ToFileTime() != dtUpdate.ToFileTime())
+                if (!CSVloaded || dtPrevUpdate.ToFileTime() != dtUpdate.ToFileTime())
                 {
                     judgeDataList.Clear();
                     StreamReader sr = null;
@@ -139,7 +139,7 @@ namespace Yukarinette.Distribution.Plugin
                     {
                         // This puts back the old timestamp, so the comparison on the next call
                         // sees a change again and the CSV is read on every utterance.
-                        dtUpdate = work_dt;
+                        dtUpdate = dtPrevUpdate;
                         sr = new StreamReader(Data.CSVFile, Encoding.GetEncoding("Shift_JIS"));
                         while (!sr.EndOfStream)
                         {
@@ -153,38 +153,38 @@ namespace Yukarinette.Distribution.Plugin
                             {
                                 data.Add("");
                             }
-                            CSVDataList CSVDataListDay = new CSVDataList();
+                            CSVDataList row = new CSVDataList();
                             if (!String.IsNullOrEmpty(data[0]) && !String.IsNullOrEmpty(data[1]))
                             {
-                                CSVDataListDay.RunMode = 0;
+                                row.RunMode = 0;
                                 // "完全" means an exact match of the whole text and "一部" a substring
                                 // match; any other mode leaves RunMode at 0, and such rows are
                                 // skipped when matching.
                                 if (data[0].Trim() == "完全")
                                 {
-                                    CSVDataListDay.RunMode = 1;
+                                    row.RunMode = 1;
                                 }
                                 if (data[0].Trim() == "一部")
                                 {
-                                    CSVDataListDay.RunMode = 2;
+                                    row.RunMode = 2;
                                 }
                                 data[1] = data[1].Replace(" ", "");
-                                CSVDataListDay.Keyword = data[1];
-                                CSVDataListDay.StyleMode = data[2];
-                                CSVDataListDay.Pitch = 0.0f;
-                                CSVDataListDay.Speed = 1.0f;
-                                CSVDataListDay.Accent = 1.0f;
-                                CSVDataListDay.Volume = 1.0f;
-                                CSVDataListDay.Quality = 1.0f;
+                                row.Keyword = data[1];
+                                row.StyleMode = data[2];
+                                row.Pitch = 0.0f;
+                                row.Speed = 1.0f;
+                                row.Accent = 1.0f;
+                                row.Volume = 1.0f;
+                                row.Quality = 1.0f;
                                 // TryParse writes 0 when it fails, so a blank or bad field gets the
                                 // default set above back; for example, an empty speed field makes
                                 // the speed 1.
-                                float.TryParse(data[3], out CSVDataListDay.Pitch);
-                                if (!float.TryParse(data[4], out CSVDataListDay.Speed)) CSVDataListDay.Speed = 1.0f;
-                                if (!float.TryParse(data[5], out CSVDataListDay.Accent)) CSVDataListDay.Accent = 1.0f;
-                                if (!float.TryParse(data[6], out CSVDataListDay.Volume)) CSVDataListDay.Volume = 1.0f;
-                                if (!float.TryParse(data[7], out CSVDataListDay.Quality)) CSVDataListDay.Quality = 1.0f;
-                                judgeDataList.Add(CSVDataListDay);
+                                float.TryParse(data[3], out row.Pitch);
+                                if (!float.TryParse(data[4], out row.Speed)) row.Speed = 1.0f;
+                                if (!float.TryParse(data[5], out row.Accent)) row.Accent = 1.0f;
+                                if (!float.TryParse(data[6], out row.Volume)) row.Volume = 1.0f;
+                                if (!float.TryParse(data[7], out row.Quality)) row.Quality = 1.0f;
+                                judgeDataList.Add(row);
                             }
                         }
                         YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
@@ -213,19 +213,19 @@ namespace Yukarinette.Distribution.Plugin
                 string JsonPath = System.IO.Path.Combine(
                     System.IO.Path.GetDirectoryName(Environment.GetCommandLineArgs()[0]),
                     "CeVIOPreset.json");
-                FileInfo LastinFile = new FileInfo(JsonPath);
+                FileInfo fileInfo = new FileInfo(JsonPath);
                 try
                 {
-                    dtJsonUpdate = LastinFile.LastWriteTime;
+                    dtJsonUpdate = fileInfo.LastWriteTime;
                 }
                 catch (Exception)
                 {
-                    dtJsonUpdate = LastinFile.CreationTime;
+                    dtJsonUpdate = fileInfo.CreationTime;
                 }
 
                 // The preset list is replaced only when the file exists and parses; otherwise the
                 // earlier list stays in use.
-                if (!Jsonloaded || work_djt.ToFileTime() != dtJsonUpdate.ToFileTime())
+                if (!Jsonloaded || dtPrevJsonUpdate.ToFileTime() != dtJsonUpdate.ToFileTime())
                 {
                     try
                     {
@@ -253,16 +253,16 @@ namespace Yukarinette.Distribution.Plugin
             // 辞書ファイル更新判断
             try
             {
-                FileInfo LastinDicFile = new FileInfo(Data.DicFile);
+                FileInfo dicFileInfo = new FileInfo(Data.DicFile);
                 try
                 {
-                    dtDicUpdate = LastinDicFile.LastWriteTime;
+                    dtDicUpdate = dicFileInfo.LastWriteTime;
                 }
                 catch (Exception)
                 {
-                    dtDicUpdate = LastinDicFile.CreationTime;
+                    dtDicUpdate = dicFileInfo.CreationTime;
                 }
-                if (!Dicloaded || work_ddt.ToFileTime() != dtDicUpdate.ToFileTime())
+                if (!Dicloaded || dtPrevDicUpdate.ToFileTime() != dtDicUpdate.ToFileTime())
                 {
                     DicDataList.Clear();
                     StreamReader sr = null;
@@ -270,7 +270,7 @@ namespace Yukarinette.Distribution.Plugin
                     {
                         // As with the CSV, the old timestamp is put back, so the dictionary is
                         // cleared and read again on every call.
-                        dtDicUpdate = work_ddt;
+                        dtDicUpdate = dtPrevDicUpdate;
                         sr = new StreamReader(Data.DicFile, Encoding.GetEncoding("Shift_JIS"));
                         while (!sr.EndOfStream)
                         {
@@ -335,7 +335,7 @@ namespace Yukarinette.Distribution.Plugin
             float pitch = Data.Pitch;
             float accent = Data.Accent;
             float volume = Data.Volume;
-            float emotion = Data.Quality;
+            float quality = Data.Quality;
 
             // スペース除去
             style = style?.Replace(" ", "");
@@ -347,22 +347,22 @@ namespace Yukarinette.Distribution.Plugin
                 // values, not just the style.
                 lock(judgeDataList)
                 {
-                    foreach (CSVDataList items in judgeDataList)
+                    foreach (CSVDataList rule in judgeDataList)
                     {
                         cnt++;
-                        if (items.RunMode != 0)
+                        if (rule.RunMode != 0)
                         {
                             // Only the rule keyword is trimmed, so the exact match fails when the
                             // recognised text has spaces around it.
-                            if ((items.RunMode == 1 && worktext == items.Keyword.TrimStart().TrimEnd()) ||
-                                (items.RunMode == 2 && worktext.IndexOf(items.Keyword) >= 0))
+                            if ((rule.RunMode == 1 && worktext == rule.Keyword.TrimStart().TrimEnd()) ||
+                                (rule.RunMode == 2 && worktext.IndexOf(rule.Keyword) >= 0))
                             {
-                                style = items.StyleMode;
-                                speed = items.Speed;
-                                pitch = items.Pitch;
-                                accent = items.Accent;
-                                volume = items.Volume;
-                                emotion = items.Quality;
+                                style = rule.StyleMode;
+                                speed = rule.Speed;
+                                pitch = rule.Pitch;
+                                accent = rule.Accent;
+                                volume = rule.Volume;
+                                quality = rule.Quality;
                                 YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + cnt.ToString() + "行): 認識文字＝" + text);
                                 break;
                             }
@@ -394,8 +394,8 @@ namespace Yukarinette.Distribution.Plugin
             text = text + Data.FixLastword;
 
             // The plug-in name is expected to look like "engine/library"; with no "/",
-            // LibraryName_worktext[1] throws and nothing is played.
-            string[] LibraryName_worktext = _LibraryName.Split('/');
+            // engineAndLibrary[1] throws and nothing is played.
+            string[] engineAndLibrary = _LibraryName.Split('/');
 
             //再生エンジン実行
             try
@@ -409,37 +409,37 @@ namespace Yukarinette.Distribution.Plugin
                 valuesPEAPI["Pitch"] = pitch / 2 - 0.5f;
                 valuesPEAPI["Accent"] = accent;
                 valuesPEAPI["Volume"] = volume;
-                valuesPEAPI["Quality"] = emotion / 2;
+                valuesPEAPI["Quality"] = quality / 2;
                 valuesPEAPI["NoSettings"] = false;
                 valuesPEAPI["Text"] = text;
-                valuesPEAPI["Engine1"] = LibraryName_worktext[1];
-                valuesPEAPI["Engine2"] = LibraryName_worktext[0];
+                valuesPEAPI["Engine1"] = engineAndLibrary[1];
+                valuesPEAPI["Engine2"] = engineAndLibrary[0];
 
                 YukarinetteLogger.Instance.Debug("[INFO] Style=" + style);
-                Dictionary<string, object> strings = new Dictionary<string, object>();
+                Dictionary<string, object> voiceParam = new Dictionary<string, object>();
                 // A preset whose Name matches the style, with spaces removed, supplies the voice
                 // parameters; a value that is not an unsigned integer is sent as 0.
-                foreach (JObject dic in ParamDataList)
+                foreach (JObject preset in ParamDataList)
                 {
-                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)dic["Name"]).Replace(" ", "").Trim() + " <> " + style);
+                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)preset["Name"]).Replace(" ", "").Trim() + " <> " + style);
                     // When no style is configured or matched, style is null here and no preset
                     // matches.
-                    if (((string)dic["Name"]).Replace(" ", "").Trim() == style?.Trim())
+                    if (((string)preset["Name"]).Replace(" ", "").Trim() == style?.Trim())
                     {
-                        foreach (KeyValuePair<string, JToken> entry in dic)
+                        foreach (KeyValuePair<string, JToken> entry in preset)
                         {
                             YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
-                            uint workvalue = 0;
-                            uint.TryParse(((object)entry.Value).ToString(), out workvalue);
+                            uint value = 0;
+                            uint.TryParse(entry.Value.ToString(), out value);
                             if (entry.Key != "Name")
                             {
-                                strings[entry.Key] = workvalue;
+                                voiceParam[entry.Key] = value;
                             }
                         }
                         break;
                     }
                 }
-                valuesPEAPI["VoiceParam"] = JsonConvert.SerializeObject(strings);
+                valuesPEAPI["VoiceParam"] = JsonConvert.SerializeObject(voiceParam);
 
                 using (var stream = new StreamWriter(filePath, false, Encoding.UTF8))
                 {
@@ -475,7 +475,7 @@ namespace Yukarinette.Distribution.Plugin
                         var response = this.netclient.SendAsync(httpRequest, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
                         // Reading the body waits until the play engine answers, so utterances are
                         // handled one after another on this path.
-                        var result = response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                        response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                     }
                 }
                 else
