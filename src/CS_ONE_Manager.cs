@@ -162,34 +162,34 @@ namespace Yukarinette.Distribution.Plugin
                         {
                             var line = sr.ReadLine().Replace("\"", "").Split(',').ToList();
                             while (line.Count < 9) line.Add("");
-                            CSVDataList tmp = new CSVDataList();
+                            CSVDataList row = new CSVDataList();
                             // Rows with an empty mode or keyword are skipped. An unknown mode
                             // still loads, with RunMode 0, and never matches.
                             if (!string.IsNullOrEmpty(line[0]) && !string.IsNullOrEmpty(line[1]))
                             {
-                                tmp.RunMode = 0;
-                                if (line[0].Trim() == "完全") tmp.RunMode = 1;
-                                if (line[0].Trim() == "一部") tmp.RunMode = 2;
+                                row.RunMode = 0;
+                                if (line[0].Trim() == "完全") row.RunMode = 1;
+                                if (line[0].Trim() == "一部") row.RunMode = 2;
                                 // Drops only ASCII spaces. Full-width spaces stay in the keyword.
                                 line[1] = line[1].Replace(" ", ""); //半角全角OK
-                                tmp.Keyword = line[1];
-                                tmp.StyleMode = line[2];
-                                tmp.Pitch = 0;
-                                tmp.Speed = 1;
-                                tmp.Accent = 1;
-                                tmp.Volume = 1;
-                                tmp.Quality = 1;
+                                row.Keyword = line[1];
+                                row.StyleMode = line[2];
+                                row.Pitch = 0;
+                                row.Speed = 1;
+                                row.Accent = 1;
+                                row.Volume = 1;
+                                row.Quality = 1;
                                 // TryParse writes 0 on failure, so an empty or bad cell gets the
                                 // default set above back. For example, an empty speed cell
                                 // yields speed 1.
-                                float.TryParse(line[3], out tmp.Pitch);
-                                if (!float.TryParse(line[4], out tmp.Speed)) tmp.Speed = 1;
-                                if (!float.TryParse(line[5], out tmp.Accent)) tmp.Accent = 1;
-                                if (!float.TryParse(line[6], out tmp.Volume)) tmp.Volume = 1;
-                                if (!float.TryParse(line[7], out tmp.Quality)) tmp.Quality = 1;
+                                float.TryParse(line[3], out row.Pitch);
+                                if (!float.TryParse(line[4], out row.Speed)) row.Speed = 1;
+                                if (!float.TryParse(line[5], out row.Accent)) row.Accent = 1;
+                                if (!float.TryParse(line[6], out row.Volume)) row.Volume = 1;
+                                if (!float.TryParse(line[7], out row.Quality)) row.Quality = 1;
 
 
-                                judgeDataList.Add(tmp);
+                                judgeDataList.Add(row);
                             }
                         }
                         YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
@@ -336,26 +336,26 @@ namespace Yukarinette.Distribution.Plugin
             }
 
 
-            var mSourceText = text;  //判定用元データ
+            var judgeText = text;  //判定用元データ
 
             // 話者切り替え指示語
-            if (mSourceText.Length > 0 && mSourceText.Substring(0, 1) == "@" )
+            if (judgeText.Length > 0 && judgeText.Substring(0, 1) == "@" )
             {
                 // A lone "@" clears the style so the configured default is used again.
-                if (mSourceText == "@")
+                if (judgeText == "@")
                 {
                     State_VoiceStyle = null;
                     return;
                 }
 
                 // Strips a trailing Japanese full stop. Example: "@abc。" sets the style to "abc".
-                if (mSourceText.Substring(mSourceText.Length - 1, 1) == "。" )
+                if (judgeText.Substring(judgeText.Length - 1, 1) == "。" )
                 {
-                    State_VoiceStyle = mSourceText.Substring(1, mSourceText.Length - 2);
+                    State_VoiceStyle = judgeText.Substring(1, judgeText.Length - 2);
                 }
                 else
                 {
-                    State_VoiceStyle = mSourceText.Substring(1, mSourceText.Length - 1);
+                    State_VoiceStyle = judgeText.Substring(1, judgeText.Length - 1);
                 }
                 return;
             }
@@ -366,16 +366,16 @@ namespace Yukarinette.Distribution.Plugin
 
 
             //判定
-            string mVoiceStyle = string.IsNullOrEmpty(State_VoiceStyle) ? Data.VoiceStyle: State_VoiceStyle;
-            float mSpeed = Data.Speed;
-            float mPitch = Data.Pitch;
-            float mAccent = Data.Accent;
-            float mVolume = Data.Volume;
-            float mQuality = Data.Quality;
+            string voiceStyle = string.IsNullOrEmpty(State_VoiceStyle) ? Data.VoiceStyle: State_VoiceStyle;
+            float speed = Data.Speed;
+            float pitch = Data.Pitch;
+            float accent = Data.Accent;
+            float volume = Data.Volume;
+            float quality = Data.Quality;
 
 
             // 話者指定生パラメータ
-            mVoiceStyle = mVoiceStyle?.Replace(" ", "");
+            voiceStyle = voiceStyle?.Replace(" ", "");
 
             // Counts rows checked so far, so logs can name the matching or failing CSV row.
             int CheckLine = 0;
@@ -386,21 +386,21 @@ namespace Yukarinette.Distribution.Plugin
                 {
 
                     // The first matching row wins, so row order in the CSV sets priority.
-                    foreach (var x in judgeDataList)
+                    foreach (var rule in judgeDataList)
                     {
                         CheckLine++;
-                        if (x.RunMode != 0)
+                        if (rule.RunMode != 0)
                         {
 
 
-                            if (x.RunMode == 1 && mSourceText == x.Keyword.TrimStart().TrimEnd())
+                            if (rule.RunMode == 1 && judgeText == rule.Keyword.TrimStart().TrimEnd())
                             { // 完全一致
-                                mVoiceStyle = x.StyleMode;
-                                mSpeed = x.Speed;
-                                mPitch = x.Pitch;
-                                mAccent = x.Accent;
-                                mVolume = x.Volume;
-                                mQuality = x.Quality;
+                                voiceStyle = rule.StyleMode;
+                                speed = rule.Speed;
+                                pitch = rule.Pitch;
+                                accent = rule.Accent;
+                                volume = rule.Volume;
+                                quality = rule.Quality;
 
                                 YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + CheckLine.ToString() + "行): 認識文字＝" + text);
 
@@ -410,14 +410,14 @@ namespace Yukarinette.Distribution.Plugin
 
                             // A contains-test on the raw text. An empty keyword cannot reach here,
                             // since empty keywords are not loaded.
-                            if (x.RunMode == 2 && mSourceText.IndexOf(x.Keyword) >= 0)
+                            if (rule.RunMode == 2 && judgeText.IndexOf(rule.Keyword) >= 0)
                             {// 一部一致
-                                mVoiceStyle = x.StyleMode;
-                                mSpeed = x.Speed;
-                                mPitch = x.Pitch;
-                                mAccent = x.Accent;
-                                mVolume = x.Volume;
-                                mQuality = x.Quality;
+                                voiceStyle = rule.StyleMode;
+                                speed = rule.Speed;
+                                pitch = rule.Pitch;
+                                accent = rule.Accent;
+                                volume = rule.Volume;
+                                quality = rule.Quality;
 
                                 YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + CheckLine.ToString() + "行): 認識文字＝" + text);
 
@@ -440,33 +440,31 @@ namespace Yukarinette.Distribution.Plugin
                 YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + CheckLine.ToString() + "行):" + ex.Message);
                 // Style and values already copied from a row are kept. Only the source text is
                 // reset.
-                mSourceText = text; //元データに置き換え
+                judgeText = text; //元データに置き換え
             }
 
 
-            var voiceroidLabel =this.mVoiceroidName.Split('/');
-
             //# *** Dicとマッチする場合は置換する
-            foreach (var x in DicDataList)
+            foreach (var entry in DicDataList)
             {
 
                 // Applied in dictionary order, so an earlier replacement can feed a later one.
-                text = text.Replace(x.Key, x.Value);
+                text = text.Replace(entry.Key, entry.Value);
 
             }
 
 
 
             // *** 変換処理
-            // --- cp[0] : ローマ字 -> ひらがな
+            // ローマ字 -> ひらがな
             if (Data.FixEnglish)
             {
                 text = RomaConvert.RomaToHira(text);
             }
 
-            // --- cp[1] : 最終文字（文尾に指定文章を付与）
+            // 最終文字（文尾に指定文章を付与）
             text = text + Data.FixLastword;
-            var bicisStyle = _LibraryName.Split('/');
+            var engineAndLibrary = _LibraryName.Split('/');
 
 
             // 音声生成
@@ -475,37 +473,37 @@ namespace Yukarinette.Distribution.Plugin
                 string path = Path.GetTempFileName();
 
                 Dictionary<string, object> data = new Dictionary<string, object>();
-                data.Add("Speed", mSpeed);
+                data.Add("Speed", speed);
                 // Example: a pitch of 1 is sent as 0, and 3 as 1.
-                data.Add("Pitch", mPitch / 2 - 0.5f);
-                data.Add("Accent", mAccent);
-                data.Add("Volume", mVolume);
+                data.Add("Pitch", pitch / 2 - 0.5f);
+                data.Add("Accent", accent);
+                data.Add("Volume", volume);
                 // Example: a quality of 1 is sent as 0.5.
-                data.Add("Quality", mQuality / 2);
+                data.Add("Quality", quality / 2);
                 data.Add("NoSettings", false);
                 data.Add("Text", text);
                 // Engine1 is the part after '/' in the name and Engine2 the part before.
-                data.Add("Engine1", bicisStyle[1]);
-                data.Add("Engine2", bicisStyle[0]);
+                data.Add("Engine1", engineAndLibrary[1]);
+                data.Add("Engine2", engineAndLibrary[0]);
 
 
-                YukarinetteLogger.Instance.Debug("[INFO] Style=" + mVoiceStyle);
+                YukarinetteLogger.Instance.Debug("[INFO] Style=" + voiceStyle);
 
                 var vp = new Dictionary<string, object>();
                 // A null style matches no preset.
-                foreach (JObject x in ParamDataList)
+                foreach (JObject preset in ParamDataList)
                 {
-                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)x["Name"]).Replace(" ", "").Trim() + " <> " + mVoiceStyle);
+                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)preset["Name"]).Replace(" ", "").Trim() + " <> " + voiceStyle);
 
-                    if (((string)x["Name"]).Replace(" ", "").Trim() == mVoiceStyle?.Trim())
+                    if (((string)preset["Name"]).Replace(" ", "").Trim() == voiceStyle?.Trim())
                     {
-                        foreach (var y in x)
+                        foreach (var pair in preset)
                         {
                             YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
-                            uint j = 0;
+                            uint value = 0;
                             // Values that do not parse as uint become 0.
-                            uint.TryParse(y.Value.ToString(), out j);
-                            if (y.Key != "Name") vp[y.Key] = j;
+                            uint.TryParse(pair.Value.ToString(), out value);
+                            if (pair.Key != "Name") vp[pair.Key] = value;
                         }
 
                         break;
@@ -563,7 +561,7 @@ namespace Yukarinette.Distribution.Plugin
                         req.Method = HttpMethod.Get;
                         req.RequestUri = new Uri(url);
                         var res = netclient.SendAsync(req, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
-                        string str = res.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                        res.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
 
                     }
                 }

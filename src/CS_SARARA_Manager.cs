@@ -133,9 +133,9 @@ namespace Yukarinette.Distribution.Plugin
             YukarinetteLogger.Instance.Debug("start. text=" + text);
 
             // Previous timestamps, taken before the checks below overwrite the fields.
-            DateTime CurCSV = dtUpdate;
-            DateTime CurDic = dtDicUpdate;
-            DateTime CurJson = dtJsonUpdate;
+            DateTime dtPrevUpdate = dtUpdate;
+            DateTime dtPrevDicUpdate = dtDicUpdate;
+            DateTime dtPrevJsonUpdate = dtJsonUpdate;
 
             // CSV更新確認
             try
@@ -152,7 +152,7 @@ namespace Yukarinette.Distribution.Plugin
                 }
                 // CSVloaded is tested first because the initial DateTime(0) lies before 1601, and
                 // ToFileTime throws for such values.
-                if (CSVloaded == false || CurCSV.ToFileTime() != dtUpdate.ToFileTime())
+                if (CSVloaded == false || dtPrevUpdate.ToFileTime() != dtUpdate.ToFileTime())
                 {
                     // The list is emptied before reading, so a read that fails part way leaves
                     // only the rows read so far.
@@ -160,7 +160,7 @@ namespace Yukarinette.Distribution.Plugin
                     StreamReader sr = null;
                     try
                     {
-                        dtUpdate = CurCSV;
+                        dtUpdate = dtPrevUpdate;
 
                         sr = new StreamReader(
                           Data.CSVFile, Encoding.GetEncoding("Shift_JIS"));
@@ -252,7 +252,7 @@ namespace Yukarinette.Distribution.Plugin
                 {
                     dtJsonUpdate = fjsoninfo.CreationTime;
                 }
-                if (Jsonloaded == false || CurJson.ToFileTime() != dtJsonUpdate.ToFileTime())
+                if (Jsonloaded == false || dtPrevJsonUpdate.ToFileTime() != dtJsonUpdate.ToFileTime())
                 {
                     try
                     {
@@ -297,13 +297,13 @@ namespace Yukarinette.Distribution.Plugin
                 {
                     dtDicUpdate = fdic.CreationTime;
                 }
-                if (Dicloaded == false || CurDic.ToFileTime() != dtDicUpdate.ToFileTime())
+                if (Dicloaded == false || dtPrevDicUpdate.ToFileTime() != dtDicUpdate.ToFileTime())
                 {
                     DicDataList.Clear();
                     StreamReader sr = null;
                     try
                     {
-                        dtDicUpdate = CurDic;
+                        dtDicUpdate = dtPrevDicUpdate;
                         sr = new StreamReader(
                           Data.DicFile, Encoding.GetEncoding("Shift_JIS"));
                         while (!sr.EndOfStream)
@@ -343,23 +343,23 @@ namespace Yukarinette.Distribution.Plugin
 
 
             // 条件による文字置き換え
-            string DC_Text = text;
+            string judgeText = text;
             // A phrase starting with "@" sets the style for later phrases and is not read aloud.
             // "@" alone clears the style, and a trailing 。 is dropped, so "@abc。" stores "abc".
-            if (DC_Text.Length > 0 && DC_Text.Substring(0, 1) == "@")
+            if (judgeText.Length > 0 && judgeText.Substring(0, 1) == "@")
             {
-                if (DC_Text == "@")
+                if (judgeText == "@")
                 {
                     State_VoiceStyle = null;
                     return;
                 }
-                else if (DC_Text.Substring(DC_Text.Length - 1, 1) == "。")
+                else if (judgeText.Substring(judgeText.Length - 1, 1) == "。")
                 {
-                    State_VoiceStyle = DC_Text.Substring(1, DC_Text.Length - 2);
+                    State_VoiceStyle = judgeText.Substring(1, judgeText.Length - 2);
                 }
                 else
                 {
-                    State_VoiceStyle = DC_Text.Substring(1, DC_Text.Length - 1);
+                    State_VoiceStyle = judgeText.Substring(1, judgeText.Length - 1);
                 }
                 return;
             }
@@ -382,7 +382,7 @@ namespace Yukarinette.Distribution.Plugin
                 lock (CS_SARARA_Manager.judgeDataList)
                 {
                     // Rules are tried in file order and the first match wins, replacing the style
-                    // and all five values together. Matching uses DC_Text, the text before
+                    // and all five values together. Matching uses judgeText, the text before
                     // dictionary replacement.
                     foreach (CSVDataList cd in CS_SARARA_Manager.judgeDataList)
                     {
@@ -391,7 +391,7 @@ namespace Yukarinette.Distribution.Plugin
                         {
                             continue;
                         }
-                        else if (cd.RunMode == 1 && DC_Text == cd.Keyword.TrimStart(new char[] { }).TrimEnd(new char[] { }))
+                        else if (cd.RunMode == 1 && judgeText == cd.Keyword.TrimStart().TrimEnd())
                         {
                             pVoiceStyle = cd.StyleMode;
                             FP_Speed = cd.Speed;
@@ -402,7 +402,7 @@ namespace Yukarinette.Distribution.Plugin
                             YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + tmpLineNum + "行): 認識文字＝" + text);
                             break;
                         }
-                        else if (cd.RunMode == 2 && DC_Text.IndexOf(cd.Keyword) >= 0)
+                        else if (cd.RunMode == 2 && judgeText.IndexOf(cd.Keyword) >= 0)
                         {
                             pVoiceStyle = cd.StyleMode;
                             FP_Speed = cd.Speed;
@@ -419,7 +419,7 @@ namespace Yukarinette.Distribution.Plugin
             catch (Exception ex)
             {
                 YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + tmpLineNum + "行):" + ex.Message);
-                DC_Text = text;
+                judgeText = text;
             }
 
             // 辞書ファイルによる文字置き換え
@@ -441,7 +441,7 @@ namespace Yukarinette.Distribution.Plugin
             // 最後に末尾文字列追加
 
 
-            string[] tEngineNames = _LibraryName.Split('/');
+            string[] engineAndLibrary = _LibraryName.Split('/');
 
             try
             {
@@ -460,19 +460,19 @@ namespace Yukarinette.Distribution.Plugin
                 data["Text"] = text;
                 // Engine1 is the part after '/' and Engine2 the part before, so "CeVIO/さとうささら"
                 // gives Engine2 "CeVIO". A name without '/' throws here, and nothing is played.
-                data["Engine1"] = tEngineNames[1];
-                data["Engine2"] = tEngineNames[0];
+                data["Engine1"] = engineAndLibrary[1];
+                data["Engine2"] = engineAndLibrary[0];
                 YukarinetteLogger.Instance.Debug("[INFO] Style=" + pVoiceStyle);
                 Dictionary<string, object> VoiceParam = new Dictionary<string, object>();
                 // The first preset whose Name, with spaces removed, equals the style wins. Each
                 // element must be a JSON object with a string Name, or the cast throws into the
                 // catch below.
-                foreach (JObject iParamData in ParamDataList)
+                foreach (JObject preset in ParamDataList)
                 {
-                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)iParamData["Name"]).Replace(" ", "").Trim() + " <> " + pVoiceStyle);
-                    if (((string)iParamData["Name"]).Replace(" ", "").Trim() == pVoiceStyle?.Trim())
+                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)preset["Name"]).Replace(" ", "").Trim() + " <> " + pVoiceStyle);
+                    if (((string)preset["Name"]).Replace(" ", "").Trim() == pVoiceStyle?.Trim())
                     {
-                        foreach (var item in iParamData)
+                        foreach (var item in preset)
                         {
                             YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
                             UInt32 tmpValue = 0;
@@ -481,7 +481,7 @@ namespace Yukarinette.Distribution.Plugin
                             UInt32.TryParse(item.Value.ToString(), out tmpValue);
                             if (item.Key != "Name")
                             {
-                                VoiceParam[item.Key] = (UInt32)tmpValue;
+                                VoiceParam[item.Key] = tmpValue;
                             }
                         }
                         break;
@@ -513,20 +513,20 @@ namespace Yukarinette.Distribution.Plugin
                 // checked here and the port follow the helper chosen above.
                 if (Process.GetProcessesByName(PlayEngineType == "PE64" ? "PlayEngine64" : "PlayEngine").Length > 0)
                 {
-                    //POST送信
+                    //GET送信
                     using (HttpRequestMessage request = new HttpRequestMessage())
                     {
                         // 35741 goes with PlayEngine64 and 35740 with PlayEngine, matching the
                         // process name checked above.
                         int portno = PlayEngineType == "PE64" ? 35741 : 35740;
-                        string mycmd = String.Format("http://127.0.0.1:{0}/api/play?file={1}", portno, Uri.EscapeDataString(tmpFilePath));
+                        string url = String.Format("http://127.0.0.1:{0}/api/play?file={1}", portno, Uri.EscapeDataString(tmpFilePath));
                         request.Method = HttpMethod.Get;
-                        request.RequestUri = new System.Uri(mycmd);
+                        request.RequestUri = new System.Uri(url);
                         // Blocks this thread. ConfigureAwait(false) keeps the continuation off the
                         // caller's context, so the blocking wait cannot deadlock on it.
-                        var _res = netclient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
+                        var response = netclient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
                         // 非同期応答待ち(読み上げ中は待つ）
-                        var contentString = _res.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                        response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                     } ;
                 }
                 else

@@ -277,8 +277,8 @@ namespace Yukarinette.Distribution.Plugin
             float speed = Data.Speed;
             float pitch = Data.Pitch;
             float accent = Data.Accent;
-            float vol = Data.Volume;
-            float qua = Data.Quality;
+            float volume = Data.Volume;
+            float quality = Data.Quality;
 
             VoiceStyle = VoiceStyle?.Replace(" ", "");
 
@@ -292,7 +292,7 @@ namespace Yukarinette.Distribution.Plugin
                         linenum++;
                         if (judgeData.RunMode != 0)
                         {
-                            if ((judgeData.RunMode == 1 && judgeText == judgeData.Keyword.TrimStart(new char[] { }).TrimEnd(new char[] { }))
+                            if ((judgeData.RunMode == 1 && judgeText == judgeData.Keyword.TrimStart().TrimEnd())
                                     || (judgeData.RunMode == 2 && judgeText.IndexOf(judgeData.Keyword) >= 0))
                             {
                                 // マッチする場合はVOICEROID読上げのパラメータを差し替え
@@ -300,8 +300,8 @@ namespace Yukarinette.Distribution.Plugin
                                 speed = judgeData.Speed;
                                 pitch = judgeData.Pitch;
                                 accent = judgeData.Accent;
-                                vol = judgeData.Volume;
-                                qua = judgeData.Quality;
+                                volume = judgeData.Volume;
+                                quality = judgeData.Quality;
                                 YukarinetteLogger.Instance.Debug("[INFO] 最終判断(" + linenum.ToString() + "行): 認識文字＝" + text);
                                 // 条件を満たした場合はCSVの条件判断のループを解除
                                 break;
@@ -318,8 +318,6 @@ namespace Yukarinette.Distribution.Plugin
 
             // Words are replaced in dictionary enumeration order, so one replacement can change
             // text that a later entry then matches.
-            string processName = mVoiceroidName.Split('/')[0];
-
             foreach (KeyValuePair<string, string> pair in DicDataList)
             {
                 text = text.Replace(pair.Key, pair.Value);
@@ -333,12 +331,12 @@ namespace Yukarinette.Distribution.Plugin
             // The configured suffix is added after every other conversion.
             text = text + Data.FixLastword;
 
-            string[] engines = _LibraryName.Split('/');
+            string[] engineAndLibrary = _LibraryName.Split('/');
             try
             {
                 // Each phrase gets a new temp file. The helper receives its path as a start
                 // argument or as a query parameter.
-                var configFilePath = Path.GetTempFileName();
+                var jobFilePath = Path.GetTempFileName();
 
                 
                 var data = new Dictionary<string, object>();
@@ -347,33 +345,33 @@ namespace Yukarinette.Distribution.Plugin
                 // becomes 0.5, and quality 1 becomes 0.5.
                 data["Pitch"] = pitch / 2f - 0.5f;
                 data["Accent"] = accent;
-                data["Volume"] = vol;
-                data["Quality"] = qua / 2f;
+                data["Volume"] = volume;
+                data["Quality"] = quality / 2f;
                 data["NoSettings"] = false;
                 data["Text"] = text;
                 // Example: "CeVIO/タカハシ" gives Engine2 "CeVIO" and Engine1 "タカハシ".
-                data["Engine1"] = engines[1];
-                data["Engine2"] = engines[0];
+                data["Engine1"] = engineAndLibrary[1];
+                data["Engine2"] = engineAndLibrary[0];
 
                 YukarinetteLogger.Instance.Debug("[INFO] Style=" + VoiceStyle);
                 var stylejson = new Dictionary<string, object>();
-                foreach (JObject obj in ParamDataList)
+                foreach (JObject preset in ParamDataList)
                 {
-                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)obj["Name"]).Replace(" ", "").Trim() + " <> " + VoiceStyle);
+                    YukarinetteLogger.Instance.Debug("[INFO] check Style=" + ((string)preset["Name"]).Replace(" ", "").Trim() + " <> " + VoiceStyle);
                     // Preset names are compared with spaces removed on both sides. The first
                     // preset that matches is used.
-                    if (  ((string)obj["Name"]).Replace(" ", "").Trim() == VoiceStyle?.Trim())
+                    if (  ((string)preset["Name"]).Replace(" ", "").Trim() == VoiceStyle?.Trim())
                     {
-                        foreach (var x in obj)
+                        foreach (var pair in preset)
                         {
                             YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
                             uint value = 0;
                             // Every preset field except Name is sent as an unsigned integer. A
                             // value that does not parse is sent as 0.
-                            uint.TryParse(x.Value.ToString(), out value);
-                            if (x.Key != "Name")
+                            uint.TryParse(pair.Value.ToString(), out value);
+                            if (pair.Key != "Name")
                             {
-                                stylejson[x.Key] = value;
+                                stylejson[pair.Key] = value;
                             }
                         }
                         break;
@@ -381,7 +379,7 @@ namespace Yukarinette.Distribution.Plugin
                 }
                 data["VoiceParam"] = JsonConvert.SerializeObject(stylejson);
 
-                using (var writer = new StreamWriter(configFilePath, false, Encoding.UTF8))
+                using (var writer = new StreamWriter(jobFilePath, false, Encoding.UTF8))
                 {
                     writer.Write(JsonConvert.SerializeObject(data));
                     writer.Close();
@@ -402,27 +400,27 @@ namespace Yukarinette.Distribution.Plugin
                 // If a helper is already running, it is reached over HTTP instead of starting a
                 // new process. The process name and port follow the helper chosen above: 35741
                 // for 64-bit, 35740 for 32-bit.
-                Process[] processs = Process.GetProcessesByName(prefix == "PE64" ? "PlayEngine64" : "PlayEngine");
-                if (processs.Length > 0)
+                Process[] processes = Process.GetProcessesByName(prefix == "PE64" ? "PlayEngine64" : "PlayEngine");
+                if (processes.Length > 0)
                 {
                     using (var message = new HttpRequestMessage())
                     {
                         var port = (prefix == "PE64" ? 35741 : 35740);
-                        var req = string.Format("http://127.0.0.1:{0}/api/play?file={1}", port, Uri.EscapeDataString(configFilePath));
+                        var url = string.Format("http://127.0.0.1:{0}/api/play?file={1}", port, Uri.EscapeDataString(jobFilePath));
                         message.Method = HttpMethod.Get;
-                        message.RequestUri = new Uri(req);
+                        message.RequestUri = new Uri(url);
                         // The call waits synchronously for the helper's reply. A timeout or
                         // failure is caught and logged below.
-                        var x = netclient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
-                        var y = x.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                        var response = netclient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
+                        response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                     }
                 }
                 else
                 {
 
                     // The helper is started from the PE or PE64 folder next to this DLL, with the
-                    // config path as its only argument.
-                    ProcessStartInfo procInfo = new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), prefix ?? "", fname ?? ""), "\"" + (configFilePath ?? "") + "\"");
+                    // job file path as its only argument.
+                    ProcessStartInfo procInfo = new ProcessStartInfo(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), prefix ?? "", fname ?? ""), "\"" + (jobFilePath ?? "") + "\"");
                     procInfo.CreateNoWindow = true;
                     procInfo.UseShellExecute = true; // 必須
                     procInfo.WorkingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);

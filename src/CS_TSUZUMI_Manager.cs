@@ -31,11 +31,7 @@ namespace Yukarinette.Distribution.Plugin
         private static Dictionary<string, string> DicDataList = new Dictionary<string, string>();
         private static List<object> ParamDataList = new List<object>();  //プリセットリスト
         private static SpeechEngineInfo[] LibraryNames = new SpeechEngineInfo[0];
-        /// <summary>
-        /// "new" hides the base member of the same name; this copy holds the name passed to this
-        /// instance's constructor and is split on '/' later.
-        /// </summary>
-        private new string _LibraryName = "";
+        private string _LibraryName = "";
         private HttpClient netclient;
 
         private bool CSVloaded = false, Dicloaded = false, Jsonloaded = false;
@@ -295,22 +291,22 @@ namespace Yukarinette.Distribution.Plugin
                 YukarinetteLogger.Instance.Debug("[ERROR] Dic更新確認or読込失敗:" + ex.Message);
             }
 
-            string str = text;
+            string judgeText = text;
             // A phrase starting with "@" only sets or clears the sticky style and speaks nothing.
             // Example: "@Happy。" stores "Happy", and "@" alone clears it.
-            if (str.Length > 0 && str.Substring(0, 1) == "@")
+            if (judgeText.Length > 0 && judgeText.Substring(0, 1) == "@")
             {
-                if (str == "@") //単体指定の場合は解除
+                if (judgeText == "@") //単体指定の場合は解除
                 {
                     this.State_VoiceStyle = null;
                     return;
                 }
-                if (str.Substring(str.Length - 1, 1) == "。")
+                if (judgeText.Substring(judgeText.Length - 1, 1) == "。")
                 {
-                    this.State_VoiceStyle = str.Substring(1, str.Length - 2);
+                    this.State_VoiceStyle = judgeText.Substring(1, judgeText.Length - 2);
                     return;
                 }
-                this.State_VoiceStyle = str.Substring(1, str.Length - 1);
+                this.State_VoiceStyle = judgeText.Substring(1, judgeText.Length - 1);
                 return;
             }
 
@@ -331,7 +327,7 @@ namespace Yukarinette.Distribution.Plugin
             int judgeno = 0;
             try
             {
-                //<tag>条件分岐用CSVによる分岐
+                //条件分岐用CSVによる分岐
                 lock (judgeDataList)
                 {
                     foreach (CSVDataList CSVData in judgeDataList)
@@ -343,7 +339,7 @@ namespace Yukarinette.Distribution.Plugin
                         if ((CSVData.RunMode == 1 && text == CSVData.Keyword.TrimStart().TrimEnd()) ||
                             (CSVData.RunMode == 2 && text.IndexOf(CSVData.Keyword) >= 0))
                         {
-                            //<tag>CSVデータを使っていよいよ書き換え処理。
+                            //CSVデータを使っていよいよ書き換え処理。
                             NowVoiceStyle = CSVData.StyleMode;
                             MatchSpeed = CSVData.Speed;
                             MatchPitch = CSVData.Pitch;
@@ -359,10 +355,8 @@ namespace Yukarinette.Distribution.Plugin
             catch (Exception ex)
             {
                 YukarinetteLogger.Instance.Debug("[ERROR] 条件判断失敗(" + judgeno + "行):" + ex.Message);
-                str = text;
+                judgeText = text;
             }
-
-            string[] sVoiceroidNames = this.mVoiceroidName.Split('/');
 
             //音声合成
             foreach (KeyValuePair<string, string> x in DicDataList)
@@ -377,8 +371,8 @@ namespace Yukarinette.Distribution.Plugin
             }
             text += Data.FixLastword;
 
-            // The name must contain '/', otherwise sEngine[1] throws and nothing is played.
-            string[] sEngine = _LibraryName.Split('/');
+            // The name must contain '/', otherwise engineAndLibrary[1] throws and nothing is played.
+            string[] engineAndLibrary = _LibraryName.Split('/');
             try
             {
                 var TempFileName = Path.GetTempFileName();      // ファイル名だけかと思いきやフルパス名だった
@@ -395,8 +389,8 @@ namespace Yukarinette.Distribution.Plugin
 
                 data["NoSettings"] = false;
                 data["Text"] = text;
-                data["Engine1"] = sEngine[1];
-                data["Engine2"] = sEngine[0];
+                data["Engine1"] = engineAndLibrary[1];
+                data["Engine2"] = engineAndLibrary[0];
 
                 YukarinetteLogger.Instance.Debug("[INFO] Style=" + NowVoiceStyle);
                 Dictionary<string, dynamic> param = new Dictionary<string, dynamic>();
@@ -408,16 +402,16 @@ namespace Yukarinette.Distribution.Plugin
                     // preset with a matching name is used.
                     if (((string)preset["Name"]).Replace(" ", "").Trim() == NowVoiceStyle?.Trim())
                     {
-                        foreach (var p in preset)
+                        foreach (var pair in preset)
                         {
                             YukarinetteLogger.Instance.Debug("[INFO] Style OK.,");
-                            uint i = 0;
+                            uint value = 0;
                             // Every preset value other than Name is sent as an unsigned integer;
                             // negatives, decimals or text become 0.
-                            uint.TryParse(p.Value.ToString(), out i);
-                            if (p.Key != "Name")
+                            uint.TryParse(pair.Value.ToString(), out value);
+                            if (pair.Key != "Name")
                             {
-                                param[p.Key] = i;
+                                param[pair.Key] = value;
                             }
                         }
                         break;
@@ -431,19 +425,19 @@ namespace Yukarinette.Distribution.Plugin
                     file.Close();
                 }
 
-                var cpu = "PE";
-                var peexe = "PlayEngine.exe";            // 32bit
+                var playerFolder = "PE";
+                var playerExe = "PlayEngine.exe";            // 32bit
                 // The 64-bit engine is chosen when the registry marks the engine as 64-bit, or
                 // when this host process is 64-bit.
                 if (LibraryNames.Where(item => item.EngineName == (string)data["Engine2"] && item.LibraryName == (string)data["Engine1"]).Select(item => item.Is64BitProcess).Count() > 0 &&
                     LibraryNames.Where(item => item.EngineName == (string)data["Engine2"] && item.LibraryName == ((string)data["Engine1"])).Select(item => item.Is64BitProcess).First() ||
                     Environment.Is64BitProcess)
                 {
-                    cpu = "PE64";
-                    peexe = "PlayEngine64.exe";   // "64bit
+                    playerFolder = "PE64";
+                    playerExe = "PlayEngine64.exe";   // "64bit
                 }
                 // Whether an engine is already running is checked by the engine chosen above.
-                string targetPlayEngine = cpu == "PE64" ? "PlayEngine64" : "PlayEngine";
+                string targetPlayEngine = playerFolder == "PE64" ? "PlayEngine64" : "PlayEngine";
                 Process[] processes = Process.GetProcessesByName(targetPlayEngine);
                 if (processes.Length > 0)
                 {
@@ -452,19 +446,19 @@ namespace Yukarinette.Distribution.Plugin
                         // A running engine is reached by HTTP; the port depends on the engine
                         // chosen above (35741 for 64-bit, 35740 for 32-bit) and must match the
                         // engine's listener.
-                        int httpport = cpu == "PE64" ? 35741 : 35740;
+                        int httpport = playerFolder == "PE64" ? 35741 : 35740;
                         // The temp path is put into the query string URL-encoded.
                         string url = string.Format("http://127.0.0.1:{0}/api/play?file={1}", httpport, Uri.EscapeDataString(TempFileName));
                         request.RequestUri = new Uri(url);
                         var response = this.netclient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
-                        var resT = response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                        response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                     }
                 }
                 else
                 {
                     // The engine sits in a PE or PE64 folder beside this DLL and gets the job file
                     // path as its only argument.
-                    string runExeFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), cpu, peexe);
+                    string runExeFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), playerFolder, playerExe);
                     ProcessStartInfo psInfo = new ProcessStartInfo();
                     psInfo.FileName = runExeFile;
                     psInfo.UseShellExecute = true;
@@ -478,7 +472,7 @@ namespace Yukarinette.Distribution.Plugin
             }
             catch (Exception ex)
             {
-                YukarinetteLogger.Instance.Debug(("[ERROR] 実行失敗2：" + ex.Message));
+                YukarinetteLogger.Instance.Debug("[ERROR] 実行失敗2：" + ex.Message);
             }
             YukarinetteLogger.Instance.Debug("end.");
         }

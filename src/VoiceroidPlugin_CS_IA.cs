@@ -207,35 +207,35 @@ namespace Yukarinette.Distribution.Plugin
                                 {
                                     list.Add("");
                                 }
-                                CSVDataList Data1 = new CSVDataList();
+                                CSVDataList row = new CSVDataList();
                                 // Rows with an empty mode or keyword are skipped entirely.
                                 if (!string.IsNullOrEmpty(list[0]) && !string.IsNullOrEmpty(list[1]))
                                 {
-                                    Data1.RunMode = 0;
+                                    row.RunMode = 0;
                                     if (list[0].Trim() == "完全")
                                     {
-                                        Data1.RunMode = 1;
+                                        row.RunMode = 1;
                                     }
                                     if (list[0].Trim() == "一部")
                                     {
-                                        Data1.RunMode = 2;
+                                        row.RunMode = 2;
                                     }
                                     // Spaces are removed from keywords, and styles are compared
                                     // without spaces as well.
                                     list[1] = list[1].Replace(" ", "");
-                                    Data1.Keyword = list[1];
-                                    Data1.StyleMode = list[2];
-                                    Data1.Pitch = 0;
-                                    Data1.Speed = 1;
-                                    Data1.Accent = 1;
-                                    Data1.Volume = 1;
-                                    Data1.Quality = 1;
-                                    float.TryParse(list[3], out Data1.Pitch);
-                                    if (!float.TryParse(list[4], out Data1.Speed)) Data1.Speed = 1;
-                                    if (!float.TryParse(list[5], out Data1.Accent)) Data1.Accent = 1;
-                                    if (!float.TryParse(list[6], out Data1.Volume)) Data1.Volume = 1;
-                                    if (!float.TryParse(list[7], out Data1.Quality)) Data1.Quality = 1;
-                                    judgeDataList.Add(Data1);
+                                    row.Keyword = list[1];
+                                    row.StyleMode = list[2];
+                                    row.Pitch = 0;
+                                    row.Speed = 1;
+                                    row.Accent = 1;
+                                    row.Volume = 1;
+                                    row.Quality = 1;
+                                    float.TryParse(list[3], out row.Pitch);
+                                    if (!float.TryParse(list[4], out row.Speed)) row.Speed = 1;
+                                    if (!float.TryParse(list[5], out row.Accent)) row.Accent = 1;
+                                    if (!float.TryParse(list[6], out row.Volume)) row.Volume = 1;
+                                    if (!float.TryParse(list[7], out row.Quality)) row.Quality = 1;
+                                    judgeDataList.Add(row);
                                 }
                             }
                             YukarinetteLogger.Instance.Debug("[info]ファイルを読み込みました" + text);
@@ -266,8 +266,8 @@ namespace Yukarinette.Distribution.Plugin
             {
                 // The preset file is looked for next to the host executable, not next to this
                 // plug-in.
-                string str = Path.Combine(Path.GetDirectoryName(Environment.GetCommandLineArgs()[0]), "CeVIOPreset.json");
-                var PFI = new FileInfo(str);
+                string presetPath = Path.Combine(Path.GetDirectoryName(Environment.GetCommandLineArgs()[0]), "CeVIOPreset.json");
+                var PFI = new FileInfo(presetPath);
                 try
                 {
                     dtJsonUpdate = PFI.LastWriteTime;
@@ -282,9 +282,9 @@ namespace Yukarinette.Distribution.Plugin
                     {
                         // A missing preset file leaves the previous presets in place, and loading
                         // is still marked as done.
-                        if (File.Exists(str))
+                        if (File.Exists(presetPath))
                         {
-                            using (System.IO.StreamReader stream = new System.IO.StreamReader(str, System.Text.Encoding.UTF8))
+                            using (System.IO.StreamReader stream = new System.IO.StreamReader(presetPath, System.Text.Encoding.UTF8))
                             {
                                 ParamDataList = JsonConvert.DeserializeObject<List<object>>(stream.ReadToEnd()) ?? new List<object>();
                             }
@@ -455,89 +455,89 @@ namespace Yukarinette.Distribution.Plugin
             // The plug-in name is split on "/", so "CeVIO/IA" gives "CeVIO" as the engine name and
             // "IA" as the library name. The name needs at least one "/" for the index 1 below to
             // exist.
-            string[] staDice = _LibraryName.Split('/');
+            string[] engineAndLibrary = _LibraryName.Split('/');
 
             // 発声
             try
             {
                 // Each phrase gets its own temp file, and the helper reads the job from it by
                 // path.
-                String diceFn = System.IO.Path.GetTempFileName();
-                Dictionary<string, object> datas = new Dictionary<string, object>();
-                datas["Speed"] = Speed;
+                String tempFile = System.IO.Path.GetTempFileName();
+                Dictionary<string, object> data = new Dictionary<string, object>();
+                data["Speed"] = Speed;
                 // The rule scale maps onto the engine's scale here. For example, a pitch of 1
                 // gives 0.0 and a pitch of 2 gives 0.5.
-                datas["Pitch"] = ((float)Pitch / 2.0f - 0.5f);
-                datas["Accent"] = Accent;
-                datas["Volume"] = Volume;
+                data["Pitch"] = (Pitch / 2.0f - 0.5f);
+                data["Accent"] = Accent;
+                data["Volume"] = Volume;
                 // A quality of 1 is sent as 0.5.
-                datas["Quality"] = ((float)Quality / 2.0f);
-                datas["NoSettings"] = false;
-                datas["Text"] = text;
-                datas["Engine1"] = staDice[1];
-                datas["Engine2"] = staDice[0];
+                data["Quality"] = (Quality / 2.0f);
+                data["NoSettings"] = false;
+                data["Text"] = text;
+                data["Engine1"] = engineAndLibrary[1];
+                data["Engine2"] = engineAndLibrary[0];
 
-                Dictionary<string, object> preset = new Dictionary<string, object>();
+                Dictionary<string, object> voiceParam = new Dictionary<string, object>();
                 YukarinetteLogger.Instance.Debug($"[INFO] Style={VoiceStyle}");
                 // A preset is picked by its "Name" with spaces removed, compared with the chosen
                 // style. The first preset that matches is used.
-                foreach (JObject obj in ParamDataList)
+                foreach (JObject preset in ParamDataList)
                 {
-                    YukarinetteLogger.Instance.Debug($"[INFO] check Style=" + ((string)obj["Name"]).Replace(" ", "").Trim() + " <> " + VoiceStyle);
-                    if (((string)obj["Name"]).Replace(" ", "").Trim() == VoiceStyle?.Trim())
+                    YukarinetteLogger.Instance.Debug($"[INFO] check Style=" + ((string)preset["Name"]).Replace(" ", "").Trim() + " <> " + VoiceStyle);
+                    if (((string)preset["Name"]).Replace(" ", "").Trim() == VoiceStyle?.Trim())
                     {
-                        foreach (KeyValuePair<string, JToken> item in obj)
+                        foreach (KeyValuePair<string, JToken> item in preset)
                         {
                             YukarinetteLogger.Instance.Debug($"[INFO] Style OK.,");
-                            uint tmpint = 0;
+                            uint value = 0;
                             // Every other field is sent as an unsigned integer, and a value that
                             // does not parse becomes 0.
-                            uint.TryParse(item.Value.ToString(), out tmpint);
+                            uint.TryParse(item.Value.ToString(), out value);
                             if (item.Key != "Name")
                             {
-                                preset[item.Key] = tmpint;
+                                voiceParam[item.Key] = value;
                             }
                         }
                         break;
                     }
                 }
-                datas["VoiceParam"] = JsonConvert.SerializeObject(preset);
-                using (System.IO.StreamWriter streamWriter = new System.IO.StreamWriter(diceFn, false, System.Text.Encoding.UTF8))
+                data["VoiceParam"] = JsonConvert.SerializeObject(voiceParam);
+                using (System.IO.StreamWriter streamWriter = new System.IO.StreamWriter(tempFile, false, System.Text.Encoding.UTF8))
                 {
-                    streamWriter.Write(JsonConvert.SerializeObject(datas));
+                    streamWriter.Write(JsonConvert.SerializeObject(data));
                     streamWriter.Close();
                 }
                 string sPath = "PE";
                 string sExeName = "PlayEngine.exe";
-                var lemg = LibraryNames
-                    .Where(item => item.EngineName == (string)datas["Engine2"] && item.LibraryName == (string)datas["Engine1"])
+                var is64Engines = LibraryNames
+                    .Where(item => item.EngineName == (string)data["Engine2"] && item.LibraryName == (string)data["Engine1"])
                     .Select(item => item.Is64BitProcess);
                 // The 64-bit helper is chosen when the matching engine reports a 64-bit process,
                 // or whenever this host is itself 64-bit. When no engine entry matches, the first
                 // condition is false and only the host's bitness decides.
-                if (lemg.Count() > 0 && lemg.First() || Environment.Is64BitProcess) {
+                if (is64Engines.Count() > 0 && is64Engines.First() || Environment.Is64BitProcess) {
                     sPath = "PE64";
                     sExeName = "PlayEngine64.exe";
                 }
                 // The process name and port below follow the helper chosen above, so a helper
                 // already running is looked for and reached by that.
-                var proc = sPath == "PE64" ? "PlayEngine64" : "PlayEngine";
+                var processName = sPath == "PE64" ? "PlayEngine64" : "PlayEngine";
                 // 起動中のものを取得する
-                var localByName = System.Diagnostics.Process.GetProcessesByName(proc);
+                var processes = System.Diagnostics.Process.GetProcessesByName(processName);
                 // A running helper is handed the job file path over its local web port. Otherwise
                 // a new helper is started with the path as its only argument. Either way, the job
                 // file must be fully written before this point.
-                if (localByName.Length > 0)
+                if (processes.Length > 0)
                 {
                     // The 32-bit and 64-bit helpers each listen on their own fixed port.
                     int port = sPath == "PE64" ? 35741 : 35740;
-                    var uriString = string.Format("http://127.0.0.1:{0}/api/play?file={1}", port, Uri.EscapeDataString(diceFn));
+                    var uriString = string.Format("http://127.0.0.1:{0}/api/play?file={1}", port, Uri.EscapeDataString(tempFile));
                     using (var msg = new HttpRequestMessage(HttpMethod.Get, new System.Uri(uriString)))
                     {
                         // The response body is read only so the request is complete before the
                         // message is disposed. Its content is not used.
                         var resp = netclient.SendAsync(msg, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false).GetAwaiter().GetResult();
-                        var responseMessage = resp.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
+                        resp.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                     }
                 }
                 else
@@ -546,7 +546,7 @@ namespace Yukarinette.Distribution.Plugin
                     {
                         // ファイル名を連結して表示
                         FileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), sPath??"", sExeName??""),
-                        Arguments = "\"" + (diceFn??"") + "\"",
+                        Arguments = "\"" + (tempFile??"") + "\"",
                         CreateNoWindow = true, //コンソール・ウィンドウを開かない
                         UseShellExecute = true, // シェル機能を使用する
                         WorkingDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
