@@ -54,7 +54,6 @@ namespace Yukarinette.Distribution.Plugin.Core
                 Console.WriteLine("■エラー：" + ex.Message);
             }
             dialog.VoicePreset.Items.Clear();
-            pluginName.Split('/');
             foreach (JObject obj in presetData)
             {
                 dialog.VoicePreset.Items.Add(obj["Name"]);
